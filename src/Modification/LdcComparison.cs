@@ -1,0 +1,127 @@
+using System;
+using Mono.Cecil.Cil;
+using AlreTro.Modification.Extensions;
+
+namespace AlreTro.Modification
+{
+	public static class LdcComparison
+	{
+		public static bool EvaluateGreaterThan(Instruction ins1, Instruction ins2)
+		{
+			// With no operand on either side, the opcodes are short forms like ldc.i4.0 to
+			// ldc.i4.8 and ldc.i4.m1, so comparing their Code values stands in for comparing
+			// constants; this relies on the enum order matching the constant order.
+			if (ins1.Operand == null && ins2.Operand == null)
+				return (int)ins1.OpCode.Code > (int)ins2.OpCode.Code;
+
+			// A short-form ldc.i4.s operand is an sbyte, so two of them are compared directly
+			// before any widening.
+			switch (ins1.Operand)
+			{
+				case sbyte val:
+				{
+					if (ins2.Operand is sbyte val2)
+						return val > val2;
+
+					break;
+				}
+			}
+
+			// Each pairing widens as needed, so an int and a long compare by value, e.g. 5 against
+			// 5L is equal.
+			if (ins1.TryGetOperandAsInt(out var val3) && ins2.TryGetOperandAsInt(out var val4))
+				return val3 > val4;
+
+			if (ins1.TryGetOperandAsLong(out var val5) && ins2.TryGetOperandAsLong(out var val6))
+				return val5 > val6;
+
+			if (ins1.TryGetOperandAsInt(out var val7) && ins2.TryGetOperandAsLong(out var val8))
+				return val7 > val8;
+
+			if (ins1.TryGetOperandAsLong(out var val9) && ins2.TryGetOperandAsInt(out var val10))
+				return val9 > val10;
+
+			// Reached when an operand is neither integral nor convertible, e.g. a float or double
+			// constant.
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+
+		/// <summary>
+		/// Swapping the arguments means less-than shares every rule and exception with
+		/// greater-than.
+		/// </summary>
+		public static bool EvaluateLessThan(Instruction ins1, Instruction ins2)
+		{
+			return EvaluateGreaterThan(ins2, ins1);
+		}
+
+		public static bool EvaluateGreaterThanUnsigned(Instruction ins1, Instruction ins2)
+		{
+			if (ins1.Operand == null && ins2.Operand == null)
+				return (int)ins1.OpCode.Code > (int)ins2.OpCode.Code;
+
+			switch (ins1.Operand)
+			{
+				case sbyte val:
+				{
+					if (ins2.Operand is sbyte val2)
+						return val > val2;
+
+					break;
+				}
+			}
+
+			// Unsigned pairs reinterpret the bits, so -1 read as uint is 4294967295 and ranks
+			// above 1.
+			if (ins1.TryGetOperandAsUInt(out var val3) && ins2.TryGetOperandAsUInt(out var val4))
+				return val3 > val4;
+
+			if (ins1.TryGetOperandAsULong(out var val5) && ins2.TryGetOperandAsULong(out var val6))
+				return val5 > val6;
+
+			if (ins1.TryGetOperandAsUInt(out var val7) && ins2.TryGetOperandAsULong(out var val8))
+				return val7 > val8;
+
+			if (ins1.TryGetOperandAsULong(out var val9) && ins2.TryGetOperandAsUInt(out var val10))
+				return val9 > val10;
+
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+
+		public static bool EvaluateLessThanUnsigned(Instruction ins1, Instruction ins2)
+		{
+			return EvaluateGreaterThanUnsigned(ins2, ins1);
+		}
+
+		public static bool EvaluateEquals(Instruction ins1, Instruction ins2)
+		{
+			if (ins1.Operand == null && ins2.Operand == null)
+				return ins1.OpCode.Code == ins2.OpCode.Code;
+
+			switch (ins1.Operand)
+			{
+				case sbyte val:
+				{
+					if (ins2.Operand is sbyte val2)
+						return val == val2;
+
+					break;
+				}
+			}
+
+			if (ins1.TryGetOperandAsInt(out var val3) && ins2.TryGetOperandAsInt(out var val4))
+				return val3 == val4;
+
+			if (ins1.TryGetOperandAsLong(out var val5) && ins2.TryGetOperandAsLong(out var val6))
+				return val5 == val6;
+
+			if (ins1.TryGetOperandAsInt(out var val7) && ins2.TryGetOperandAsLong(out var val8))
+				return val7 == val8;
+
+			if (ins1.TryGetOperandAsLong(out var val9) && ins2.TryGetOperandAsInt(out var val10))
+				return val9 == val10;
+
+			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
+		}
+	}
+}
