@@ -117,7 +117,7 @@ namespace AlreTro
         /// read past the end and throw. Returning null leaves every other field to the default
         /// splitting.
         /// </summary>
-        static string[] SplitCollectionValue(Reflection.FieldInfo field, string value)
+        static string[] SplitCollectionValue(System.Reflection.FieldInfo field, string value)
         {
             if (field.Name == "CustomStep")
             {

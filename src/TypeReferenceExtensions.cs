@@ -16,14 +16,14 @@ namespace AlreTro
         {
             while (type != null)
             {
-                if (Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.AreEqual(type, potentialBaseType))
+                if (Unity.Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.AreEqual(type, potentialBaseType))
                     return true;
 
                 if (checkInterfaces)
                 {
                     foreach (var implementedInterface in GetInterfaces(type))
                     {
-                        if (Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.AreEqual(implementedInterface, potentialBaseType))
+                        if (Unity.Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.AreEqual(implementedInterface, potentialBaseType))
                             return true;
                     }
                 }
@@ -74,7 +74,7 @@ namespace AlreTro
         {
             // The set uses structural equality, so an interface reached by several paths is kept
             // and walked once.
-            var interfaces = new HashSet<TypeReference>(Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.Instance);
+            var interfaces = new HashSet<TypeReference>(Unity.Cecil.Awesome.Comparers.TypeReferenceEqualityComparer.Instance);
             AddInterfacesRecursive(type, interfaces);
 
             return interfaces.ToList().AsReadOnly();

@@ -755,7 +755,7 @@ namespace AlreTro
             if(context.EnableReport)
                 context.Logger = new DiagnosticLogger(context);
             else if (context.UseEditorOptions)
-                context.Logger = new FilteredLogger(context: context);
+                context.Logger = new FilteredLogger(context: context, new[] { MessageCategory.Error, MessageCategory.Warning, MessageCategory.WarningAsError });
             else
                 context.Logger = new ConsoleLogger(context);
 

@@ -81,7 +81,7 @@ namespace AlreTro
         /// The attribute's arguments can turn the requirement off: a bool argument means true
         /// disables it, and Optional=true does the same. With no arguments it is required.
         /// </summary>
-        public static bool HasRequiredByNative(ICustomAttributeProvider provider)
+        public static bool HasRequiredByNative(this ICustomAttributeProvider provider)
         {
             var attribute = provider.CustomAttributes.FirstOrDefault(attr => IsRequiredByNativeAttribute(attr.AttributeType));
             if (attribute == null)
@@ -159,7 +159,7 @@ namespace AlreTro
             return type.Namespace == "UnityEngine.Scripting" && type.Name == "UsedByNativeCodeAttribute";
         }
 
-        public static bool IsAlwaysLinkAssemblyAttribute(TypeReference type)
+        public static bool IsAlwaysLinkAssemblyAttribute(this TypeReference type)
         {
             return type.Namespace == "UnityEngine.Scripting" && type.Name == AlwaysLinkAssemblyAttributeName;
         }

@@ -64,7 +64,7 @@ namespace AlreTro.Diagnostic
                 return null;
 
             NPath pedumpPath = null;
-            if (IL2CPP.Common.PlatformUtils.IsWindows())
+            if (PlatformUtils.IsWindows())
             {
                 // Same parent as PEVerify
                 pedumpPath = pePath.Parent.Combine("ildasm.exe");

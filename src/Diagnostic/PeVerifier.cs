@@ -35,13 +35,13 @@ namespace AlreTro.Diagnostic
 
         static NPath GetPeExecutablePath()
         {
-            if (IL2CPP.Common.PlatformUtils.IsWindows())
+            if (PlatformUtils.IsWindows())
                 return FindPeExecutableFromRegistry();
 
             NPath distroDirectory = MonoInstall.BleedingEdge.BinDirectory;
 
             // On Linux the path is returned without checking that the file exists.
-            if (IL2CPP.Common.PlatformUtils.IsLinux())
+            if (PlatformUtils.IsLinux())
                 return distroDirectory.Combine("../bin-linux64/pedump");
 
             NPath pedumpPath = distroDirectory.Combine("pedump");

@@ -4,7 +4,7 @@ using System.Linq;
 using Mono.Cecil;
 using UnityEditorInternal;
 using AlreTro.EngineStripping.Reporting;
-using UnityEditorInternal.EditorToLinkerData;
+using static UnityEditorInternal.EditorToLinkerData;
 using System.IO;
 
 namespace AlreTro.EngineStripping

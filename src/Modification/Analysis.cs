@@ -552,7 +552,7 @@ namespace AlreTro.Modification
             }
 
 
-            public static BranchInstruction CreateBranchInstruction(Instruction branchInstruction, MethodDefinition method)
+            public static BranchInstruction CreateBranchInstruction(this Instruction branchInstruction, MethodDefinition method)
             {
                 // Unconditional branches never fall through, so they get no NextPath.
                 var nextPath =

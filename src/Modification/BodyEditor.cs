@@ -5,7 +5,6 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification.Actions;
 using AlreTro.Modification.Extensions;
-using AlreTro.Modification.Flow;
 using AlreTro.Modification.Stats;
 
 namespace AlreTro.Modification
@@ -124,7 +123,7 @@ namespace AlreTro.Modification
             _pendingModifications.Add(Actions.Replace.Create(instruction, replacement));
         }
 
-        public void Replace(Instruction instruction, ReplacementInstruction[] replacementSequence)
+        public void Replace(Instruction instruction, params ReplacementInstruction[] replacementSequence)
         {
             _pendingModifications.Add(Actions.Replace.Create(instruction, replacementSequence));
         }

@@ -1,4 +1,3 @@
-using Bee.TinyProfiler;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using System.Collections.Generic;
@@ -58,7 +57,7 @@ namespace AlreTro.Modification
             get
             {
                 if (!_scan.Initialized)
-                    _scan.InitializeVariantCaches();
+                    ((IContainModificationCaches)_scan).InitializeVariantCaches();
 
                 return _scan;
             }

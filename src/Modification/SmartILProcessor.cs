@@ -73,6 +73,14 @@ namespace AlreTro.Modification
             ClearDebugInformation();
         }
 
+        public void Replace(InstructionRange range, ReplacementInstruction[] replacementSequence)
+        {
+            // The range is first reduced to a placeholder, which then gives way to the sequence.
+            var placeholder = Processor.Create(OpCodes.Nop);
+            ReduceRange(range, placeholder);
+            Replace(placeholder, replacementSequence);
+        }
+
         public void ReduceRange(InstructionRange range, OpCode replacementOpCode, object replacementOperand = null)
         {
             this.ReduceRange(range, this.Create(replacementOpCode, replacementOperand));

@@ -27,7 +27,7 @@ namespace AlreTro.Steps
 			context
 				.Annotations
 				.Mark(MissingMethodStubber.GetTypeModule(type, context.GetAssemblies()),
-					ref UnityDependencyInfo.Todo);
+					UnityDependencyInfo.Todo);
 		}
 
 		string UnresolvedMethodExceptionMessageFor(MethodReference method)

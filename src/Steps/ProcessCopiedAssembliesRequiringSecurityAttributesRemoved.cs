@@ -2,6 +2,7 @@
  * Sets each copied assembly that still needs its security attributes removed to the Save action,
  * so it is written out instead of copied.
  */
+using Mono.Linker;
 using Mono.Linker.Steps;
 
 namespace AlreTro.Steps
@@ -11,7 +12,7 @@ namespace AlreTro.Steps
         protected override void Process()
         {
             foreach (var assembly in Annotations.GetCopiedAssembliesRequiringSaveToRemoveSecurityAttributes())
-                Annotations.SetAction(assembly, AssemblyAction.Save);
+                Annotations.SetAction(assembly, Mono.Linker.AssemblyAction.Save);
         }
     }
 }

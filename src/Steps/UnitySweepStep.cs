@@ -30,7 +30,7 @@ namespace AlreTro.Steps
         /// Null unless reporting is enabled; the removal hooks use ?. and so do nothing without a
         /// report.
         /// </summary>
-        private Diagnostic.SweepReport _report;
+        private AlreTro.Diagnostic.SweepReport _report;
 
         public UnitySweepStep() : base(true) {}
 
@@ -42,7 +42,7 @@ namespace AlreTro.Steps
         {
             if (Context.EnableReport)
             {
-                _report = new Diagnostic.SweepReport();
+                _report = new AlreTro.Diagnostic.SweepReport();
             }
 
             // With NoSweepMode nothing is removed and no report is written.

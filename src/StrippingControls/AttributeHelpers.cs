@@ -1,7 +1,6 @@
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 using AlreTro.Modification.Extensions;
-using AlreTro.Stripping;
 
 namespace AlreTro.StrippingControls
 {
@@ -18,11 +17,11 @@ namespace AlreTro.StrippingControls
         public const string RequireImplementorsAttributeName = "RequireImplementorsAttribute";
         public const string RequireDerivedAttributeName = "RequireDerivedAttribute";
 
-        public static bool IsRequiredInterface(CustomAttribute attribute) => attribute.AttributeType.Name == RequiredInterfaceAttributeName;
-        public static bool IsRequireAttributeUsages(CustomAttribute attribute) => attribute.AttributeType.Name == RequireAttributeUsagesAttributeName;
-        public static bool IsRequiredMember(CustomAttribute attribute) => attribute.AttributeType.Name == RequiredMemberAttributeName;
-        public static bool IsRequireImplementors(CustomAttribute attribute) => attribute.AttributeType.Name == RequireImplementorsAttributeName;
-        public static bool IsRequireDerived(CustomAttribute attribute) => attribute.AttributeType.Name == RequireDerivedAttributeName;
+        public static bool IsRequiredInterface(this CustomAttribute attribute) => attribute.AttributeType.Name == RequiredInterfaceAttributeName;
+        public static bool IsRequireAttributeUsages(this CustomAttribute attribute) => attribute.AttributeType.Name == RequireAttributeUsagesAttributeName;
+        public static bool IsRequiredMember(this CustomAttribute attribute) => attribute.AttributeType.Name == RequiredMemberAttributeName;
+        public static bool IsRequireImplementors(this CustomAttribute attribute) => attribute.AttributeType.Name == RequireImplementorsAttributeName;
+        public static bool IsRequireDerived(this CustomAttribute attribute) => attribute.AttributeType.Name == RequireDerivedAttributeName;
 
         /// <summary>
         /// True if the type is named PreserveAttribute or derives from one, walking base types
@@ -46,7 +45,7 @@ namespace AlreTro.StrippingControls
         /// <summary>
         /// Same base-type walk as IsPreserveAttribute, for PreserveBodyAttribute.
         /// </summary>
-        public static bool IsPreserveBodyAttribute(TypeReference attributeType)
+        public static bool IsPreserveBodyAttribute(this TypeReference attributeType)
         {
             if (attributeType.Name == AttributeHelpers.PreserveBodyAttributeName)
                 return true;

@@ -6,22 +6,22 @@ using System.Collections.Generic;
 using Bee.Core;
 using Mono.Linker;
 
-namespace Unity;
+namespace AlreTro;
 
 internal static class LinkerProfiler
 {
     public static SectionDisposable Section(LinkContext context, string label, string details = "")
     {
         // The cast throws InvalidCastException when the context is not a UnityLinkContext.
-        return Section((Linker.UnityLinkContext)context, label, details);
+        return Section((UnityLinkContext)context, label, details);
     }
 
-    public static SectionDisposable AnalyticsSection(Linker.UnityLinkContext context, string label)
+    public static SectionDisposable AnalyticsSection(UnityLinkContext context, string label)
     {
         return context.TinyProfiler.AnalyticsSection(label);
     }
 
-    public static SectionDisposable Section(Linker.UnityLinkContext context, string label, string details = "")
+    public static SectionDisposable Section(UnityLinkContext context, string label, string details = "")
     {
         // Null or empty details pass null, not an empty dictionary.
         return string.IsNullOrEmpty(details)

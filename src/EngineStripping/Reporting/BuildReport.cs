@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Mono.Cecil;
 using NiceIO;
 using Unity.Cecil.Awesome;
-using AlreTro.Dots;
-using UnityEditor;
 using UnityEditorInternal;
 
 namespace AlreTro.EngineStripping.Reporting

@@ -1,6 +1,5 @@
 using System.Linq;
 using NiceIO;
-using Unity.IL2CPP.Shell;
 using AlreTro.Diagnostic;
 
 namespace AlreTro.Steps.Diagnostic

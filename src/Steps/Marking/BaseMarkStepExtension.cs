@@ -2,10 +2,8 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using Mono.Tuning;
 using Unity.Cecil.Awesome;
 using AlreTro;
-using AlreTro.Dataflow;
 
 namespace AlreTro.Steps.Marking
 {
@@ -147,7 +145,7 @@ namespace AlreTro.Steps.Marking
         /// The Mark helpers forward to the callbacks unchanged. They are virtual so a subclass can
         /// intercept or filter marking for all of its own calls in one place.
         /// </summary>
-        protected virtual void MarkCustomAttribute(CustomAttribute attribute, in DependencyInfo reason, IMemberDefinition source)
+        protected virtual void MarkCustomAttribute(CustomAttribute attribute, in DependencyInfo reason, IMemberDefinition source = null)
         {
             _callbacks.MarkCustomAttribute(attribute, reason, source);
         }
@@ -157,7 +155,7 @@ namespace AlreTro.Steps.Marking
             _callbacks.MarkMethod(method, reason, sourceLocationMember);
         }
 
-        protected virtual void MarkType(TypeReference type, in DependencyInfo reason, IMemberDefinition sourceLocationMember)
+        protected virtual void MarkType(TypeReference type, in DependencyInfo reason, IMemberDefinition sourceLocationMember = null)
         {
             _callbacks.MarkType(type, reason, sourceLocationMember);
         }

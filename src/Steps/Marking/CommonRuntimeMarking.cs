@@ -2,7 +2,6 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using Mono.Tuning;
 using Unity.Cecil.Awesome;
 
 namespace AlreTro.Steps.Marking

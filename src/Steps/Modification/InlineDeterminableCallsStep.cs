@@ -120,7 +120,7 @@ namespace AlreTro.Steps.Modification
                 default:
                     // An enum's underlying value is an integer, so only integer loads qualify;
                     // float loads are excluded.
-                    if (ret.IsEnum())
+                    if (ret.IsEnum)
                     {
                         if(!instructions[0].IsLdcIntAny())
                             return false;

@@ -12,7 +12,6 @@ using Mono.Linker;
 using Mono.Linker.Steps;
 using Unity.Cecil.Awesome;
 using AlreTro.EngineStripping;
-using AlreTro.Rules;
 
 namespace AlreTro.Steps.Rooting
 {
@@ -89,7 +88,7 @@ namespace AlreTro.Steps.Rooting
         {
             if (Utilities.HasRequiredByNative(type))
             {
-                _context.Annotations.Mark(type, Linker.UnityDependencyInfo.Todo);
+                _context.Annotations.Mark(type, UnityDependencyInfo.Todo);
 
                 // Value types and types with explicit or sequential layout keep their instance fields, since those define the layout.
                 // Enums keep all their fields.

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using AlreTro.Api;
 using AlreTro.EngineStripping;
-using AlreTro.Rules;
 
 namespace AlreTro.Steps.Rooting
 {

@@ -8,8 +8,6 @@ using Mono.Cecil;
 using Mono.Linker;
 using Mono.Linker.Steps;
 using Unity.Cecil.Awesome;
-using AlreTro.Rules;
-using AlreTro.Steps.Debugger;
 using System.Linq;
 
 namespace AlreTro.Steps.Rooting

@@ -5,13 +5,11 @@
  */
 using Mono.Cecil;
 using Unity.Cecil.Awesome;
-using AlreTro.Rules;
 using AlreTro.Steps;
 using static AlreTro.Collections.Collections;
 using CustomAttribute = Mono.Cecil.CustomAttribute;
 using Mono.Linker;
 using Mono.Linker.Steps;
-using AlreTro.TypesHelpers;
 
 namespace AlreTro.Steps.Rooting
 {

@@ -75,6 +75,7 @@ namespace AlreTro.Steps.Rooting
                 // a class without one, only the method is kept.
                 MarkDefaultConstructor(context, method.DeclaringType);
                 MarkMethod(context, method);
+                ((UnityAnnotationStore)context.Annotations).AddSerializedType(method.DeclaringType);
             }
         }
 

@@ -8,7 +8,6 @@ using Mono.Cecil;
 using Mono.Linker;
 using Mono.Linker.Steps;
 using Unity.Cecil.Awesome;
-using AlreTro.TypesHelpers;
 
 namespace AlreTro.Steps.Rooting
 {

@@ -1,0 +1,9 @@
+namespace AlreTro.Api
+{
+    public enum RuleSet
+    {
+        MediumCodeStripping,
+        AssistedCodeStripping,
+        HighCodeStripping
+    }
+}

@@ -1,0 +1,15 @@
+namespace AlreTro.Api
+{
+    public enum UnityRootResolutionStrategy
+    {
+        Unset,
+        EditorUnityExtensions,
+        ConservativeBasedOnMonoBehavioursInScenes,
+        ConservativeWhenOnlyScriptableSettings,
+        LessConservativeBasedOnMonoBehavioursInScenes,
+        BasedOnMonoBehavioursInScenes,
+        BasedOnTypesInScenes,
+        UnityRootSkeletonOnly,
+        UnityRootStripped
+    }
+}

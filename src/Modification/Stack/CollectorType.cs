@@ -1,0 +1,10 @@
+namespace AlreTro.Modification.Stack
+{
+    internal enum CollectorType
+    {
+        None,
+        Dup,
+        Skip,
+        Collect
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in for the linker base library (Mono.Linker): only the members AlreTro calls.
+using Mono.Cecil;
+
+namespace Mono.Linker.Steps
+{
+    public interface IStep
+    {
+        void Process(LinkContext context);
+    }
+
+    public abstract partial class BaseStep : IStep
+    {
+        public LinkContext Context { get; private set; }
+
+        public AnnotationStore Annotations => Context.Annotations;
+
+        public void Process(LinkContext context)
+        {
+            Context = context;
+            Process();
+        }
+
+        protected virtual void Process()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Registers every assembly reachable through references from those already registered.
+    /// </summary>
+    public class LoadReferencesStep : BaseStep
+    {
+        protected override void Process()
+        {
+            foreach (var assembly in Context.GetAssemblies())
+                ProcessAssembly(assembly);
+        }
+
+        protected virtual void ProcessAssembly(AssemblyDefinition assembly)
+        {
+            Context.RegisterAssembly(assembly);
+            foreach (var reference in Context.ResolveReferences(assembly))
+            {
+                if (reference == null || Context.Annotations.GetAssemblies().Contains(reference))
+                    continue;
+                ProcessAssembly(reference);
+            }
+        }
+    }
+}
