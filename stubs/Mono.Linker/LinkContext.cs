@@ -86,7 +86,10 @@ namespace Mono.Linker
             if (!File.Exists(name))
                 return Resolve(new AssemblyNameReference(name, new Version()));
 
-            var assembly = Resolver.CacheAssembly(AssemblyDefinition.ReadAssembly(name, ReaderParameters));
+            var read = AssemblyDefinition.ReadAssembly(name, ReaderParameters);
+            var assembly = Resolver.CacheAssembly(read);
+            if (assembly != read)
+                read.Dispose();
             return Loaded(assembly);
         }
 

@@ -53,7 +53,7 @@ namespace Mono.Linker.Steps
             foreach (var assembly in Context.GetAssemblies())
             {
                 var action = Annotations.GetAction(assembly);
-                if (action != AssemblyAction.Link && action != AssemblyAction.Save)
+                if (action != AssemblyAction.Link && action != AssemblyAction.Save && action != AssemblyAction.AddBypassNGen)
                     continue;
                 RetargetTypeReferences(assembly.MainModule, removedNames);
                 var references = assembly.MainModule.AssemblyReferences;

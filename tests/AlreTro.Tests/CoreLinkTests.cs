@@ -1,0 +1,20 @@
+using System.Linq;
+using Xunit;
+
+namespace AlreTro.Tests
+{
+    public class CoreLinkTests
+    {
+        [Fact]
+        public void RootAssemblyKeepsWhatItsPublicApiReachesAndRemovesTheRest()
+        {
+            using var linker = new Linker();
+            Assert.Equal(0, linker.Link("--include-public-assembly=" + Linker.Input("Plain.dll")));
+            var types = Linker.Types(linker.Read("Plain.dll")).ToList();
+            Assert.Contains("Plain.Root", types);
+            Assert.Contains("Plain.Used", types);
+            Assert.DoesNotContain("Plain.Unused", types);
+            Assert.DoesNotContain("Plain.NamedInLinkXml", types);
+        }
+    }
+}
