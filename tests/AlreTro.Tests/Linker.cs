@@ -32,6 +32,19 @@ namespace AlreTro.Tests
         // Runs the program exactly as Program.Main does.
         public int Main(params string[] args) => Run(() => Program.Main(args));
 
+        // Runs the program in a process of its own, for the endings that call Environment.Exit.
+        public int Process(params string[] args)
+        {
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "AlreTro.dll"));
+            foreach (var arg in args)
+                start.ArgumentList.Add(arg);
+            using var process = System.Diagnostics.Process.Start(start);
+            Console = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return process.ExitCode;
+        }
+
         int Run(Func<int> run)
         {
             var previous = System.Console.Out;

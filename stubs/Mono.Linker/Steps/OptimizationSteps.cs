@@ -30,7 +30,6 @@ namespace Mono.Linker.Steps
 
         void Process(MethodBody body)
         {
-            body.SimplifyMacros();
             var instructions = body.Instructions;
             var targets = new HashSet<Instruction>(instructions.SelectMany(Targets));
             var changed = false;
@@ -44,11 +43,11 @@ namespace Mono.Linker.Steps
                     load = instructions[i + 2];
                 var branch = load.Next;
                 var code = branch.OpCode.Code;
-                if ((code != Code.Brtrue && code != Code.Brfalse) || targets.Contains(branch))
+                if ((code != Code.Brtrue && code != Code.Brtrue_S && code != Code.Brfalse && code != Code.Brfalse_S) || targets.Contains(branch))
                     continue;
                 load.OpCode = OpCodes.Nop;
                 load.Operand = null;
-                if ((value != 0) == (code == Code.Brtrue))
+                if ((value != 0) == (code == Code.Brtrue || code == Code.Brtrue_S))
                 {
                     branch.OpCode = OpCodes.Br;
                 }
@@ -59,8 +58,10 @@ namespace Mono.Linker.Steps
                 }
                 changed = true;
             }
-            if (changed)
-                RemoveUnreachable(body);
+            if (!changed)
+                return;
+            body.SimplifyMacros();
+            RemoveUnreachable(body);
             body.OptimizeMacros();
         }
 
