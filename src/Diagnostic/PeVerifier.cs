@@ -40,8 +40,8 @@ namespace AlreTro.Diagnostic
 
             NPath distroDirectory = MonoInstall.BleedingEdge.BinDirectory;
 
-            // On Linux the path is returned without checking that the file exists.
-            if (PlatformUtils.IsLinux())
+            // On Linux a bundled Mono keeps pedump in bin-linux64; otherwise bin and PATH are searched.
+            if (PlatformUtils.IsLinux() && distroDirectory.Combine("../bin-linux64/pedump").FileExists())
                 return distroDirectory.Combine("../bin-linux64/pedump");
 
             NPath pedumpPath = distroDirectory.Combine("pedump");

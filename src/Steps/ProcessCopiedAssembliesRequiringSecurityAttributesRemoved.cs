@@ -12,7 +12,7 @@ namespace AlreTro.Steps
         protected override void Process()
         {
             foreach (var assembly in Annotations.GetCopiedAssembliesRequiringSaveToRemoveSecurityAttributes())
-                Annotations.SetAction(assembly, Mono.Linker.AssemblyAction.Save);
+                Annotations.SetAction(assembly, AssemblyAction.Save);
         }
     }
 }

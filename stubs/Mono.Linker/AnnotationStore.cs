@@ -29,8 +29,8 @@ namespace Mono.Linker
 
         public void Mark(IMetadataTokenProvider provider, in DependencyInfo reason)
         {
-            marked.Add(provider);
-            context.Tracer?.AddDirectDependency(provider, reason, true);
+            var first = marked.Add(provider);
+            context.Tracer?.AddDirectDependency(provider, reason, first);
         }
 
         public bool IsMarked(IMetadataTokenProvider provider) => marked.Contains(provider);
@@ -105,12 +105,6 @@ namespace Mono.Linker
         {
             if (assemblySet.Add(assembly))
                 assemblies.Add(assembly);
-        }
-
-        public void RemoveAssembly(AssemblyDefinition assembly)
-        {
-            if (assemblySet.Remove(assembly))
-                assemblies.Remove(assembly);
         }
 
         public ICollection<AssemblyDefinition> GetAssemblies() => assemblies;

@@ -32,8 +32,8 @@ namespace Mono.Linker
 
         /// <summary>
         /// The value is "[+|-]Anchor:Type,Assembly": the step is put after (+) or before (-) the
-        /// step FindStep gives for Anchor, or appended without a prefix. Assembly is a file path or
-        /// an assembly name.
+        /// step FindStep gives for Anchor, or appended without a prefix. Assembly is a file path (with
+        /// its extension) or an assembly name.
         /// </summary>
         protected void AddCustomStep(Pipeline pipeline, string arg)
         {
@@ -55,7 +55,7 @@ namespace Mono.Linker
                 throw new ArgumentException($"Custom step `{arg}` must be given as Type,Assembly");
             var typeName = spec.Substring(0, comma).Trim();
             var assemblyName = spec.Substring(comma + 1).Trim();
-            var assembly = File.Exists(assemblyName) ? Assembly.LoadFrom(Path.GetFullPath(assemblyName)) : Assembly.Load(assemblyName);
+            var assembly = Path.HasExtension(assemblyName) && File.Exists(assemblyName) ? Assembly.LoadFrom(Path.GetFullPath(assemblyName)) : Assembly.Load(assemblyName);
             var step = (IStep)Activator.CreateInstance(assembly.GetType(typeName, true));
 
             if (anchor == null)

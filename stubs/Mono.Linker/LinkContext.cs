@@ -113,6 +113,7 @@ namespace Mono.Linker
             {
                 SafeReadSymbols(assembly);
                 SetDefaultAction(assembly);
+                Annotations.RegisterAssembly(assembly);
             }
             return assembly;
         }
@@ -162,9 +163,13 @@ namespace Mono.Linker
 
         public TypeDefinition GetType(string fullName)
         {
+            // "Type, Assembly" looks only in the loaded assembly of that name.
+            var parts = fullName.Split(',');
             foreach (var assembly in GetAssemblies())
             {
-                var type = assembly.MainModule.GetType(fullName);
+                if (parts.Length > 1 && assembly.Name.Name != parts[1].Trim())
+                    continue;
+                var type = assembly.MainModule.GetType(parts[0].Trim());
                 if (type != null)
                     return type;
             }

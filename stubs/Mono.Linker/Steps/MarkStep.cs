@@ -564,6 +564,8 @@ namespace Mono.Linker.Steps
                 MarkType(type.DeclaringType, new DependencyInfo(DependencyKind.DeclaringType, type), type);
             MarkType(type.BaseType, new DependencyInfo(DependencyKind.BaseType, type), type);
             MarkCustomAttributes(type, memberReason, type);
+            if (_context.KeepMembersForDebugger)
+                MarkDebuggerMembers(type);
             MarkGenericParameters(type, memberReason, type);
 
             if (type.BaseType == null && type.FullName == "System.Object" && ShouldMarkSystemObjectFinalize)
@@ -612,6 +614,40 @@ namespace Mono.Linker.Steps
 
             _markedTypes.Add(type);
             DoAdditionalTypeProcessing(type);
+        }
+
+        /// <summary>
+        /// Keeps what the debugger shows of a type: the members its DebuggerDisplay text names in
+        /// braces, and the whole type its DebuggerTypeProxy names.
+        /// </summary>
+        void MarkDebuggerMembers(TypeDefinition type)
+        {
+            foreach (var ca in type.CustomAttributes.Where(a => a.AttributeType.Namespace == "System.Diagnostics" && a.ConstructorArguments.Count == 1))
+            {
+                var reason = new DependencyInfo(DependencyKind.CustomAttribute, ca);
+                var argument = ca.ConstructorArguments[0].Value;
+                if (ca.AttributeType.Name == "DebuggerDisplayAttribute" && argument is string text)
+                {
+                    var names = new HashSet<string>(System.Text.RegularExpressions.Regex.Matches(text, @"\{(\w+)").Select(m => m.Groups[1].Value));
+                    foreach (var field in type.Fields.Where(f => names.Contains(f.Name)))
+                        MarkField(field, reason);
+                    foreach (var property in type.Properties.Where(p => names.Contains(p.Name)))
+                    {
+                        MarkProperty(property, reason);
+                        MarkMethod(property.GetMethod, reason, type);
+                    }
+                    foreach (var method in type.Methods.Where(m => names.Contains(m.Name)))
+                        MarkMethod(method, reason, type);
+                }
+                else if (ca.AttributeType.Name == "DebuggerTypeProxyAttribute" && argument is TypeReference proxyReference && SafeResolve(proxyReference) is TypeDefinition proxy)
+                {
+                    MarkType(proxy, reason, type);
+                    MarkFields(proxy, true, reason);
+                    MarkMethods(proxy, reason, type);
+                    foreach (var property in proxy.Properties)
+                        MarkProperty(property, reason);
+                }
+            }
         }
 
         void MarkGenericParameters(IGenericParameterProvider provider, in DependencyInfo reason, IMemberDefinition sourceLocationMember)

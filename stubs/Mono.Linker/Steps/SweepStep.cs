@@ -47,6 +47,9 @@ namespace Mono.Linker.Steps
                 }
             }
 
+            foreach (var assembly in Context.GetAssemblies().Where(a => Annotations.GetAction(a) is AssemblyAction.Link or AssemblyAction.AddBypassNGen))
+                SweepForwarders(assembly.MainModule);
+
             if (!_sweepReferences)
                 return;
             var removedNames = new HashSet<string>(_removed.Where(a => Annotations.GetAction(a) == AssemblyAction.Delete).Select(a => a.Name.Name));
@@ -101,13 +104,28 @@ namespace Mono.Linker.Steps
             }
         }
 
+        /// <summary>
+        /// Forwarders to a loaded assembly are dropped when that assembly or the forwarded type was
+        /// removed.
+        /// </summary>
+        void SweepForwarders(ModuleDefinition module)
+        {
+            for (int i = module.ExportedTypes.Count - 1; i >= 0; i--)
+            {
+                var forwarder = module.ExportedTypes[i];
+                var target = _removed.Concat(Context.GetAssemblies()).FirstOrDefault(a => a.Name.Name == forwarder.Scope.Name);
+                if (target != null && (Annotations.GetAction(target) == AssemblyAction.Delete
+                    || target.MainModule.GetType(forwarder.FullName) == null && !target.MainModule.ExportedTypes.Any(t => t.FullName == forwarder.FullName)))
+                    module.ExportedTypes.RemoveAt(i);
+            }
+        }
+
         bool IsMarkedAssembly(AssemblyDefinition assembly) =>
             Annotations.IsMarked(assembly) || Annotations.IsMarked(assembly.MainModule);
 
         protected virtual void RemoveAssembly(AssemblyDefinition assembly)
         {
             Annotations.SetAction(assembly, AssemblyAction.Delete);
-            Annotations.RemoveAssembly(assembly);
             _removed.Add(assembly);
         }
 

@@ -25,7 +25,13 @@ namespace System
     public struct UInt64 { }
     public struct Single { }
     public struct Double { }
-    public struct IntPtr { }
+    public struct IntPtr
+    {
+        public static int Size { get { return PointerSize(); } }
+
+        [Runtime.CompilerServices.MethodImpl(Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern int PointerSize();
+    }
     public struct UIntPtr { }
     public struct RuntimeTypeHandle { }
     public struct RuntimeFieldHandle { }
@@ -84,6 +90,22 @@ namespace System
 
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Enum | AttributeTargets.Delegate)]
     public sealed class SerializableAttribute : Attribute { }
+
+    public enum PlatformID { Win32NT = 2, Unix = 4, MacOSX = 6 }
+
+    public sealed class OperatingSystem
+    {
+        public PlatformID Platform { get { return CurrentPlatform(); } }
+
+        [Runtime.CompilerServices.MethodImpl(Runtime.CompilerServices.MethodImplOptions.InternalCall)]
+        static extern PlatformID CurrentPlatform();
+    }
+
+    public static class Environment
+    {
+        public static OperatingSystem OSVersion { get { return new OperatingSystem(); } }
+        public static bool Is64BitProcess { get { return IntPtr.Size == 8; } }
+    }
 }
 
 namespace System.Reflection
@@ -96,6 +118,20 @@ namespace System.Diagnostics
 {
     [AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Property)]
     public sealed class DebuggerHiddenAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    public sealed class DebuggerDisplayAttribute : Attribute
+    {
+        public DebuggerDisplayAttribute(string value) { Value = value; }
+        public string Value { get; }
+    }
+
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    public sealed class DebuggerTypeProxyAttribute : Attribute
+    {
+        public DebuggerTypeProxyAttribute(Type type) { ProxyType = type; }
+        public Type ProxyType { get; }
+    }
 }
 
 namespace System.Runtime.CompilerServices
@@ -145,4 +181,33 @@ namespace System.Runtime.InteropServices
         public InterfaceTypeAttribute(ComInterfaceType interfaceType) { Value = interfaceType; }
         public ComInterfaceType Value { get; }
     }
+}
+
+namespace System.Security.Permissions
+{
+    public enum SecurityAction { Demand = 2, Assert = 3, LinkDemand = 6, InheritanceDemand = 7 }
+
+    [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Constructor | AttributeTargets.Method, AllowMultiple = true, Inherited = false)]
+    public abstract class SecurityAttribute : Attribute
+    {
+        protected SecurityAttribute(SecurityAction action) { Action = action; }
+        public SecurityAction Action { get; set; }
+    }
+
+    public abstract class CodeAccessSecurityAttribute : SecurityAttribute
+    {
+        protected CodeAccessSecurityAttribute(SecurityAction action) : base(action) { }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Constructor | AttributeTargets.Method, AllowMultiple = true, Inherited = false)]
+    public sealed class SecurityPermissionAttribute : CodeAccessSecurityAttribute
+    {
+        public SecurityPermissionAttribute(SecurityAction action) : base(action) { }
+        public bool UnmanagedCode { get; set; }
+    }
+}
+
+namespace System.Text
+{
+    public abstract class Encoding { }
 }
