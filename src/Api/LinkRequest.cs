@@ -219,7 +219,7 @@ namespace AlreTro.Api
         [HelpDetails("Mark struct layouts the old way")]
         public bool EnableLegacyStructLayoutMarkingBehavior;
 
-        [HelpDetails("Custom step to add, as a type and its assembly", "<type>,<assembly>[,...]")]
+        [HelpDetails("Custom step to add, as a type and its assembly; placed after (+) or before (-) the named step, else appended", "[+|-<step>:]<type>,<assembly>[,...]")]
         public List<string> CustomStep;
 
         [HelpDetails("Custom data for steps", "<key>=<value>")]
