@@ -33,9 +33,9 @@ namespace AlreTro.Tests
         // is off, so only the rewrites change bodies.
         [Theory]
         [InlineData("InlinedMethodBodyRemoval", "CallsEmpty", "nop ret", "CallsCount .ctor")]
-        [InlineData("InlinedMethodBodyPropagation", "UsesFive", "[Int32] nop ldc.i4.5 ldc.i4.1 add stloc.0 br.s @6 ldloc.0 ret", "UsesRead")]
-        [InlineData("InlinedGetterPropagation", "GetsField", "[Int32] nop ldarg.0 ldfld _value stloc.0 br.s @6 ldloc.0 ret", "GetsComputed GetsStatic")]
-        [InlineData("InlinedGetterPropagation --allow-visibility-changes", "GetsStatic", "[Int32] nop ldsfld _shared stloc.0 br.s @5 ldloc.0 ret", "GetsComputed")]
+        [InlineData("InlinedMethodBodyPropagation", "UsesFive", "[Int32] nop ldc.i4.5 ldc.i4.1 add stloc.0 br.s @6 ldloc.0 ret", "UsesRead Ping Pong")]
+        [InlineData("InlinedGetterPropagation", "GetsField", "[Int32] nop ldarg.0 ldfld _value stloc.0 br.s @5 ldloc.0 ret", "GetsComputed GetsStatic")]
+        [InlineData("InlinedGetterPropagation --allow-visibility-changes", "GetsStatic", "[Int32] nop ldsfld _shared stloc.0 br.s @4 ldloc.0 ret", "GetsComputed")]
         [InlineData("InlinedSetterPropagation", "SetsField", "nop ldarg.0 ldc.i4.3 stfld _value ret", "SetsComputed")]
         [InlineData("InlinedMethodBodyPropagation,ConstantCompareReduction", "FiveIsFive", "[Boolean] nop ldc.i4.1 stloc.0 br.s @4 ldloc.0 ret", "ArgIsFive")]
         [InlineData("InlinedMethodBodyPropagation,ConstantCompareReduction,UnreachableBranchRemoval", "ConstantBranch", "[Boolean Int32] nop ldc.i4.1 stloc.0 ldc.i4.1 stloc.1 br.s @6 ldloc.1 ret", "ArgBranch")]

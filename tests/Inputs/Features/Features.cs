@@ -30,6 +30,8 @@ namespace Features
 
         public static int UsesFive() { return Five() + 1; }
         public static int UsesRead() { return Read() + 1; }
+        public static int Ping(int n) { return n > 0 ? Pong(n - 1) : 0; }
+        public static int Pong(int n) { return Ping(n) + 1; }
 
         public static int GetsField(Box box) { return box.Value; }
         public static int GetsStatic() { return Box.Shared; }
