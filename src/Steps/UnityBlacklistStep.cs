@@ -25,6 +25,7 @@ namespace AlreTro.Steps
                         context.Annotations.AddResourceToRemove(assembly, resource);
                 }
             }
+            base.Process();
         }
 
         static bool IsDescriptor(EmbeddedResource resource) =>

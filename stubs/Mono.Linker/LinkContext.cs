@@ -79,7 +79,8 @@ namespace Mono.Linker
         }
 
         /// <summary>
-        /// Loads a file when the argument names one, and resolves a simple name otherwise.
+        /// Loads a file when the argument names one (without registering it), and resolves a
+        /// simple name otherwise.
         /// </summary>
         public AssemblyDefinition Resolve(string name)
         {
@@ -90,7 +91,7 @@ namespace Mono.Linker
             var assembly = Resolver.CacheAssembly(read);
             if (assembly != read)
                 read.Dispose();
-            return Loaded(assembly);
+            return Loaded(assembly, false);
         }
 
         public AssemblyDefinition Resolve(IMetadataScope scope)
@@ -107,14 +108,15 @@ namespace Mono.Linker
             }
         }
 
-        AssemblyDefinition Loaded(AssemblyDefinition assembly)
+        AssemblyDefinition Loaded(AssemblyDefinition assembly, bool register = true)
         {
             if (SeenFirstTime(assembly))
             {
                 SafeReadSymbols(assembly);
                 SetDefaultAction(assembly);
-                Annotations.RegisterAssembly(assembly);
             }
+            if (register)
+                Annotations.RegisterAssembly(assembly);
             return assembly;
         }
 

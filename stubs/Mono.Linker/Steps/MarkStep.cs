@@ -1005,7 +1005,8 @@ namespace Mono.Linker.Steps
 
         protected virtual bool ProcessLinkerSpecialAttribute(CustomAttribute ca, ICustomAttributeProvider provider, in DependencyInfo reason, IMemberDefinition sourceLocationMember) => false;
 
-        protected virtual bool ShouldMarkCustomAttribute(CustomAttribute ca, ICustomAttributeProvider provider) => true;
+        protected virtual bool ShouldMarkCustomAttribute(CustomAttribute ca, ICustomAttributeProvider provider) =>
+            _context.KeepDependencyAttributes || ca.AttributeType.FullName != "System.Diagnostics.CodeAnalysis.DynamicDependencyAttribute";
 
         /// <summary>
         /// Assembly- and module-level attributes are kept once their attribute type is kept anyway,

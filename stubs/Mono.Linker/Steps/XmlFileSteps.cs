@@ -245,9 +245,32 @@ namespace Mono.Linker.Steps
     }
 
     /// <summary>
-    /// The point in the pipeline after which attribute files are applied.
+    /// The point in the pipeline after which attribute files are applied. Applies the .xml
+    /// resources named *Substitutions* or *LinkAttributes* embedded in the assemblies, unless
+    /// ignored, and drops them from linked assemblies when stripped.
     /// </summary>
     public class BlacklistStep : BaseStep
     {
+        protected override void Process()
+        {
+            foreach (var assembly in Context.GetAssemblies().ToList())
+            {
+                foreach (var resource in assembly.MainModule.Resources.OfType<EmbeddedResource>().Where(r => r.Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)).ToList())
+                {
+                    if (resource.Name.Contains("Substitutions"))
+                        Apply(assembly, resource, Context.IgnoreSubstitutions, Context.StripSubstitutions, d => new BodySubstituterStep(d, resource.Name));
+                    else if (resource.Name.Contains("LinkAttributes"))
+                        Apply(assembly, resource, Context.IgnoreLinkAttributes, Context.StripLinkAttributes, d => new LinkAttributesStep(d, resource.Name));
+                }
+            }
+        }
+
+        void Apply(AssemblyDefinition assembly, EmbeddedResource resource, bool ignore, bool strip, Func<XPathDocument, XmlFileStep> step)
+        {
+            if (!ignore)
+                step(new XPathDocument(resource.GetResourceStream())).Process(Context);
+            if (strip && StepUtilities.IsLinked(Context, assembly))
+                Annotations.AddResourceToRemove(assembly, resource);
+        }
     }
 }

@@ -45,6 +45,14 @@ namespace System
     {
         public static Type GetType(string typeName) { return RuntimeType.Find(typeName); }
         public static Type GetTypeFromHandle(RuntimeTypeHandle handle) { return RuntimeType.FromHandle(handle); }
+        public Reflection.MethodInfo GetMethod(string name, Reflection.BindingFlags bindingAttr) { throw new NotSupportedException(); }
+        public Reflection.FieldInfo GetField(string name, Reflection.BindingFlags bindingAttr) { throw new NotSupportedException(); }
+        public Reflection.PropertyInfo GetProperty(string name, Reflection.BindingFlags bindingAttr) { throw new NotSupportedException(); }
+    }
+
+    public static class Activator
+    {
+        public static object CreateInstance(Type type) { throw new NotSupportedException(); }
     }
 
     internal sealed class RuntimeType : Type
@@ -112,6 +120,14 @@ namespace System.Reflection
 {
     public abstract class Assembly { }
     internal sealed class RuntimeAssembly : Assembly { }
+
+    [Flags]
+    public enum BindingFlags { Default = 0, Instance = 4, Static = 8, Public = 16, NonPublic = 32 }
+
+    public abstract class MemberInfo { }
+    public abstract class MethodInfo : MemberInfo { }
+    public abstract class FieldInfo : MemberInfo { }
+    public abstract class PropertyInfo : MemberInfo { }
 }
 
 namespace System.Diagnostics
@@ -131,6 +147,16 @@ namespace System.Diagnostics
     {
         public DebuggerTypeProxyAttribute(Type type) { ProxyType = type; }
         public Type ProxyType { get; }
+    }
+}
+
+namespace System.Diagnostics.CodeAnalysis
+{
+    [AttributeUsage(AttributeTargets.Constructor | AttributeTargets.Method | AttributeTargets.Field, AllowMultiple = true)]
+    public sealed class DynamicDependencyAttribute : Attribute
+    {
+        public DynamicDependencyAttribute(string memberSignature) { MemberSignature = memberSignature; }
+        public string MemberSignature { get; }
     }
 }
 
