@@ -84,55 +84,8 @@ namespace Mono.Linker.Steps
                 return;
             }
 
-            var il = ClearBody(method);
-            switch (returnType.MetadataType)
-            {
-                case MetadataType.Void:
-                    break;
-                case MetadataType.Boolean:
-                case MetadataType.Char:
-                case MetadataType.SByte:
-                case MetadataType.Byte:
-                case MetadataType.Int16:
-                case MetadataType.UInt16:
-                case MetadataType.Int32:
-                case MetadataType.UInt32:
-                    il.Emit(OpCodes.Ldc_I4_0);
-                    break;
-                case MetadataType.Int64:
-                case MetadataType.UInt64:
-                    il.Emit(OpCodes.Ldc_I8, 0L);
-                    break;
-                case MetadataType.Single:
-                    il.Emit(OpCodes.Ldc_R4, 0f);
-                    break;
-                case MetadataType.Double:
-                    il.Emit(OpCodes.Ldc_R8, 0d);
-                    break;
-                case MetadataType.IntPtr:
-                case MetadataType.UIntPtr:
-                case MetadataType.Pointer:
-                case MetadataType.FunctionPointer:
-                    il.Emit(OpCodes.Ldc_I4_0);
-                    il.Emit(OpCodes.Conv_I);
-                    break;
-                case MetadataType.ValueType:
-                case MetadataType.GenericInstance when returnType.IsValueType:
-                case MetadataType.Var:
-                case MetadataType.MVar:
-                    var local = new VariableDefinition(returnType);
-                    method.Body.Variables.Add(local);
-                    method.Body.InitLocals = true;
-                    il.Emit(OpCodes.Ldloca, local);
-                    il.Emit(OpCodes.Initobj, returnType);
-                    il.Emit(OpCodes.Ldloc, local);
-                    break;
-                default:
-                    il.Emit(OpCodes.Ldnull);
-                    break;
-            }
-
-            il.Emit(OpCodes.Ret);
+            ClearBody(method);
+            StepUtilities.SetReturningBody(method, null);
         }
     }
 }
