@@ -147,8 +147,11 @@ namespace AlreTro.Tests
             using var linker = new Linker();
             var marker = Path.Combine(linker.Out, Diagnostics, "DeleteToResume.txt");
             var run = Task.Run(() => linker.Link(option, Plain));
-            while (!File.Exists(marker))
+            for (var waited = 0; !File.Exists(marker); waited += 50)
+            {
+                Assert.True(waited < 60000 && !run.IsCompleted, "the run did not pause");
                 Thread.Sleep(50);
+            }
             Thread.Sleep(1500);
             Assert.False(run.IsCompleted);
             Assert.Equal(linkedBeforePause, File.Exists(Path.Combine(linker.Out, "Plain.dll")));
