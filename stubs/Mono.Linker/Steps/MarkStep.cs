@@ -68,7 +68,7 @@ namespace Mono.Linker.Steps
                 if (type.IsInterface || type.IsValueType || Store.IsInstantiated(type) || Store.GetAction(type.Module.Assembly) != AssemblyAction.Link
                     || !type.Methods.Any(m => !m.IsStatic && m.HasBody && Store.IsMarked(m) && !Store.IsStubBody(m)))
                     continue;
-                var ctor = SafeResolve(CodeRewriterStep.NotSupportedExceptionConstructor(type.Module));
+                var ctor = StepUtilities.TryResolve(CodeRewriterStep.NotSupportedExceptionConstructor(type.Module));
                 if (ctor != null)
                     MarkMethod(ctor, new DependencyInfo(DependencyKind.Unspecified, type), type);
                 return true;
@@ -194,42 +194,6 @@ namespace Mono.Linker.Steps
                 MarkModule(assembly.MainModule);
         }
 
-        TypeDefinition SafeResolve(TypeReference type)
-        {
-            try
-            {
-                return type.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        MethodDefinition SafeResolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        FieldDefinition SafeResolve(FieldReference field)
-        {
-            try
-            {
-                return field.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
         #region Mark helpers
 
         protected TypeDefinition MarkType(TypeReference reference, in DependencyInfo reason, IMemberDefinition sourceLocationMember)
@@ -255,7 +219,7 @@ namespace Mono.Linker.Steps
                     return MarkType(spec.ElementType, reason, sourceLocationMember);
             }
 
-            var type = SafeResolve(reference);
+            var type = StepUtilities.TryResolve(reference);
             if (type == null)
             {
                 HandleUnresolvedType(reference);
@@ -286,7 +250,7 @@ namespace Mono.Linker.Steps
             if (reference.DeclaringType is ArrayType)
                 return null;
 
-            var method = SafeResolve(reference);
+            var method = StepUtilities.TryResolve(reference);
             if (method == null)
             {
                 HandleUnresolvedMethod(reference);
@@ -309,7 +273,7 @@ namespace Mono.Linker.Steps
             if (reference == null)
                 return null;
             MarkType(reference.DeclaringType, new DependencyInfo(DependencyKind.DeclaringType, reference), null);
-            var field = SafeResolve(reference);
+            var field = StepUtilities.TryResolve(reference);
             if (field == null)
                 return null;
 
@@ -418,7 +382,7 @@ namespace Mono.Linker.Steps
             Enqueue(new Tuple<TypeDefinition>(type), () =>
             {
                 if (type.BaseType != null)
-                    MarkRequirementsForInstantiatedTypes(SafeResolve(type.BaseType));
+                    MarkRequirementsForInstantiatedTypes(StepUtilities.TryResolve(type.BaseType));
                 DoAdditionalInstantiatedTypeProcessing(type);
                 MarkRequiredMethods(type);
             });
@@ -446,7 +410,7 @@ namespace Mono.Linker.Steps
                 foreach (var named in ca.Fields)
                 {
                     MarkAttributeArgument(named.Argument, attributeReason, sourceLocationMember);
-                    for (var t = attributeType; t != null; t = t.BaseType == null ? null : SafeResolve(t.BaseType))
+                    for (var t = attributeType; t != null; t = t.BaseType == null ? null : StepUtilities.TryResolve(t.BaseType))
                     {
                         var field = t.Fields.FirstOrDefault(f => f.Name == named.Name);
                         if (field == null)
@@ -459,7 +423,7 @@ namespace Mono.Linker.Steps
                 foreach (var named in ca.Properties)
                 {
                     MarkAttributeArgument(named.Argument, attributeReason, sourceLocationMember);
-                    for (var t = attributeType; t != null; t = t.BaseType == null ? null : SafeResolve(t.BaseType))
+                    for (var t = attributeType; t != null; t = t.BaseType == null ? null : StepUtilities.TryResolve(t.BaseType))
                     {
                         var property = t.Properties.FirstOrDefault(p => p.Name == named.Name);
                         if (property == null)
@@ -516,7 +480,7 @@ namespace Mono.Linker.Steps
 
         bool IsUsedAttributeType(CustomAttribute ca)
         {
-            var type = SafeResolve(ca.AttributeType);
+            var type = StepUtilities.TryResolve(ca.AttributeType);
             return type != null && Store.IsMarked(type);
         }
 
@@ -599,7 +563,7 @@ namespace Mono.Linker.Steps
                     continue;
                 }
 
-                var resolved = SafeResolve(iface.InterfaceType);
+                var resolved = StepUtilities.TryResolve(iface.InterfaceType);
                 if (resolved == null)
                 {
                     HandleUnresolvedType(iface.InterfaceType);
@@ -639,7 +603,7 @@ namespace Mono.Linker.Steps
                     foreach (var method in type.Methods.Where(m => names.Contains(m.Name)))
                         MarkMethod(method, reason, type);
                 }
-                else if (ca.AttributeType.Name == "DebuggerTypeProxyAttribute" && argument is TypeReference proxyReference && SafeResolve(proxyReference) is TypeDefinition proxy)
+                else if (ca.AttributeType.Name == "DebuggerTypeProxyAttribute" && argument is TypeReference proxyReference && StepUtilities.TryResolve(proxyReference) is TypeDefinition proxy)
                 {
                     MarkType(proxy, reason, type);
                     MarkFields(proxy, true, reason);
@@ -811,7 +775,7 @@ namespace Mono.Linker.Steps
             if (getType?.Operand is not MethodReference fromHandle || fromHandle.Name != "GetTypeFromHandle"
                 || getType.Previous?.OpCode.Code != Code.Ldtoken || !(getType.Previous.Operand is TypeReference token))
                 return false;
-            var type = SafeResolve(token);
+            var type = StepUtilities.TryResolve(token);
             if (type == null)
                 return false;
 
@@ -911,7 +875,7 @@ namespace Mono.Linker.Steps
                 var module = pair.Provider as ModuleDefinition ?? ((AssemblyDefinition)pair.Provider).MainModule;
                 if (!Store.IsMarked(module))
                     continue;
-                var ctor = SafeResolve(pair.Attribute.Constructor);
+                var ctor = StepUtilities.TryResolve(pair.Attribute.Constructor);
                 if (ctor == null)
                 {
                     _pendingTopLevelAttributes.RemoveAt(i);

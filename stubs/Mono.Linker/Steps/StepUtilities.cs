@@ -142,11 +142,20 @@ namespace Mono.Linker.Steps
         public static bool HasAttribute(ICustomAttributeProvider provider, string fullName) =>
             provider.HasCustomAttributes && provider.CustomAttributes.Any(a => a.AttributeType.FullName == fullName);
 
-        public static TypeDefinition TryResolve(TypeReference type)
+        public static TypeDefinition TryResolve(TypeReference type) => TryResolve(type.Resolve);
+
+        public static MethodDefinition TryResolve(MethodReference method) => TryResolve(method.Resolve);
+
+        public static FieldDefinition TryResolve(FieldReference field) => TryResolve(field.Resolve);
+
+        /// <summary>
+        /// Null where the assembly that would define the member cannot be found.
+        /// </summary>
+        static T TryResolve<T>(Func<T> resolve) where T : class
         {
             try
             {
-                return type.Resolve();
+                return resolve();
             }
             catch (AssemblyResolutionException)
             {

@@ -80,15 +80,7 @@ namespace Mono.Linker.Steps
             {
                 if (reference.DeclaringType != null || !(reference.Scope is AssemblyNameReference scope) || !removedNames.Contains(scope.Name))
                     continue;
-                TypeDefinition type;
-                try
-                {
-                    type = reference.Resolve();
-                }
-                catch (AssemblyResolutionException)
-                {
-                    continue;
-                }
+                var type = StepUtilities.TryResolve(reference);
 
                 if (type == null || removedNames.Contains(type.Module.Assembly.Name.Name))
                     continue;

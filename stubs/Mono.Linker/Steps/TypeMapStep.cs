@@ -48,7 +48,7 @@ namespace Mono.Linker.Steps
             {
                 foreach (var overridden in method.Overrides)
                 {
-                    var @base = Resolve(overridden);
+                    var @base = StepUtilities.TryResolve(overridden);
                     if (@base != null)
                         AnnotateMethods(@base, method);
                 }
@@ -70,7 +70,7 @@ namespace Mono.Linker.Steps
             foreach (var iface in current.Interfaces)
             {
                 var ifaceContext = new GenericContext(iface.InterfaceType, context);
-                var ifaceDef = Resolve(iface.InterfaceType);
+                var ifaceDef = StepUtilities.TryResolve(iface.InterfaceType);
                 if (ifaceDef == null || !seen.Add(ifaceDef))
                     continue;
 
@@ -78,7 +78,7 @@ namespace Mono.Linker.Steps
                 {
                     if (ifaceMethod.IsStatic || !ifaceMethod.IsVirtual)
                         continue;
-                    if (type.Methods.Any(m => m.Overrides.Any(o => Resolve(o) == ifaceMethod)))
+                    if (type.Methods.Any(m => m.Overrides.Any(o => StepUtilities.TryResolve(o) == ifaceMethod)))
                         continue;
                     var key = Key(ifaceMethod, ifaceContext);
                     var implementation = type.Methods.FirstOrDefault(m => m.IsVirtual && m.IsPublic && !m.IsStatic && m.Name == ifaceMethod.Name && Key(m, null) == key)
@@ -102,7 +102,7 @@ namespace Mono.Linker.Steps
             for (var baseRef = type.BaseType; baseRef != null;)
             {
                 context = new GenericContext(baseRef, context);
-                var baseDef = Resolve(baseRef);
+                var baseDef = StepUtilities.TryResolve(baseRef);
                 if (baseDef == null)
                     return null;
                 foreach (var candidate in baseDef.Methods)
@@ -156,30 +156,6 @@ namespace Mono.Linker.Steps
                     return Key(spec.ElementType, context) + "#" + spec.MetadataType;
                 default:
                     return type.FullName;
-            }
-        }
-
-        static TypeDefinition Resolve(TypeReference type)
-        {
-            try
-            {
-                return type.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
-            }
-        }
-
-        static MethodDefinition Resolve(MethodReference method)
-        {
-            try
-            {
-                return method.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return null;
             }
         }
     }

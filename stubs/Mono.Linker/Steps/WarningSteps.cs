@@ -64,15 +64,7 @@ namespace Mono.Linker.Steps
         {
             if (instruction.Operand is not MethodReference reference)
                 return;
-            MethodDefinition callee;
-            try
-            {
-                callee = reference.Resolve();
-            }
-            catch (AssemblyResolutionException)
-            {
-                return;
-            }
+            var callee = StepUtilities.TryResolve(reference);
             var attribute = callee?.CustomAttributes.FirstOrDefault(a => a.AttributeType.FullName == Requires);
             if (attribute == null)
                 return;
