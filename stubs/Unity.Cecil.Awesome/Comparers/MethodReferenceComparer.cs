@@ -41,16 +41,7 @@ namespace Unity.Cecil.Awesome.Comparers
         /// Compares the signatures alone, not the names: instance or static, generic arity,
         /// return type and parameter types.
         /// </summary>
-        public static bool AreSignaturesEqual(MethodReference x, MethodReference y)
-        {
-            if (x.HasThis != y.HasThis || x.Parameters.Count != y.Parameters.Count || x.GenericParameters.Count != y.GenericParameters.Count)
-                return false;
-            if (!TypeReferenceEqualityComparer.AreEqual(x.ReturnType, y.ReturnType))
-                return false;
-            for (int i = 0; i < x.Parameters.Count; i++)
-                if (!TypeReferenceEqualityComparer.AreEqual(x.Parameters[i].ParameterType, y.Parameters[i].ParameterType))
-                    return false;
-            return true;
-        }
+        public static bool AreSignaturesEqual(MethodReference x, MethodReference y) =>
+            x.HasThis == y.HasThis && x.MethodSignaturesMatchIgnoreStaticness(y);
     }
 }
