@@ -41,8 +41,7 @@ namespace Mono.Linker.Steps
 
         internal static MethodReference NotSupportedExceptionConstructor(ModuleDefinition module)
         {
-            var type = new TypeReference("System", "NotSupportedException", module, module.TypeSystem.CoreLibrary);
-            var ctor = new MethodReference(".ctor", module.TypeSystem.Void, type) { HasThis = true };
+            var ctor = StepUtilities.CoreConstructor(module, "System", "NotSupportedException");
             ctor.Parameters.Add(new ParameterDefinition(module.TypeSystem.String));
             return ctor;
         }
