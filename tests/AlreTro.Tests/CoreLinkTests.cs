@@ -16,5 +16,13 @@ namespace AlreTro.Tests
             Assert.DoesNotContain("Plain.Unused", types);
             Assert.DoesNotContain("Plain.NamedInLinkXml", types);
         }
+
+        [Fact]
+        public void AssemblyReachedOnlyThroughAnotherGetsItsActionAndIsWritten()
+        {
+            using var linker = new Linker();
+            Assert.Equal(0, linker.Link("--include-assembly=" + Linker.Input("Chain.dll"), "--user-action=copy"));
+            Assert.Contains("Plain.Unused", Linker.Types(linker.Read("Plain.dll")));
+        }
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the linker base library (Mono.Linker): only the members AlreTro calls.
+using System.Collections.Generic;
 using Mono.Cecil;
 
 namespace Mono.Linker.Steps
@@ -30,10 +31,13 @@ namespace Mono.Linker.Steps
     /// </summary>
     public class LoadReferencesStep : BaseStep
     {
+        readonly HashSet<AssemblyDefinition> _processed = new HashSet<AssemblyDefinition>();
+
         protected override void Process()
         {
             foreach (var assembly in Context.GetAssemblies())
-                ProcessAssembly(assembly);
+                if (_processed.Add(assembly))
+                    ProcessAssembly(assembly);
         }
 
         protected virtual void ProcessAssembly(AssemblyDefinition assembly)
@@ -41,7 +45,7 @@ namespace Mono.Linker.Steps
             Context.RegisterAssembly(assembly);
             foreach (var reference in Context.ResolveReferences(assembly))
             {
-                if (reference == null || Context.Annotations.GetAssemblies().Contains(reference))
+                if (reference == null || !_processed.Add(reference))
                     continue;
                 ProcessAssembly(reference);
             }
