@@ -64,7 +64,7 @@ namespace Unity.Cecil.Awesome
         {
             try
             {
-                for (var baseType = type.BaseType; baseType != null; baseType = baseType.Resolve()?.BaseType)
+                for (var baseType = type.BaseType; baseType != null; baseType = baseType.GetElementType().Resolve()?.BaseType)
                 {
                     if (baseType.FullNameEquals("System", "Attribute"))
                         return true;

@@ -36,6 +36,11 @@ namespace Plain
         public void Never() { }
     }
 
+    // Swept in this order, the derived type's base is gone from the module before it is reported.
+    internal class Derived : Base<int> { }
+
+    internal class Base<T> { }
+
     internal class NamedInLinkXml
     {
         public void Kept() { }
