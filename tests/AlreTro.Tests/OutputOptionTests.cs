@@ -90,6 +90,17 @@ namespace AlreTro.Tests
             Assert.False(Type(Link("--enable-optimization=sealer:Other"), "Box").IsSealed);
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true, "--disable-optimization=OverrideRemoval:Options,BeforeFieldInit:Options")]
+        public void OverrideRemovalAndBeforeFieldInitDropOverridesOfTypesNeverInstantiatedAndUnneededTypeInitializers(bool kept, params string[] args)
+        {
+            var methods = Type(Link(args), "Tally").Methods.Select(m => m.Name).ToList();
+            Assert.Contains("Count", methods);
+            Assert.Equal(kept, methods.Contains("ToString"));
+            Assert.Equal(kept, methods.Contains(".cctor"));
+        }
+
         [Fact]
         public void DevirtualizeStepPointsTheVirtualCallAtTheOnlyOverride()
         {

@@ -629,8 +629,11 @@ namespace Mono.Linker.Steps
             }
         }
 
+        bool IsOptimizationEnabled(CodeOptimizations optimization, TypeDefinition type) => _context.Optimizations.IsEnabled(optimization, type.Module.Assembly);
+
         /// <summary>
-        /// The type initializer is kept once a static member or constructor of its type is.
+        /// The type initializer is kept once a static field of its type is, or a static method or
+        /// constructor unless the BeforeFieldInit optimization applies to the beforefieldinit type.
         /// </summary>
         void MarkStaticConstructor(TypeDefinition type)
         {
@@ -675,7 +678,7 @@ namespace Mono.Linker.Steps
 
             if (method.IsConstructor && !method.IsStatic && !type.IsAbstract)
                 MarkRequirementsForInstantiatedTypes(type);
-            if (method.IsStatic || method.IsConstructor)
+            if ((method.IsStatic || method.IsConstructor) && !(type.IsBeforeFieldInit && IsOptimizationEnabled(CodeOptimizations.BeforeFieldInit, type)))
                 MarkStaticConstructor(type);
 
             if (method.SemanticsAttributes != MethodSemanticsAttributes.None)
@@ -839,7 +842,7 @@ namespace Mono.Linker.Steps
 
             foreach (var type in _markedTypes.ToArray())
             {
-                if (_instantiated.Contains(type) || Store.IsInstantiated(type))
+                if (_instantiated.Contains(type) || Store.IsInstantiated(type) || !IsOptimizationEnabled(CodeOptimizations.OverrideRemoval, type))
                 {
                     MarkRequiredMethods(type);
                     continue;

@@ -1,5 +1,5 @@
 // Linker test input for the option-driven jobs: security and COM attributes, an event source, a
-// warning source, a virtual call to devirtualize, a switch to substitute, a P/Invoke.
+// warning source, a virtual call to devirtualize, a switch to substitute, a P/Invoke, optimizations.
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Tracing;
@@ -18,7 +18,7 @@ namespace Options
             new Events().Started(1);
             new Guarded().Check();
             new ComObject().Call();
-            return shape.Area() + Risky.Reflect() + Native.Add(1, 2);
+            return shape.Area() + Risky.Reflect() + Native.Add(1, 2) + Tally.Count();
         }
     }
 
@@ -40,6 +40,16 @@ namespace Options
     internal class Box : Shape
     {
         public override int Area() { return 4; }
+    }
+
+    // Never instantiated; beforefieldinit, with a type initializer only its unused field needs.
+    internal class Tally
+    {
+        static int start = 1;
+
+        public static int Count() { return 2; }
+
+        public override string ToString() { return "tally"; }
     }
 
     internal class Events : EventSource
