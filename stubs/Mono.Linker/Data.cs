@@ -84,6 +84,7 @@ namespace Mono.Linker
         InstantiatedType,
         GenericArgument,
         Preserve,
+        AccessedViaReflection,
     }
 
     public readonly struct DependencyInfo

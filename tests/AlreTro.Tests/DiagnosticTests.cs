@@ -107,6 +107,18 @@ namespace AlreTro.Tests
             Assert.Equal("MediumCodeStripping", data.GetProperty("option_rule_set").GetString());
         }
 
+        [Theory]
+        [InlineData("Chain", "Chain.ByName", false)]
+        [InlineData("Reflection", "Reflection.Root", true)]
+        public void AnalyticsCountsDynamicDependencyAttributesButNotReflectionMarks(string input, string kept, bool counted)
+        {
+            using var linker = new Linker();
+            Assert.Equal(0, linker.Link("--include-public-assembly=" + Linker.Input(input + ".dll"), "--enable-analytics"));
+            Assert.Contains(kept, Linker.Types(linker.Read(input + ".dll")));
+            var data = JsonDocument.Parse(File.ReadAllText(Path.Combine(linker.Out, "analytics.json"))).RootElement.GetProperty("DataTable");
+            Assert.Equal(counted, data.GetProperty("attribute_marked_count_dynamic_dependency").GetInt32() > 0);
+        }
+
         [Fact]
         public void SnapshotsTestBundleAndIlDumpOfTheSnapshots()
         {

@@ -760,7 +760,7 @@ namespace Mono.Linker.Steps
         protected virtual bool ProcessReflectionDependency(MethodBody body, Instruction instruction)
         {
             var call = (MethodReference)instruction.Operand;
-            var reason = new DependencyInfo(DependencyKind.DynamicDependency, body.Method);
+            var reason = new DependencyInfo(DependencyKind.AccessedViaReflection, body.Method);
             var name = instruction.Previous?.OpCode.Code == Code.Ldstr ? (string)instruction.Previous.Operand : null;
 
             if (call.DeclaringType.Name == "Type" && call.Name == "GetType" && call.HasParameters && name != null)
