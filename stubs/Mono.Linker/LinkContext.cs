@@ -205,12 +205,12 @@ namespace Mono.Linker
         }
 
         /// <summary>
-        /// Warnings are held until FlushCachedWarnings; a warn version below 5 silences them, and
-        /// the warn-as-error settings turn them into errors.
+        /// Warnings are held until FlushCachedWarnings; a warn version below 5 or a suppression
+        /// silences them, and the warn-as-error settings turn them into errors.
         /// </summary>
         public void LogWarning(string text, int code, IMemberDefinition origin, int? ilOffset = null)
         {
-            if (WarnVersion < WarnVersion.ILLink5)
+            if (WarnVersion < WarnVersion.ILLink5 || WarningSuppressionWriter.IsSuppressed(code, origin))
                 return;
             var asError = WarnAsError.TryGetValue(code, out var value) ? value : GeneralWarnAsError;
             _cachedWarnings.Add(new MessageContainer(asError ? MessageCategory.WarningAsError : MessageCategory.Warning, text, code, origin, ilOffset));

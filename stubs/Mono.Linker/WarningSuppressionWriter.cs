@@ -68,6 +68,20 @@ namespace Mono.Linker
             _warnings.Clear();
         }
 
+        /// <summary>
+        /// Whether an UnconditionalSuppressMessage attribute for the code is on the origin or one
+        /// of its declaring types, or on their assembly with the member's or a type's Target.
+        /// </summary>
+        public static bool IsSuppressed(int code, IMemberDefinition origin)
+        {
+            bool Names(CustomAttribute a) => a.AttributeType.FullName == AttributeName && a.ConstructorArguments.Count > 1 && (a.ConstructorArguments[1].Value as string)?.StartsWith("IL" + code) == true;
+            var assembly = ((origin as TypeDefinition)?.Module ?? origin?.DeclaringType?.Module)?.Assembly;
+            for (var member = origin; member != null; member = member.DeclaringType)
+                if (member.CustomAttributes.Any(Names) || assembly.CustomAttributes.Any(a => Names(a) && a.Properties.Any(p => p.Name == "Target" && p.Argument.Value as string == DocumentationId(member))))
+                    return true;
+            return false;
+        }
+
         static string TypeName(TypeReference type) => type.FullName.Replace('/', '.');
 
         static string DocumentationId(IMemberDefinition member) => member switch

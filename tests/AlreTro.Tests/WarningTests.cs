@@ -57,6 +57,17 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void WarningSuppressionsFedBackAsLinkAttributesSilenceTheirWarnings()
+        {
+            using var first = new Linker();
+            first.Link(Options, "--generate-warning-suppressions=xml");
+            Assert.Contains(first.Messages, m => m.Code == 2026);
+            using var second = new Linker();
+            second.Link(Options, "--include-link-attributes=" + Path.Combine(first.Out, "Options.WarningSuppressions.xml"));
+            Assert.DoesNotContain(second.Messages, m => m.Code == 2026);
+        }
+
+        [Fact]
         public void VerboseLogsMessagesThroughACustomLogger()
         {
             using var quiet = new Linker();

@@ -43,19 +43,17 @@ namespace Mono.Linker.Steps
 
     /// <summary>
     /// Warns for each kept call, in linked assemblies, to a method with RequiresUnreferencedCodeAttribute from a method
-    /// without it, unless UnconditionalSuppressMessageAttribute for IL2026 is on the caller or one
-    /// of its types.
+    /// without it (LinkContext.LogWarning drops those suppressed for IL2026).
     /// </summary>
     public class ProcessWarningsStep : BaseStep
     {
         const string Requires = "System.Diagnostics.CodeAnalysis.RequiresUnreferencedCodeAttribute";
-        const string Suppress = "System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessageAttribute";
 
         protected override void Process()
         {
             foreach (var assembly in StepUtilities.LinkedAssemblies(Context))
                 foreach (var type in assembly.MainModule.GetTypes())
-                    foreach (var caller in type.Methods.Where(m => m.HasBody && Annotations.IsMarked(m) && !StepUtilities.HasAttribute(m, Requires) && !Suppressed(m)))
+                    foreach (var caller in type.Methods.Where(m => m.HasBody && Annotations.IsMarked(m) && !StepUtilities.HasAttribute(m, Requires)))
                         foreach (var instruction in caller.Body.Instructions)
                             Check(caller, instruction);
         }
@@ -70,14 +68,6 @@ namespace Mono.Linker.Steps
                 return;
             var message = attribute.ConstructorArguments.Count > 0 ? " " + attribute.ConstructorArguments[0].Value : "";
             Context.LogWarning($"`{caller.FullName}` calls `{callee.FullName}`, which has RequiresUnreferencedCodeAttribute and may not work once unused code is removed.{message}", 2026, caller, instruction.Offset);
-        }
-
-        static bool Suppressed(MethodDefinition method)
-        {
-            for (IMemberDefinition member = method; member != null; member = member.DeclaringType)
-                if (member.CustomAttributes.Any(a => a.AttributeType.FullName == Suppress && a.ConstructorArguments.Count > 1 && (a.ConstructorArguments[1].Value as string)?.StartsWith("IL2026") == true))
-                    return true;
-            return false;
         }
     }
 }

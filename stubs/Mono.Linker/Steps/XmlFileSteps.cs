@@ -136,7 +136,8 @@ namespace Mono.Linker.Steps
 
     /// <summary>
     /// Adds the attributes an attribute file lists on the assembly, types and members it names:
-    /// attribute[@fullname] with argument children, or removes them with action="remove".
+    /// attribute[@fullname] with argument and property[@name] children, or removes them with
+    /// action="remove".
     /// </summary>
     public class LinkAttributesStep : XmlFileStep
     {
@@ -180,9 +181,20 @@ namespace Mono.Linker.Steps
                 var arguments = attributeNode.Select("argument").Cast<XPathNavigator>().Select(a => a.Value).ToList();
                 var attribute = Create(attributeType, module, arguments);
                 if (attribute == null)
+                {
                     Context.LogMessage($"No constructor of `{fullName}` takes the arguments ({string.Join(", ", arguments)})");
-                else
-                    provider.CustomAttributes.Add(attribute);
+                    continue;
+                }
+                foreach (XPathNavigator propertyNode in attributeNode.Select("property"))
+                {
+                    var property = attributeType.Properties.FirstOrDefault(p => p.Name == propertyNode.GetAttribute("name", ""));
+                    var value = property == null ? null : Convert(property.PropertyType, propertyNode.Value, module);
+                    if (value == null)
+                        Context.LogMessage($"Property `{propertyNode.GetAttribute("name", "")}` of `{fullName}` cannot be set to `{propertyNode.Value}`");
+                    else
+                        attribute.Properties.Add(new CustomAttributeNamedArgument(property.Name, new CustomAttributeArgument(module.ImportReference(property.PropertyType), value)));
+                }
+                provider.CustomAttributes.Add(attribute);
             }
         }
 

@@ -106,6 +106,15 @@ namespace System.Diagnostics.CodeAnalysis
     {
         public RequiresUnreferencedCodeAttribute(string message) { }
     }
+
+    internal sealed class UnconditionalSuppressMessageAttribute : Attribute
+    {
+        public UnconditionalSuppressMessageAttribute(string category, string checkId) { }
+
+        public string Scope { get; set; }
+
+        public string Target { get; set; }
+    }
 }
 
 namespace System.Diagnostics.Tracing
