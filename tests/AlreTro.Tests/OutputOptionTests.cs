@@ -158,7 +158,7 @@ namespace AlreTro.Tests
             using var linker = new Linker();
             linker.Link("--include-x-api=" + InputFile("xapi.xml"));
             var module = linker.Read("Options.dll");
-            Assert.NotNull(Method(module, "Extra", "Use"));
+            Assert.Equal("System.Int32", Method(module, "Extra", "Use").Parameters.Single().ParameterType.FullName);
             Assert.Null(Type(module, "Entry"));
         }
 

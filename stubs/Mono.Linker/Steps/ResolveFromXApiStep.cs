@@ -10,7 +10,7 @@ namespace Mono.Linker.Steps
     /// assemblies/assembly[@name]/namespaces/namespace[@name]/classes/class[@name], with nested
     /// classes/class, and in each class constructors/constructor, methods/method, fields/field,
     /// properties/property and events/event by @name. A method name may be a signature such as
-    /// "Int32 Parse(System.String)"; then overloads with the same number of parameters match.
+    /// "Int32 Parse(System.String)"; then only the overload with those parameter types matches.
     /// </summary>
     public class ResolveFromXApiStep : BaseStep
     {
@@ -67,13 +67,8 @@ namespace Mono.Linker.Steps
             var open = text.IndexOf('(');
             var head = open < 0 ? text : text.Substring(0, open).Trim();
             var name = constructor ? ".ctor" : head.Substring(head.LastIndexOf(' ') + 1);
-            var parameters = -1;
-            if (open >= 0)
-            {
-                var list = text.Substring(open + 1).TrimEnd(')', ' ');
-                parameters = list.Trim().Length == 0 ? 0 : list.Split(',').Length;
-            }
-            return type.Methods.Where(m => m.Name == name && (parameters < 0 || m.Parameters.Count == parameters));
+            var parameters = open < 0 ? null : text.Substring(open + 1).TrimEnd(')', ' ').Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries);
+            return type.Methods.Where(m => m.Name == name && (parameters == null || m.Parameters.Select(p => p.ParameterType.FullName).SequenceEqual(parameters)));
         }
     }
 }

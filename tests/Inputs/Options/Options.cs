@@ -30,6 +30,10 @@ namespace Options
     internal class Extra
     {
         public void Use() { }
+
+        public void Use(int times) { }
+
+        public void Use(string name) { }
     }
 
     internal abstract class Shape
