@@ -147,6 +147,9 @@ namespace AlreTro.Steps
                 Context.SetAction(assembly, AssemblyAction.Link);
                 MarkEntryPointIfPresent(assembly);
             }
+
+            Context.Pipeline.AddRootMarkingStepAfterLoadReferences(
+                new ResolveFromTypesInScenes());
         }
 
         /// <summary>

@@ -69,6 +69,17 @@ namespace AlreTro.Tests
             AssertKept(Kept(linker), keep, drop);
         }
 
+        // BasedOnTypesInScenes keeps whole each managed type the editor data lists in scenes.
+        [Fact]
+        public void TypesInScenesAreKeptWholeWithWhatTheyUse()
+        {
+            using var linker = new Linker();
+            var data = Path.Combine(linker.Out, "data.json");
+            File.WriteAllText(data, """{"allNativeTypes": [], "typesInScenes": [{"managedAssemblyName": "Game.dll", "fullManagedTypeName": "Game.Player"}, {"managedAssemblyName": "Game.dll", "fullManagedTypeName": "Game.Unused"}]}""");
+            Assert.Equal(0, linker.Link("--include-unity-root-assembly=Game.dll", "--unity-root-strategy=BasedOnTypesInScenes", "--editor-data-file=" + data));
+            AssertKept(Kept(linker), "Game.Player::Update Game.Player::hp Game.Damage::Clamp Game.Unused::Never", "Game.GameSettings");
+        }
+
         [Fact]
         public void PreserveAttributeKeepsTypesWithNestedTypesAndDefaultConstructorOrSingleMembers() =>
             AssertKept(_kept,
