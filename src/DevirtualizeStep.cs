@@ -79,7 +79,7 @@ namespace AlreTro
                         {
                             var targetMethod = possibleImplementations.Single();
                             if (callsite.Operand != targetMethod)
-                                callsite.Operand = targetMethod;
+                                callsite.Operand = method.Module.ImportReference(targetMethod);
 
                             _virtualCallsRemoved++;
                         }

@@ -97,6 +97,8 @@ namespace AlreTro.Tests
             var call = Method(module, "Entry", "Run").Body.Instructions.Single(i => i.OpCode == OpCodes.Callvirt);
             Assert.Equal("System.Int32 Options.Box::Area()", ((MethodReference)call.Operand).FullName);
             Assert.True(Method(module, "Box", "Area").IsFinal);
+            // The only target of a call into another assembly is imported there.
+            Assert.Equal("System.Int32 System.Object::GetHashCode()", ((MethodReference)Method(module, "Extra", "Use").Body.Instructions.Single(i => i.OpCode == OpCodes.Callvirt).Operand).FullName);
         }
 
         [Theory]

@@ -1,5 +1,6 @@
 // Linker test input for the option-driven jobs: security and COM attributes, an event source, a
-// warning source, a virtual call to devirtualize, a switch to substitute, a P/Invoke.
+// warning source, virtual calls to devirtualize (one into the core library), a switch to
+// substitute, a P/Invoke.
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Tracing;
@@ -29,7 +30,7 @@ namespace Options
 
     internal class Extra
     {
-        public void Use() { }
+        public void Use() { GetHashCode(); }
     }
 
     internal abstract class Shape
