@@ -191,7 +191,8 @@ namespace AlreTro.Modification
             }
             catch (AbortedEditException e)
             {
-                _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failed, _associatedFeature, aa, e));
+                if (collectStats)
+                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failed, _associatedFeature, aa, e));
                 throw;
             }
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
@@ -53,6 +54,29 @@ namespace AlreTro.Tests
             using var input = ModuleDefinition.ReadModule(Features);
             foreach (var name in untouched.Split(' '))
                 Assert.Equal(IL(Method(input, "Features.Samples", name)), IL(Method(output, "Features.Samples", name)));
+        }
+
+        // Removing the unreachable brtrue that later unreachable code jumps to aborts the edit;
+        // --skip-modification-exceptions skips it without a report too.
+        [Fact]
+        public void AbortedEditIsSkippedWithoutAReport()
+        {
+            using var linker = new Linker();
+            var assembly = AssemblyDefinition.CreateAssembly(new AssemblyNameDefinition("Knot", new System.Version()), "Knot", ModuleKind.Dll);
+            var module = assembly.MainModule;
+            var type = new TypeDefinition("Knot", "Tied", TypeAttributes.Public, module.TypeSystem.Object);
+            var method = new MethodDefinition("Run", MethodAttributes.Public | MethodAttributes.Static, module.TypeSystem.Void);
+            method.Parameters.Add(new ParameterDefinition(module.TypeSystem.Boolean));
+            var il = method.Body.GetILProcessor();
+            Instruction ret = il.Create(OpCodes.Ret), end = il.Create(OpCodes.Ret), knot = il.Create(OpCodes.Brtrue, ret), late = il.Create(OpCodes.Ldarg_0);
+            foreach (var instruction in new[] { il.Create(OpCodes.Ldc_I4_0), il.Create(OpCodes.Brtrue, late), il.Create(OpCodes.Ldarg_0), il.Create(OpCodes.Brtrue, end), ret, knot, end, late, il.Create(OpCodes.Br, knot) })
+                il.Append(instruction);
+            type.Methods.Add(method);
+            module.Types.Add(type);
+            var input = Path.Combine(Directory.CreateDirectory(Path.Combine(linker.Out, "in")).FullName, "Knot.dll");
+            assembly.Write(input);
+            Assert.Equal(0, linker.Link("--include-assembly=" + input, "--enable-feature=UnreachableBranchRemoval", "--skip-modification-exceptions", "--verbose"));
+            Assert.Contains("AbortedEditException processing : `System.Void Knot.Tied::Run(System.Boolean)`", linker.Text);
         }
 
         [Fact]
