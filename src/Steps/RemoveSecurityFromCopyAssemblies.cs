@@ -1,8 +1,9 @@
-// Strips declarative security from assemblies that are copied, and has them saved rather than
-// copied (ProcessCopiedAssembliesRequiringSecurityAttributesRemoved) so the change reaches the output.
+// Strips declarative security and the security attributes from assemblies that are copied, as
+// RemoveSecurityStep does from linked ones, and has them saved rather than copied
+// (ProcessCopiedAssembliesRequiringSecurityAttributesRemoved) so the change reaches the output.
 using System.Linq;
-using Mono.Cecil;
 using Mono.Linker;
+using Mono.Linker.Steps;
 
 namespace AlreTro.Steps
 {
@@ -12,30 +13,9 @@ namespace AlreTro.Steps
         {
             foreach (var assembly in Context.GetAssemblies().Where(a => Annotations.GetAction(a) == AssemblyAction.Copy))
             {
-                var removed = RemoveSecurity(assembly);
-                foreach (var type in assembly.Modules.SelectMany(m => m.GetTypes()))
-                {
-                    removed |= RemoveSecurity(type);
-                    foreach (var method in type.Methods)
-                        removed |= RemoveSecurity(method);
-                }
-
-                if (removed)
+                if (RemoveSecurityStep.RemoveSecurity(assembly))
                     Annotations.AddCopiedAssemblyRequiringSaveToRemoveSecurityAttributes(assembly);
             }
-        }
-
-        static bool RemoveSecurity(ISecurityDeclarationProvider provider)
-        {
-            if (!provider.HasSecurityDeclarations)
-                return false;
-
-            provider.SecurityDeclarations.Clear();
-            if (provider is TypeDefinition type)
-                type.HasSecurity = false;
-            if (provider is MethodDefinition method)
-                method.HasSecurity = false;
-            return true;
         }
     }
 }

@@ -128,6 +128,7 @@ namespace AlreTro.Tests
         [InlineData(true)]
         [InlineData(true, "--strip-security")]
         [InlineData(false, "--disable-strip-security")]
+        [InlineData(true, "--user-action=copy", "--strip-security-on-copied")]
         public void StripSecurityRemovesSecurityAttributes(bool stripped, params string[] args)
         {
             var module = Link(args);

@@ -56,7 +56,8 @@ namespace Mono.Linker.Steps
     }
 
     /// <summary>
-    /// Removes declarative security and the security attributes from linked assemblies.
+    /// Removes declarative security and the security attributes from linked assemblies;
+    /// RemoveSecurity does the same for any one assembly.
     /// </summary>
     public class RemoveSecurityStep : BaseStep
     {
@@ -71,32 +72,44 @@ namespace Mono.Linker.Steps
         protected override void Process()
         {
             foreach (var assembly in StepUtilities.LinkedAssemblies(Context))
-            {
-                Clear(assembly);
-                foreach (var module in assembly.Modules)
-                {
-                    Clear(module);
-                    foreach (var type in module.GetTypes())
-                    {
-                        Clear(type);
-                        type.HasSecurity = false;
-                        foreach (var member in StepUtilities.Members(type))
-                            Clear(member);
-                        foreach (var method in type.Methods)
-                            method.HasSecurity = false;
-                    }
-                }
-            }
+                RemoveSecurity(assembly);
         }
 
-        static void Clear(ICustomAttributeProvider provider)
+        /// <summary>
+        /// Returns whether the assembly had any security declaration or attribute to remove.
+        /// </summary>
+        public static bool RemoveSecurity(AssemblyDefinition assembly)
         {
+            var removed = Clear(assembly);
+            foreach (var module in assembly.Modules)
+            {
+                removed |= Clear(module);
+                foreach (var type in module.GetTypes())
+                {
+                    removed |= Clear(type);
+                    type.HasSecurity = false;
+                    foreach (var member in StepUtilities.Members(type))
+                        removed |= Clear(member);
+                    foreach (var method in type.Methods)
+                        method.HasSecurity = false;
+                }
+            }
+            return removed;
+        }
+
+        static bool Clear(ICustomAttributeProvider provider)
+        {
+            var removed = false;
             if (provider is ISecurityDeclarationProvider declarations && declarations.HasSecurityDeclarations)
+            {
                 declarations.SecurityDeclarations.Clear();
+                removed = true;
+            }
             if (!provider.HasCustomAttributes)
-                return;
+                return removed;
             foreach (var attribute in provider.CustomAttributes.Where(a => SecurityAttributes.Contains(a.AttributeType.FullName)).ToList())
-                provider.CustomAttributes.Remove(attribute);
+                removed |= provider.CustomAttributes.Remove(attribute);
+            return removed;
         }
     }
 
