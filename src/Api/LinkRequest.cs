@@ -64,7 +64,7 @@ namespace AlreTro.Api
 
         // Output
         [HelpDetails("Output directory (default: output)", "<dir>")]
-        public string Out;
+        public string Out = "output";
 
         [HelpDetails("Action for core assemblies (default: skip)", "<link|copy|skip|...>")]
         public string CoreAction = "skip";

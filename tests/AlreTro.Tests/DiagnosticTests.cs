@@ -36,6 +36,23 @@ namespace AlreTro.Tests
         }
 
         [Fact]
+        public void DependencyDumpWithoutOutLandsInTheDefaultOutputFolder()
+        {
+            using var linker = new Linker();
+            var previous = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(linker.Out);
+            try
+            {
+                Assert.Equal(0, linker.Main("--dump-dependencies", Plain, "--search-directory=" + Linker.Inputs));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+            Assert.NotEmpty(Edges(Path.Combine(linker.Out, "output", "linker-dependencies.xml.gz")));
+        }
+
+        [Fact]
         public void ReducedTracingKeepsOnlyTheEdgesThatMarkSomething()
         {
             using var full = new Linker();
