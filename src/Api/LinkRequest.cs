@@ -274,7 +274,7 @@ namespace AlreTro.Api
         public bool Version;
 
         // Reports and diagnostics
-        [HelpDetails("Write reports, the dependency dump and the profile to the diagnostics folder")]
+        [HelpDetails("Write reports and the dependency dump to the diagnostics folder, and the profile (default: <out>/profile.json)")]
         public bool EnableReport;
 
         [HelpDetails("Dump the dependencies")]
@@ -307,10 +307,10 @@ namespace AlreTro.Api
         [HelpDetails("Dump the IL of the snapshot (needs --enable-snapshot)")]
         public bool EnableIldump;
 
-        [HelpDetails("Build a bundle to rerun this link as a test (needs --enable-snapshot)")]
+        [HelpDetails("Build a bundle to rerun this link as a test (needs --enable-snapshot, and --platform or --dotnetprofile)")]
         public bool BuildTestBundle;
 
-        [HelpDetails("Keep the core types a debugger needs")]
+        [HelpDetails("Keep the core types a debugger needs (acts only with --dotnetprofile=unitytiny)")]
         public bool EnableDebugger;
 
         [HelpDetails("Pause before linking")]
