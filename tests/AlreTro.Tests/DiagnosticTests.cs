@@ -70,7 +70,7 @@ namespace AlreTro.Tests
         public void ReportWritesArgumentsLogsRootsOriginalLinkXmlsSweepReportMessagesAndDependencies()
         {
             using var linker = new Linker();
-            var args = new[] { Plain, LinkXml, "--enable-report", "--out=" + linker.Out, "--search-directory=" + Linker.Inputs };
+            var args = new[] { Plain, LinkXml, "--enable-report", "--enable-feature=UnreachableBranchRemoval", "--out=" + linker.Out, "--search-directory=" + Linker.Inputs };
             Assert.Equal(0, linker.Main(args));
             string Read(string name) => File.ReadAllText(Path.Combine(linker.Out, Diagnostics, name));
             Assert.Equal(args, File.ReadAllLines(Path.Combine(linker.Out, Diagnostics, "Arguments-Original.log")));
@@ -83,6 +83,7 @@ namespace AlreTro.Tests
             Assert.Contains("Plain.Unused", Read("LinkXmlsForTroubleshooting/PerAssembly/Original/Plain-TypesOnly.xml"));
             Assert.Contains("Plain.Unused", Read("LinkXmlsForTroubleshooting/OriginalMembers.xml"));
             Assert.Contains("Assembly: Plain", Read("SweepReport.log"));
+            Assert.Contains("Plain.Root::Run() : NoneAvailable", Read("Modifications.log"));
             var messages = File.ReadAllLines(Path.Combine(linker.Out, Diagnostics, "Messages.log"));
             Assert.NotEmpty(messages);
             Assert.All(messages, m => Assert.Contains(m, linker.Console));

@@ -53,7 +53,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
         }
 
         /// <summary>
-        /// Methods the modification pipeline processed, and methods of the remaining assemblies
+        /// Methods the modification pipeline processed that the sweep kept, and methods of the remaining assemblies
         /// with recorded edits, by assembly and then name.
         /// </summary>
         MethodDefinition[] TrackedMethods()
@@ -61,7 +61,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             var tracker = Context.ModificationTracker;
             return tracker.GetProcessingResults().Keys
                 .Concat(Context.GetAssemblies().SelectMany(a => tracker.EditsInAssembly(a)?.Keys ?? Enumerable.Empty<MethodDefinition>()))
-                .Distinct().OrderBy(m => m.Module.Assembly.Name.Name).ThenBy(m => m.FullName).ToArray();
+                .Distinct().Where(m => m.Module != null).OrderBy(m => m.Module.Assembly.Name.Name).ThenBy(m => m.FullName).ToArray();
         }
 
         void WriteReflectionReport(NPath path)
