@@ -146,6 +146,8 @@ namespace Mono.Linker.Steps
             {
                 SweepCustomAttributes(module);
                 SweepTypes(module.Types, true);
+                if (module.EntryPoint != null && ShouldRemove(module.EntryPoint))
+                    module.EntryPoint = null;
             }
         }
 
