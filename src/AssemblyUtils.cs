@@ -75,7 +75,7 @@ namespace AlreTro
                 return true;
             if (asm.Name.StartsWith("I18N"))
                 return true;
-            if (asm.Name == "FSharp.Core.dll")
+            if (asm.Name == "FSharp.Core")
                 return true;
             if (asm.Name == "netstandard")
                 return true;

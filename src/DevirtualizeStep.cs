@@ -78,7 +78,9 @@ namespace AlreTro
                         if (possibleImplementations.Count() == 1)
                         {
                             var targetMethod = possibleImplementations.Single();
-                            if (callsite.Operand != targetMethod)
+                            // A definition carries no generic arguments, so a generic target keeps
+                            // the call site's own reference.
+                            if (callsite.Operand != targetMethod && !targetMethod.HasGenericParameters && !targetMethod.DeclaringType.HasGenericParameters)
                                 callsite.Operand = method.Module.ImportReference(targetMethod);
 
                             _virtualCallsRemoved++;

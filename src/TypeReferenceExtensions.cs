@@ -38,7 +38,7 @@ namespace AlreTro
         {
             // Type specifications have no definition of their own, so each kind is handled before
             // the generic resolution below.
-            if (typeReference is TypeSpecification)
+            if (typeReference is TypeSpecification || typeReference.IsGenericParameter)
             {
                 if (typeReference.IsArray)
                 {
@@ -82,7 +82,7 @@ namespace AlreTro
 
         private static void AddInterfacesRecursive(TypeReference type, HashSet<TypeReference> interfaces)
         {
-            if (type.IsArray)
+            if (type.IsArray || type.IsGenericParameter)
                 return;
 
             var resolver = TypeResolver.For(type);

@@ -87,7 +87,7 @@ namespace AlreTro.Diagnostic
         private static bool TryFindPeExecutableFromRegistrySubfolder(string subfolder, out NPath peVerifyPath)
         {
             var keyPath = @"SOFTWARE\Wow6432Node\Microsoft\Microsoft SDKs\" + subfolder;
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(keyPath);
             if (key == null)
             {
                 peVerifyPath = null;
@@ -103,7 +103,8 @@ namespace AlreTro.Diagnostic
 
             foreach (var v in version)
             {
-                String sdkInstallationPath = (string)Registry.LocalMachine.OpenSubKey(keyPath + "\\" + v).GetValue("InstallationFolder");
+                using RegistryKey subKey = Registry.LocalMachine.OpenSubKey(keyPath + "\\" + v);
+                String sdkInstallationPath = (string)subKey.GetValue("InstallationFolder");
 
                 if (string.IsNullOrEmpty(sdkInstallationPath))
                     continue;

@@ -20,8 +20,8 @@ namespace AlreTro.Diagnostic
 			if (result.ExitCode != 0 || string.IsNullOrWhiteSpace(result.StdOut))
 				return null;
 
-			// Only trimmed, so several matching lines from where stay together in one path.
-			return result.StdOut.Trim().ToNPath();
+			// where lists every match, one a line; the first is the one the path search finds.
+			return result.StdOut.Trim().Split('\n')[0].Trim().ToNPath();
 		}
 	}
 }

@@ -47,8 +47,8 @@ namespace AlreTro.EngineStripping
             foreach (var module in contents.PlatformModuleSetup.modules)
             {
                 // Any nonzero strippable value means strippable; a module with no dependencies in
-                // the file makes AsReadOnly be called on null.
-                modules.Add(new ModuleAsset(module.name, module.strippable != 0, module.dependencies.AsReadOnly()));
+                // the file passes null, which ModuleAsset turns into an empty list.
+                modules.Add(new ModuleAsset(module.name, module.strippable != 0, module.dependencies?.AsReadOnly()));
             }
 
             return modules.AsReadOnly();

@@ -286,15 +286,15 @@ namespace AlreTro.Steps
         protected override IEnumerable<MethodDefinition> GetRequiredMethodsForInstantiatedType(TypeDefinition type)
         {
             // This is an iterator, so extensions are asked lazily as the caller enumerates. A
-            // required method is dropped as soon as any extension answers true with a false value.
-            // An extension answering true with true does not end the search, so a later extension
+            // required method is dropped as soon as any extension answers true with a true value.
+            // An extension answering true with false does not end the search, so a later extension
             // can still drop the method.
             foreach (var method in base.GetRequiredMethodsForInstantiatedType(type))
             {
                 bool exclude = false;
                 foreach (var ext in _extensions)
                 {
-                    if (ext.ShouldSkipMethodRequiredForInstantiatedType(method, out var value) && !value)
+                    if (ext.ShouldSkipMethodRequiredForInstantiatedType(method, out var value) && value)
                     {
                         exclude = true;
                         break;

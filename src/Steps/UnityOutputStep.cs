@@ -30,9 +30,9 @@ namespace AlreTro.Steps
         {
             base.DeleteAssembly(assembly, directory);
 
-            // The companion .dll is deleted only when the assembly file is still present at its
-            // output path after the base delete.
-            if (File.Exists(GetAssemblyFileName(assembly, directory)) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
+            // The companion .dll is deleted only when it is present beside the assembly's output
+            // path.
+            if (File.Exists(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll")) && assembly.MainModule.MetadataKind == MetadataKind.WindowsMetadata)
             {
                 File.Delete(Path.ChangeExtension(GetAssemblyFileName(assembly, directory), ".dll"));
             }

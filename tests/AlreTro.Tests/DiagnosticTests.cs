@@ -156,7 +156,7 @@ namespace AlreTro.Tests
                 Assert.True(File.Exists(In("input", "Plain.dll")));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(linker.Out, "Plain.dll")), File.ReadAllBytes(In("output", "Plain.dll")));
                 Assert.True(File.Exists(In("output", Diagnostics, "profile.json")));
-                Assert.Equal(new[] { "--include-unity-root-assembly=" + Linker.Input("Plain.dll") }, File.ReadAllLines(In("testbundle", "AlreTroArguments-ForTest.log")));
+                Assert.Equal(new[] { "--include-assembly=" + Linker.Input("Plain.dll") }, File.ReadAllLines(In("testbundle", "AlreTroArguments-ForTest.log")));
                 Assert.Contains(include, File.ReadAllLines(In("testbundle", "AlreTroArguments-Original.log")));
                 Assert.True(File.Exists(In("testbundle", "Plain.dll")));
                 Assert.Contains(".class public auto ansi beforefieldinit Root", File.ReadAllText(In("output", "Plain.il")));

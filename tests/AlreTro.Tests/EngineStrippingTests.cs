@@ -57,7 +57,7 @@ namespace AlreTro.Tests
         [Theory]
         [InlineData("EditorToLinkerData.json", "\"forceIncludeModules\": []", "\"forceIncludeModules\": [\"Audio\"]", "Force included module 1 []")]
         [InlineData("EditorToLinkerData.json", "\"typesInScenes\": [", "\"typesInScenes\": [{\"nativeClass\": \"AudioSource\", \"moduleName\": \"Audio\", \"usedInScenes\": [\"Music.scene\"]},", "AudioSource 0 [Music.scene]")]
-        [InlineData("modules.asset", "dependencies: []\n    strippable: 1", "dependencies: []\n    strippable: 0", "Audio is always required 1 []")]
+        [InlineData("modules.asset", "dependencies: []\n    strippable: 1", "strippable: 0", "Audio is always required 1 []")]
         public void AModuleNoCodeUsesIsKeptWithItsNativeMembersForEachReasonTheEditorGives(string file, string from, string to, string reason)
         {
             using var linker = new Linker();

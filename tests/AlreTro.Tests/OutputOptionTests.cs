@@ -71,6 +71,8 @@ namespace AlreTro.Tests
             var call = Method(linker.Read("Options.dll"), "Missing", "Call");
             Assert.Equal(new[] { Code.Ldstr, Code.Newobj, Code.Throw }, call.Body.Instructions.Select(i => i.OpCode.Code));
             Assert.Equal("System.Exception", ((MethodReference)call.Body.Instructions[1].Operand).DeclaringType.FullName);
+            // The override of the missing abstract method is kept, not another method of its signature.
+            Assert.Equal(new[] { ".ctor", "Area" }, linker.Read("Unresolved.dll").GetType("Unresolved.Square").Methods.Select(m => m.Name).OrderBy(n => n, StringComparer.Ordinal));
         }
 
         [Fact]
@@ -105,12 +107,19 @@ namespace AlreTro.Tests
         public void DevirtualizeStepPointsTheVirtualCallAtTheOnlyOverride()
         {
             var module = Link("--custom-step=-OutputStep:AlreTro.DevirtualizeStep,AlreTro");
-            var call = Method(module, "Entry", "Run").Body.Instructions.Single(i => i.OpCode == OpCodes.Callvirt);
+            var call = Method(module, "Entry", "Run").Body.Instructions.First(i => i.OpCode == OpCodes.Callvirt);
             Assert.Equal("System.Int32 Options.Box::Area()", ((MethodReference)call.Operand).FullName);
             Assert.True(Method(module, "Box", "Area").IsFinal);
             // The only target of a call into another assembly is imported there.
             Assert.Equal("System.Int32 System.Object::GetHashCode()", ((MethodReference)Method(module, "Extra", "Use").Body.Instructions.Single(i => i.OpCode == OpCodes.Callvirt).Operand).FullName);
+            // A call on a generic instance keeps its generic arguments.
+            Assert.Equal("T Options.Cell`1<System.Int32>::Get()", ((MethodReference)Method(module, "Entry", "Run").Body.Instructions.Last(i => i.OpCode == OpCodes.Callvirt).Operand).FullName);
         }
+
+        // For IL2CPP, a context-static field keeps its attribute even when unused attribute types go.
+        [Fact]
+        public void Il2CppKeepsContextStaticWhenOnlyUsedAttributeTypesAreKept() =>
+            Assert.Equal("ContextStaticAttribute", Type(Link("--dotnetruntime=Il2Cpp", "--used-attrs-only"), "Box").Fields.Single().CustomAttributes.Single().AttributeType.Name);
 
         [Theory]
         [InlineData("west", true)]

@@ -70,8 +70,8 @@ namespace AlreTro.Steps.Diagnostic
         }
 
         /// <summary>
-        /// Builds only the root assembly arguments; both lists are written under the same option
-        /// name, "IncludeUnityRootAssembly".
+        /// Builds only the root assembly arguments; each list is written under its own option
+        /// name.
         /// </summary>
         string[] RecreateArgumentsUniqueToTheTest()
         {
@@ -84,7 +84,7 @@ namespace AlreTro.Steps.Diagnostic
             if (_linkerOptions.IncludeAssembly != null)
             {
                 foreach (var value in _linkerOptions.IncludeAssembly)
-                    arguments.Add(OptionsFormatter.FormatWithValue<LinkRequest>("IncludeUnityRootAssembly", value));
+                    arguments.Add(OptionsFormatter.FormatWithValue<LinkRequest>("IncludeAssembly", value));
             }
 
             return arguments.ToArray();

@@ -316,9 +316,9 @@ namespace AlreTro.Steps.Marking
                 if (Context.Annotations.EngineStripping.IsForceExcludedModule(reference))
                     continue;
 
-                // The same markEngineModule flag is passed down, so during DoAdditionalProcessing
-                // referenced modules are walked without being marked again.
-                MarkModule(reference, markEngineModule);
+                // Referenced modules are always marked, also during DoAdditionalProcessing, where
+                // only the module itself was marked before.
+                MarkModule(reference);
 
                 // need to track that as it is external to the module
                 Context.Annotations.EngineStripping.RegisterDependency(reference, module);

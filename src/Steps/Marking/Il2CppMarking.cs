@@ -31,10 +31,11 @@ namespace AlreTro.Steps.Marking
                 }
             }
 
-            // With KeepUsedAttributeTypesOnly, ContextStaticAttribute is always dropped.
+            // With KeepUsedAttributeTypesOnly, ContextStaticAttribute is always kept: it makes a
+            // field static per context.
             if (Context.KeepUsedAttributeTypesOnly && ca.AttributeType.Name == "ContextStaticAttribute" && ca.AttributeType.Namespace == "System")
             {
-                value = false;
+                value = true;
                 return true;
             }
 

@@ -59,9 +59,9 @@ public class UnresolvedStubMarking : BaseMarkStepExtension
                 {
                     if (type.DerivesFrom(abstractDefinition))
                     {
-                        // Matching is by signature alone, so each derived type contributes at most
-                        // the first method whose signature equals the missing abstract member.
-                        var implementationMethod = type.Methods.FirstOrDefault(m =>  MethodReferenceComparer.AreSignaturesEqual(m, missingAbstractClassMethod));
+                        // Matching is by name and signature, so each derived type contributes at most
+                        // the first method that equals the missing abstract member.
+                        var implementationMethod = type.Methods.FirstOrDefault(m => m.Name == missingAbstractClassMethod.Name && MethodReferenceComparer.AreSignaturesEqual(m, missingAbstractClassMethod));
                         if (implementationMethod != null && !Annotations.IsProcessed(implementationMethod) && !Annotations.IsMarked(implementationMethod))
                             MarkMethod(implementationMethod, UnityDependencyInfo.Todo, implementationMethod);
                     }

@@ -19,7 +19,7 @@ namespace Options
             new Events().Started(1);
             new Guarded().Check();
             new ComObject().Call();
-            return shape.Area() + Risky.Reflect() + Native.Add(1, 2) + Tally.Count();
+            return shape.Area() + Risky.Reflect() + Native.Add(1, 2) + Tally.Count() + new Cell<int>().Get();
         }
     }
 
@@ -44,7 +44,18 @@ namespace Options
 
     internal class Box : Shape
     {
-        public override int Area() { return 4; }
+        [ContextStatic]
+        static int made;
+
+        public override int Area() { return 4 + made; }
+    }
+
+    // Lacks the abstract method the Unresolved input was built against.
+    public abstract class Figure { }
+
+    internal class Cell<T>
+    {
+        public virtual T Get() { return default(T); }
     }
 
     // Never instantiated; beforefieldinit, with a type initializer only its unused field needs.
@@ -97,6 +108,11 @@ namespace Options
     {
         public TagAttribute(string value) { }
     }
+}
+
+namespace System
+{
+    internal sealed class ContextStaticAttribute : Attribute { }
 }
 
 namespace System.Security
