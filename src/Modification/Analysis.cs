@@ -296,11 +296,12 @@ namespace AlreTro.Modification
                     return null;
 
                 // A constant load that is a jump target may be reached with other stack contents,
-                // unless the jump is only the one just before it landing on the next instruction.
+                // unless the only jump is an unconditional one just before it, landing on its next
+                // instruction, the load.
                 if (ld1st.Item.TargetedBy().Any())
                 {
                     var prev = ld1st.Item.Previous;
-                    if (prev != null && prev.IsUnconditionalBranch() && prev.Operand == ld1st.Item.Next)
+                    if (ld1st.Item.TargetedBy().Any(jump => jump != prev) || !prev.IsUnconditionalBranch())
                         return null;
                 }
 

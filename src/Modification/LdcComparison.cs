@@ -57,15 +57,16 @@ namespace AlreTro.Modification
 
 		public static bool EvaluateGreaterThanUnsigned(Instruction ins1, Instruction ins2)
 		{
+			// Counted from ldc.i4.0, so ldc.i4.m1 wraps to the largest unsigned value.
 			if (ins1.Operand == null && ins2.Operand == null)
-				return (int)ins1.OpCode.Code > (int)ins2.OpCode.Code;
+				return (uint)(ins1.OpCode.Code - Code.Ldc_I4_0) > (uint)(ins2.OpCode.Code - Code.Ldc_I4_0);
 
 			switch (ins1.Operand)
 			{
 				case sbyte val:
 				{
 					if (ins2.Operand is sbyte val2)
-						return val > val2;
+						return (uint)val > (uint)val2;
 
 					break;
 				}

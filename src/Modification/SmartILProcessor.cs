@@ -411,9 +411,9 @@ namespace AlreTro.Modification
 
             if (range.IsSingle)
             {
-                // A single instruction is passed with a null target, so Remove derives one itself.
-                // Any newBranchTarget argument is not used in this case.
-                this.Remove(range.Start, null);
+                // A single instruction is passed on with the given target; with none, Remove
+                // derives one itself.
+                this.Remove(range.Start, newBranchTarget);
                 return;
             }
 
@@ -618,99 +618,99 @@ namespace AlreTro.Modification
                 switch (ins.OpCode.Code)
                 {
                     case Code.Brtrue:
-                        ins.OpCode = OpCodes.Brtrue;
-                        break;
-
-                    case Code.Brtrue_S:
-                        ins.OpCode = OpCodes.Brtrue_S;
-                        break;
-
-                    case Code.Brfalse:
                         ins.OpCode = OpCodes.Brfalse;
                         break;
 
-                    case Code.Brfalse_S:
+                    case Code.Brtrue_S:
                         ins.OpCode = OpCodes.Brfalse_S;
                         break;
 
+                    case Code.Brfalse:
+                        ins.OpCode = OpCodes.Brtrue;
+                        break;
+
+                    case Code.Brfalse_S:
+                        ins.OpCode = OpCodes.Brtrue_S;
+                        break;
+
                     case Code.Bne_Un:
-                        ins.OpCode = OpCodes.Bne_Un;
-                        break;
-
-                    case Code.Bne_Un_S:
-                        ins.OpCode = OpCodes.Bne_Un_S;
-                        break;
-
-                    case Code.Blt:
-                        ins.OpCode = OpCodes.Blt;
-                        break;
-
-                    case Code.Blt_S:
-                        ins.OpCode = OpCodes.Blt_S;
-                        break;
-
-                    case Code.Ble:
-                        ins.OpCode = OpCodes.Ble;
-                        break;
-
-                    case Code.Ble_S:
-                        ins.OpCode = OpCodes.Ble_S;
-                        break;
-
-                    case Code.Bgt:
-                        ins.OpCode = OpCodes.Bgt;
-                        break;
-
-                    case Code.Bgt_S:
-                        ins.OpCode = OpCodes.Bgt_S;
-                        break;
-
-                    case Code.Bge:
-                        ins.OpCode = OpCodes.Bge;
-                        break;
-
-                    case Code.Bge_S:
-                        ins.OpCode = OpCodes.Bge_S;
-                        break;
-
-                    case Code.Beq:
                         ins.OpCode = OpCodes.Beq;
                         break;
 
-                    case Code.Beq_S:
+                    case Code.Bne_Un_S:
                         ins.OpCode = OpCodes.Beq_S;
                         break;
 
+                    case Code.Blt:
+                        ins.OpCode = OpCodes.Bge;
+                        break;
+
+                    case Code.Blt_S:
+                        ins.OpCode = OpCodes.Bge_S;
+                        break;
+
+                    case Code.Ble:
+                        ins.OpCode = OpCodes.Bgt;
+                        break;
+
+                    case Code.Ble_S:
+                        ins.OpCode = OpCodes.Bgt_S;
+                        break;
+
+                    case Code.Bgt:
+                        ins.OpCode = OpCodes.Ble;
+                        break;
+
+                    case Code.Bgt_S:
+                        ins.OpCode = OpCodes.Ble_S;
+                        break;
+
+                    case Code.Bge:
+                        ins.OpCode = OpCodes.Blt;
+                        break;
+
+                    case Code.Bge_S:
+                        ins.OpCode = OpCodes.Blt_S;
+                        break;
+
+                    case Code.Beq:
+                        ins.OpCode = OpCodes.Bne_Un;
+                        break;
+
+                    case Code.Beq_S:
+                        ins.OpCode = OpCodes.Bne_Un_S;
+                        break;
+
                     case Code.Blt_Un:
-                        ins.OpCode = OpCodes.Blt_Un;
-                        break;
-
-                    case Code.Blt_Un_S:
-                        ins.OpCode = OpCodes.Blt_Un_S;
-                        break;
-
-                    case Code.Ble_Un:
-                        ins.OpCode = OpCodes.Ble_Un;
-                        break;
-
-                    case Code.Ble_Un_S:
-                        ins.OpCode = OpCodes.Ble_Un_S;
-                        break;
-
-                    case Code.Bgt_Un:
-                        ins.OpCode = OpCodes.Bgt_Un;
-                        break;
-
-                    case Code.Bgt_Un_S:
-                        ins.OpCode = OpCodes.Bgt_Un_S;
-                        break;
-
-                    case Code.Bge_Un:
                         ins.OpCode = OpCodes.Bge_Un;
                         break;
 
-                    case Code.Bge_Un_S:
+                    case Code.Blt_Un_S:
                         ins.OpCode = OpCodes.Bge_Un_S;
+                        break;
+
+                    case Code.Ble_Un:
+                        ins.OpCode = OpCodes.Bgt_Un;
+                        break;
+
+                    case Code.Ble_Un_S:
+                        ins.OpCode = OpCodes.Bgt_Un_S;
+                        break;
+
+                    case Code.Bgt_Un:
+                        ins.OpCode = OpCodes.Ble_Un;
+                        break;
+
+                    case Code.Bgt_Un_S:
+                        ins.OpCode = OpCodes.Ble_Un_S;
+                        break;
+
+                    case Code.Bge_Un:
+                        ins.OpCode = OpCodes.Blt_Un;
+                        break;
+
+                    case Code.Bge_Un_S:
+                        ins.OpCode = OpCodes.Blt_Un_S;
                         break;
 
                     default:

@@ -6,13 +6,13 @@ namespace AlreTro.Modification.Extensions
     {
         public static bool IsProtected(this FieldDefinition field)
         {
-            // HasFlag is true when every bit of the given value is also set in Attributes.
-            return field.Attributes.HasFlag(FieldAttributes.Family);
+            // Access is one value under FieldAccessMask, not a set of bits.
+            return field.IsFamily;
         }
 
         public static bool IsInternal(this FieldDefinition field)
         {
-            return field.Attributes.HasFlag(FieldAttributes.FamANDAssem);
+            return field.IsAssembly;
         }
     }
 }

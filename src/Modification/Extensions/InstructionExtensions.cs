@@ -519,13 +519,16 @@ namespace AlreTro.Modification.Extensions
         }
 
         /// <summary>
-        /// Same opcodes as the int version, without ldc.i4.m1. Negative operands wrap. Example:
-        /// ldc.i4.s -1 gives 4294967295 and ldc.i4 -2 gives 4294967294.
+        /// Same opcodes as the int version. Negative operands wrap. Example: ldc.i4.m1 and
+        /// ldc.i4.s -1 give 4294967295 and ldc.i4 -2 gives 4294967294.
         /// </summary>
         public static bool TryGetOperandAsUInt(this Instruction ins, out uint value)
         {
             switch (ins.OpCode.Code)
             {
+                case Code.Ldc_I4_M1:
+                    value = uint.MaxValue;
+                    return true;
                 case Code.Ldc_I4_0:
                     value = 0;
                     return true;
@@ -578,13 +581,13 @@ namespace AlreTro.Modification.Extensions
         }
 
         /// <summary>
-        /// Only ldc.i8 is read, and its operand is unboxed as ulong.
+        /// Only ldc.i8 is read; its boxed long operand is reinterpreted as ulong.
         /// </summary>
         public static bool TryGetOperandAsULong(this Instruction ins, out ulong value)
         {
             if (ins.OpCode.Code == Code.Ldc_I8)
             {
-                value = (ulong)ins.Operand;
+                value = (ulong)(long)ins.Operand;
                 return true;
             }
 
@@ -599,6 +602,8 @@ namespace AlreTro.Modification.Extensions
         {
             switch (ins.OpCode.Code)
             {
+                case Code.Ldc_I4_M1:
+                    return -1;
                 case Code.Ldc_I4_0:
                     return 0;
                 case Code.Ldc_I4_1:
@@ -761,6 +766,9 @@ namespace AlreTro.Modification.Extensions
         {
             Instruction? store = null;
             Instruction? load = null;
+
+            if (other == null)
+                return false;
 
             if (IsStore(ins))
             {

@@ -15,6 +15,6 @@ namespace AlreTro.Modification.Extensions
 		/// <summary>
 		/// True only for a void*, meaning a pointer whose element type is void.
 		/// </summary>
-		public static bool IsVoidStar(this TypeReference type) => type.MetadataType == MetadataType.Pointer && type.GetElementType()?.MetadataType == MetadataType.Void;
+		public static bool IsVoidStar(this TypeReference type) => (type as PointerType)?.ElementType.MetadataType == MetadataType.Void;
 	}
 }

@@ -65,10 +65,9 @@ namespace AlreTro.Modification.Stack
             }
 
             /// <summary>
-            /// Casts the original to DetailedStackItem, so a dup whose original is a plain
-            /// ConcreteStackItem throws here.
+            /// A dup whose original is a plain ConcreteStackItem gives that original.
             /// </summary>
-            public override StackItem BestKnownStackItem => ((DetailedStackItem) _details.Original).Inspections.BestKnownStackItem;
+            public override StackItem BestKnownStackItem => _details.Original is DetailedStackItem detailed ? detailed.Inspections.BestKnownStackItem : _details.Original;
         }
     }
 }

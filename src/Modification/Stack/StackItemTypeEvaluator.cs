@@ -120,9 +120,9 @@ namespace AlreTro.Modification.Stack
 			if (instruction.IsLdStr())
 				return stackItem.Body.Method.Module.TypeSystem.String;
 
-			// An element load pushes whatever type is inferred for its first operand, the array.
+			// An element load pushes the element type of its first operand, the array.
 			if (instruction.IsLoadElement())
-				return AttemptToFigureOutType(stackItem.Loads[0]);
+				return (AttemptToFigureOutType(stackItem.Loads[0]) as ArrayType)?.ElementType;
 
 			return null;
 		}

@@ -47,10 +47,6 @@ namespace AlreTro.Steps.Modification
             if (!int32 && !(first.IsLdcInt64() && second.IsLdcInt64()))
                 return false;
 
-            // LdcComparison compares unsigned short forms and sbyte operands with their sign, so
-            // unsigned compares are folded only for int32 constants that are not negative.
-            var unsignedReadable = int32 && first.TryGetOperandAsInt(out var a) && a >= 0 && second.TryGetOperandAsInt(out var b) && b >= 0;
-
             switch (code)
             {
                 case Code.Ceq:
@@ -62,10 +58,10 @@ namespace AlreTro.Steps.Modification
                 case Code.Clt:
                     result = LdcComparison.EvaluateLessThan(first, second);
                     return true;
-                case Code.Cgt_Un when unsignedReadable:
+                case Code.Cgt_Un:
                     result = LdcComparison.EvaluateGreaterThanUnsigned(first, second);
                     return true;
-                case Code.Clt_Un when unsignedReadable:
+                case Code.Clt_Un:
                     result = LdcComparison.EvaluateLessThanUnsigned(first, second);
                     return true;
             }

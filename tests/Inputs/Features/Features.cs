@@ -5,10 +5,12 @@ namespace Features
     {
         internal int _value;
         static int _shared;
+        private protected int _guarded;
 
         public int Value { get => _value; set => _value = value; }
         public static int Shared => _shared;
         public int Next { get => _value + 1; set => _value = value + 1; }
+        public int Guarded => _guarded;
     }
 
     public class Samples
@@ -18,6 +20,8 @@ namespace Features
         static void Empty() { }
         static void Count() { _count++; }
         static int Five() => 5;
+        static int MinusOne() => -1;
+        static int MinusTwenty() => -20;
         static int Read() => _count;
         static void Bump(ref int x) { x++; }
 
@@ -36,12 +40,14 @@ namespace Features
         public static int GetsField(Box box) { return box.Value; }
         public static int GetsStatic() { return Box.Shared; }
         public static int GetsComputed(Box box) { return box.Next; }
+        public static int GetsGuarded(Box box) { return box.Guarded; }
 
         public static void SetsField(Box box) { box.Value = 3; }
         public static void SetsComputed(Box box) { box.Next = 3; }
 
         public static bool FiveIsFive() { return Five() == 5; }
         public static bool ArgIsFive(int x) { return x == 5; }
+        public static bool UnsignedAbove() { return (uint)MinusOne() > 1u & (uint)MinusTwenty() > 100u; }
 
         public static int ConstantBranch() { if (Five() == 5) return 1; return 2; }
         public static int ArgBranch(int x) { if (x == 5) return 1; return 2; }
