@@ -227,14 +227,14 @@ namespace AlreTro.Steps.Marking
                 
             _processedModules.Add(module);
 
-            // markEngineModule is false when we're processing a module required by another module
-            // during DoAdditionalProcessing. Normally we'd expect it to already be marked, but if 
+            // markEngineModule is false when DoAdditionalProcessing picks up a module that was
+            // marked outside this extension. Normally we'd expect it to already be marked, but if 
             // marking is disabled the initial types may not have been marked, so we need to be sure
             // that the referencing module is marked.
             if (markEngineModule)
                 Context.Annotations.EngineStripping.Mark(module);
 
-            MarkModuleReferences(module, markEngineModule);
+            MarkModuleReferences(module);
             MarkRequiredByNativeMembers(module);
         }
 
@@ -309,7 +309,7 @@ namespace AlreTro.Steps.Marking
             }
         }
 
-        private void MarkModuleReferences(EngineModule module, bool markEngineModule)
+        private void MarkModuleReferences(EngineModule module)
         {
             foreach (var reference in module.ResolveEngineModuleReferences(Context))
             {
