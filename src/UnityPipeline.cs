@@ -54,14 +54,14 @@ namespace AlreTro
                 return;
             }
 
-            var step1 = FindStep<UnityLoadReferencesStep>();
-            if (step1 == null)
+            var loadStep = FindStep<UnityLoadReferencesStep>();
+            if (loadStep == null)
             {
                 throw new InvalidOperationException(
                     $"Cannot add a resolution phase step after the resolution phase has completed.  Attempted to add step `{step.GetType()}`");
             }
 
-            AddStepBefore(step1, step);
+            AddStepBefore(loadStep, step);
         }
 
         /// <summary>
