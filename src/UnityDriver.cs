@@ -451,17 +451,17 @@ namespace AlreTro
             // Enables run before disables, so for a name in both lists the false call comes last.
             if (linkerOptions.EnableFeatureSetting != null)
             {
-                foreach (string assemblyName in linkerOptions.EnableFeatureSetting)
+                foreach (string featureName in linkerOptions.EnableFeatureSetting)
                 {
-                    context.SetFeatureValue(assemblyName, true);
+                    context.SetFeatureValue(featureName, true);
                 }
             }
 
             if (linkerOptions.DisableFeatureSetting != null)
             {
-                foreach (string assemblyName in linkerOptions.DisableFeatureSetting)
+                foreach (string featureName in linkerOptions.DisableFeatureSetting)
                 {
-                    context.SetFeatureValue(assemblyName, false);
+                    context.SetFeatureValue(featureName, false);
                 }
             }
 
