@@ -359,7 +359,7 @@ namespace AlreTro
             if (linkerOptions.IncludeAssembly != null)
             {
                 foreach (var file in linkerOptions.IncludeAssembly)
-                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep((string)file, ResolveFromAssemblyStep.RootVisibility.Any));
+                    p.AddRootMarkingStepBeforeLoadReferences(new ResolveFromAssemblyStep(file, ResolveFromAssemblyStep.RootVisibility.Any));
                 must_have_root_assembly = true;
             }
 
