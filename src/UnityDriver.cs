@@ -928,14 +928,12 @@ namespace AlreTro
         /// </summary>
         protected override LinkContext GetDefaultContext(Pipeline pipeline)
         {
-            var defaultContext = new UnityLinkContext(pipeline, _typeComparer, _methodComparer)
+            return new UnityLinkContext(pipeline, _typeComparer, _methodComparer)
             {
                 CoreAction = AssemblyAction.Skip,
                 UserAction = AssemblyAction.Link,
                 OutputDirectory = "output",
             };
-
-            return defaultContext;
         }
 
         /// <summary>
