@@ -114,7 +114,7 @@ namespace AlreTro
         {
             // Returns null, not an empty collection, for an interface with no recorded
             // implementors, so callers must check for null.
-            return implementorsOfInterfaces.TryGetValue(@interface, out var derivedTypes) ? derivedTypes.AsReadOnly() : null;
+            return implementorsOfInterfaces.TryGetValue(@interface, out var implementors) ? implementors.AsReadOnly() : null;
         }
 
         public ReadOnlyCollection<TypeDefinition> GetDerived(TypeDefinition type)
