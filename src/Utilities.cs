@@ -99,9 +99,9 @@ namespace AlreTro
             if (attribute.ConstructorArguments.Count == 1)
             {
                 object value = attribute.ConstructorArguments[0].Value;
-                if (value is bool newRequired)
+                if (value is bool optional)
                 {
-                    return !newRequired;
+                    return !optional;
                 }
 
                 if (attribute.ConstructorArguments[0].Value is string && attribute.Properties.Count == 0)
@@ -120,9 +120,9 @@ namespace AlreTro
             if (attribute.ConstructorArguments.Count == 2)
             {
                 object value = attribute.ConstructorArguments[1].Value;
-                if (value is bool newRequired)
+                if (value is bool optional)
                 {
-                    return !newRequired;
+                    return !optional;
                 }
 
                 {
