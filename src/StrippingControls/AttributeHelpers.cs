@@ -27,13 +27,13 @@ namespace AlreTro.StrippingControls
         /// True if the type is named PreserveAttribute or derives from one, walking base types
         /// recursively.
         /// </summary>
-        public static bool IsPreserveAttribute(TypeReference arg)
+        public static bool IsPreserveAttribute(TypeReference attributeType)
         {
-            if (arg.Name == AttributeHelpers.PreserveAttributeName)
+            if (attributeType.Name == AttributeHelpers.PreserveAttributeName)
                 return true;
 
             // An unresolvable type cannot be walked further, so it counts as not preserving.
-            TypeDefinition resolvedType = arg.Resolve();
+            TypeDefinition resolvedType = attributeType.Resolve();
             if (resolvedType == null)
                 return false;
             TypeReference baseType = resolvedType.BaseType;
@@ -57,9 +57,9 @@ namespace AlreTro.StrippingControls
         /// <summary>
         /// Unlike the checks above, this one also requires the namespace to match exactly.
         /// </summary>
-        public static bool IsRuntimeInitializeOnLoadMethodAttribute(TypeReference arg)
+        public static bool IsRuntimeInitializeOnLoadMethodAttribute(TypeReference attributeType)
         {
-            return ((arg.Namespace == "UnityEngine") && (arg.Name == "RuntimeInitializeOnLoadMethodAttribute"));
+            return ((attributeType.Namespace == "UnityEngine") && (attributeType.Name == "RuntimeInitializeOnLoadMethodAttribute"));
         }
     }
 }
