@@ -365,14 +365,14 @@ namespace AlreTro.Analytics
 				yield return e;
 		}
 
-		public static void AssignOptionsToDataTable(LinkerDataTable dataTable, LinkRequest options1)
+		public static void AssignOptionsToDataTable(LinkerDataTable dataTable, LinkRequest options)
 		{
-			dataTable.option_rule_set = options1.RuleSet.ToString();
-			dataTable.option_enable_report = options1.EnableReport;
-			dataTable.option_enable_snapshot = options1.EnableSnapshot;
-			dataTable.option_enable_engine_module_stripping = options1.EnableEngineModuleStripping;
-			dataTable.option_unity_root_strategy = options1.UnityRootStrategy.ToString();
-			dataTable.option_enable_ildump = options1.EnableIldump;
+			dataTable.option_rule_set = options.RuleSet.ToString();
+			dataTable.option_enable_report = options.EnableReport;
+			dataTable.option_enable_snapshot = options.EnableSnapshot;
+			dataTable.option_enable_engine_module_stripping = options.EnableEngineModuleStripping;
+			dataTable.option_unity_root_strategy = options.UnityRootStrategy.ToString();
+			dataTable.option_enable_ildump = options.EnableIldump;
 		}
 
 		private static JsonSerializerOptions CreateDefaultOptions()
