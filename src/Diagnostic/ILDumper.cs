@@ -63,16 +63,16 @@ namespace AlreTro.Diagnostic
             if (pePath == null)
                 return null;
 
-            NPath pedumpPath = null;
+            NPath ildasmPath = null;
             if (PlatformUtils.IsWindows())
             {
                 // Same parent as PEVerify
-                pedumpPath = pePath.Parent.Combine("ildasm.exe");
+                ildasmPath = pePath.Parent.Combine("ildasm.exe");
             }
             else
             {
-                pedumpPath = pePath.Parent.Combine("monodis");
-                if (!pedumpPath.FileExists())
+                ildasmPath = pePath.Parent.Combine("monodis");
+                if (!ildasmPath.FileExists())
                 {
                     // Falls back to a PATH lookup. Its result is returned without the existence
                     // check below.
@@ -80,10 +80,10 @@ namespace AlreTro.Diagnostic
                 }
             }
 
-            if (!pedumpPath.FileExists())
+            if (!ildasmPath.FileExists())
                 return null;
 
-            return pedumpPath;
+            return ildasmPath;
         }
     }
 }
