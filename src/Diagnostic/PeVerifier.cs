@@ -97,11 +97,11 @@ namespace AlreTro.Diagnostic
             // Subkey names like "v10.0A" are turned into versions by stripping a leading 'v' and a
             // trailing 'A'. Newest comes first. A name that is not a version after trimming makes
             // the Version constructor throw.
-            var version = key.GetSubKeyNames()
+            var versions = key.GetSubKeyNames()
                 .OrderBy(name => new Version(name.TrimStart('v').TrimEnd('A')))
                 .Reverse();
 
-            foreach (var v in version)
+            foreach (var v in versions)
             {
                 using RegistryKey subKey = Registry.LocalMachine.OpenSubKey(keyPath + "\\" + v);
                 String sdkInstallationPath = (string)subKey.GetValue("InstallationFolder");
