@@ -302,28 +302,28 @@ namespace AlreTro.Diagnostic
 			return assemblyStats;
 		}
 
-		private static string FormatTypeForLogging(SweepStats.ModifiedAssembly stats, string indent, SweepStats.ModifiedType typeName)
+		private static string FormatTypeForLogging(SweepStats.ModifiedAssembly stats, string indent, SweepStats.ModifiedType type)
 		{
-			if (stats.TypeRemovals.Contains(typeName))
+			if (stats.TypeRemovals.Contains(type))
 			{
 				// With indent "    " and prefix "- " this gives "  - Name", keeping the name in
 				// the same column as untouched types.
-				return indent.Substring(0, indent.Length - EntireTypeRemovedLoggingPreFix.Length) + EntireTypeRemovedLoggingPreFix + typeName;
+				return indent.Substring(0, indent.Length - EntireTypeRemovedLoggingPreFix.Length) + EntireTypeRemovedLoggingPreFix + type;
 			}
 
-			return indent + typeName;
+			return indent + type;
 		}
 
-		private static string FormatMemberForLogging(SweepStats.ModifiedMember memberName, string indent, bool removedEntirely)
+		private static string FormatMemberForLogging(SweepStats.ModifiedMember member, string indent, bool removedEntirely)
 		{
 			if (removedEntirely)
 			{
 				// Cuts by the member prefix length but writes the type prefix; both are "- ", so
 				// the result is the same, with indent "        " giving "      - Name".
-				return indent.Substring(0, indent.Length - EntireMemberRemovedLoggingPreFix.Length) + EntireTypeRemovedLoggingPreFix + memberName;
+				return indent.Substring(0, indent.Length - EntireMemberRemovedLoggingPreFix.Length) + EntireTypeRemovedLoggingPreFix + member;
 			}
 
-			return indent + memberName;
+			return indent + member;
 		}
 
 		private static ICollection<T> ToSortedList<T>(IEnumerable<T> collection)
