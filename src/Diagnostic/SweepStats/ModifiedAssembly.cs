@@ -180,8 +180,8 @@ namespace AlreTro.Diagnostic.SweepStats
         
         public void AddRemovedCustomAttributeUsage(FieldDefinition definition, CustomAttribute attribute)
         {
-            var methodStats = _factory.Get(definition);
-            AddRemovedCustomAttributeUsage(methodStats, attribute);
+            var fieldStats = _factory.Get(definition);
+            AddRemovedCustomAttributeUsage(fieldStats, attribute);
         }
 
         /// <summary>
