@@ -40,11 +40,11 @@ namespace AlreTro.EngineStripping
         /// </summary>
         public IEnumerable<EngineModule> ResolveEngineModuleReferences(UnityLinkContext context)
         {
-            foreach (var item in AssemblyReferences)
+            foreach (var reference in AssemblyReferences)
             {
-                var reference = context.EngineStripping.Resolve(item);
-                if (reference != null)
-                    yield return reference;
+                var module = context.EngineStripping.Resolve(reference);
+                if (module != null)
+                    yield return module;
             }
         }
 
