@@ -72,26 +72,26 @@ namespace AlreTro.EngineStripping
                 {
                     throw new InvalidOperationException("Failed to resolve assembly of type in scene information for : [" + typeInSceneData.managedAssemblyName + "] " + typeInSceneData.fullManagedTypeName);
                 }
-                var isfc = assembly.MainModule.GetType(typeInSceneData.fullManagedTypeName);
-                if(isfc == null && assembly.MainModule.HasExportedTypes)
+                var type = assembly.MainModule.GetType(typeInSceneData.fullManagedTypeName);
+                if(type == null && assembly.MainModule.HasExportedTypes)
                 {
                     // The type may be forwarded to another assembly, so exported types are
                     // searched and resolved when the main module lacks it.
-                    isfc = assembly.MainModule.ExportedTypes.FirstOrDefault(t => t.FullName == typeInSceneData.fullManagedTypeName)?.Resolve();
+                    type = assembly.MainModule.ExportedTypes.FirstOrDefault(t => t.FullName == typeInSceneData.fullManagedTypeName)?.Resolve();
                 }
 
                 // For now we allow skip failures of type resolution because if we fail to resolve it and the type is not managed, we may erroneously flag
                 // an exception.
-                if (isfc == null)
+                if (type == null)
                     return;
 
                 List<TypeInSceneData> list;
-                if (!_managedTypeToSceneDataTable.TryGetValue(isfc, out list))
-                    _managedTypeToSceneDataTable[isfc] = list = new List<TypeInSceneData>();
+                if (!_managedTypeToSceneDataTable.TryGetValue(type, out list))
+                    _managedTypeToSceneDataTable[type] = list = new List<TypeInSceneData>();
                 list.Add(typeInSceneData);
                 // Add throws if the same scene data object is added twice, unlike the per-type
                 // list, which accepts duplicates.
-                _managedSceneDataToTypeTable.Add(typeInSceneData, isfc);
+                _managedSceneDataToTypeTable.Add(typeInSceneData, type);
             }
 
             // Native entries that passed the checks and resolved managed entries are both kept
