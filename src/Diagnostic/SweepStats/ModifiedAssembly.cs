@@ -42,8 +42,8 @@ namespace AlreTro.Diagnostic.SweepStats
         /// Counts only types flagged as modified; every path that records a removal flags the
         /// declaring type first, so none are missed.
         /// </summary>
-        public int TotalMethodsRemoved => ModifiedTypes.Select(m => m.RemovedMethods.Count).Sum();
-        public int TotalFieldsRemoved => ModifiedTypes.Select(f => f.RemovedFields.Count).Sum();
+        public int TotalMethodsRemoved => ModifiedTypes.Select(t => t.RemovedMethods.Count).Sum();
+        public int TotalFieldsRemoved => ModifiedTypes.Select(t => t.RemovedFields.Count).Sum();
 
         /// <summary>
         /// Sum of the five attribute-usage totals below; an attribute on a removed member counts
@@ -55,9 +55,9 @@ namespace AlreTro.Diagnostic.SweepStats
             TotalCustomAttributeUsageRemovalFromMethodsCounter +
             TotalCustomAttributeUsagesOnAssemblyRemoved +
             TotalCustomAttributeUsagesOnModuleRemoved;
-        public int TotalCustomAttributeUsagesOnTypesRemoved => ModifiedTypes.Select(a => a.RemovedCustomAttributeUsages.Count).Sum();
+        public int TotalCustomAttributeUsagesOnTypesRemoved => ModifiedTypes.Select(t => t.RemovedCustomAttributeUsages.Count).Sum();
         public int TotalCustomAttributeUsageRemovalFromFieldsCounter => ModifiedTypes.Select(t => t.ModifiedFields.Sum(f => f.RemovedCustomAttributeUsages.Count)).Sum();
-        public int TotalCustomAttributeUsageRemovalFromMethodsCounter => ModifiedTypes.Select(t => t.ModifiedMethods.Sum(f => f.RemovedCustomAttributeUsages.Count)).Sum();
+        public int TotalCustomAttributeUsageRemovalFromMethodsCounter => ModifiedTypes.Select(t => t.ModifiedMethods.Sum(m => m.RemovedCustomAttributeUsages.Count)).Sum();
 
         public int TotalInterfaceImplementationRemovalCounter => ModifiedTypes.Select(t => t.RemovedInterfaceImplementations.Count).Sum();
 
