@@ -200,10 +200,10 @@ namespace AlreTro.Diagnostic.SweepStats
             }
 
             var constructorArgs = attr.ConstructorArguments.Select(
-                    args => args.Value != null
-                        ? args.Value is string
-                            ? $"\"{args.Value}\""
-                            : args.Value is TypeReference ? $"typeof({args.Value})" : args.Value.ToString()
+                    arg => arg.Value != null
+                        ? arg.Value is string
+                            ? $"\"{arg.Value}\""
+                            : arg.Value is TypeReference ? $"typeof({arg.Value})" : arg.Value.ToString()
                         : "null")
                 .AggregateWithComma();
 
