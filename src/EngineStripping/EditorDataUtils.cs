@@ -21,8 +21,7 @@ namespace AlreTro.EngineStripping
             var text = path.ReadAllText();
 
             var opt = new JsonSerializerOptions {PropertyNameCaseInsensitive = true, IncludeFields = true};
-            var d = JsonSerializer.Deserialize<EditorToLinkerData>(text, opt);
-            return d;
+            return JsonSerializer.Deserialize<EditorToLinkerData>(text, opt);
         }
 
         public static string AssemblyNameOnly(this EditorToLinkerData.TypeInSceneData data)
