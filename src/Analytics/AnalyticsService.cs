@@ -440,8 +440,7 @@ namespace AlreTro.Analytics
 			{
 				if (intValue == 0)
 					continue;
-				int selFlag = instanceValue & intValue;
-				if (selFlag != 0)
+				if ((instanceValue & intValue) != 0)
 					allEnables.Add(Enum.GetName(enumType, intValue));
 			}
 
