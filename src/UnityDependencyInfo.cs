@@ -10,7 +10,7 @@ namespace AlreTro {
         /// <summary>
         /// Placeholder reason with kind zero and no payload.
         /// </summary>
-        public static readonly DependencyInfo Todo = new DependencyInfo(0, null);
+        public static readonly DependencyInfo Todo = new DependencyInfo(DependencyKind.Unspecified, null);
 
         /// <summary>
         /// Kind -1 marks the dependency as engine-specific so the real reason is read from the
