@@ -18,10 +18,10 @@ namespace AlreTro.Modification
 			// before any widening.
 			switch (ins1.Operand)
 			{
-				case sbyte val:
+				case sbyte first:
 				{
-					if (ins2.Operand is sbyte val2)
-						return val > val2;
+					if (ins2.Operand is sbyte second)
+						return first > second;
 
 					break;
 				}
@@ -29,17 +29,17 @@ namespace AlreTro.Modification
 
 			// Each pairing widens as needed, so an int and a long compare by value, e.g. 5 against
 			// 5L is equal.
-			if (ins1.TryGetOperandAsInt(out var val3) && ins2.TryGetOperandAsInt(out var val4))
-				return val3 > val4;
+			if (ins1.TryGetOperandAsInt(out var firstInt) && ins2.TryGetOperandAsInt(out var secondInt))
+				return firstInt > secondInt;
 
-			if (ins1.TryGetOperandAsLong(out var val5) && ins2.TryGetOperandAsLong(out var val6))
-				return val5 > val6;
+			if (ins1.TryGetOperandAsLong(out var firstLong) && ins2.TryGetOperandAsLong(out var secondLong))
+				return firstLong > secondLong;
 
-			if (ins1.TryGetOperandAsInt(out var val7) && ins2.TryGetOperandAsLong(out var val8))
-				return val7 > val8;
+			if (ins1.TryGetOperandAsInt(out var intFirst) && ins2.TryGetOperandAsLong(out var longSecond))
+				return intFirst > longSecond;
 
-			if (ins1.TryGetOperandAsLong(out var val9) && ins2.TryGetOperandAsInt(out var val10))
-				return val9 > val10;
+			if (ins1.TryGetOperandAsLong(out var longFirst) && ins2.TryGetOperandAsInt(out var intSecond))
+				return longFirst > intSecond;
 
 			// Reached when an operand is neither integral nor convertible, e.g. a float or double
 			// constant.
@@ -63,10 +63,10 @@ namespace AlreTro.Modification
 
 			switch (ins1.Operand)
 			{
-				case sbyte val:
+				case sbyte first:
 				{
-					if (ins2.Operand is sbyte val2)
-						return (uint)val > (uint)val2;
+					if (ins2.Operand is sbyte second)
+						return (uint)first > (uint)second;
 
 					break;
 				}
@@ -74,17 +74,17 @@ namespace AlreTro.Modification
 
 			// Unsigned pairs reinterpret the bits, so -1 read as uint is 4294967295 and ranks
 			// above 1.
-			if (ins1.TryGetOperandAsUInt(out var val3) && ins2.TryGetOperandAsUInt(out var val4))
-				return val3 > val4;
+			if (ins1.TryGetOperandAsUInt(out var firstUInt) && ins2.TryGetOperandAsUInt(out var secondUInt))
+				return firstUInt > secondUInt;
 
-			if (ins1.TryGetOperandAsULong(out var val5) && ins2.TryGetOperandAsULong(out var val6))
-				return val5 > val6;
+			if (ins1.TryGetOperandAsULong(out var firstULong) && ins2.TryGetOperandAsULong(out var secondULong))
+				return firstULong > secondULong;
 
-			if (ins1.TryGetOperandAsUInt(out var val7) && ins2.TryGetOperandAsULong(out var val8))
-				return val7 > val8;
+			if (ins1.TryGetOperandAsUInt(out var uintFirst) && ins2.TryGetOperandAsULong(out var ulongSecond))
+				return uintFirst > ulongSecond;
 
-			if (ins1.TryGetOperandAsULong(out var val9) && ins2.TryGetOperandAsUInt(out var val10))
-				return val9 > val10;
+			if (ins1.TryGetOperandAsULong(out var ulongFirst) && ins2.TryGetOperandAsUInt(out var uintSecond))
+				return ulongFirst > uintSecond;
 
 			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
 		}
@@ -101,26 +101,26 @@ namespace AlreTro.Modification
 
 			switch (ins1.Operand)
 			{
-				case sbyte val:
+				case sbyte first:
 				{
-					if (ins2.Operand is sbyte val2)
-						return val == val2;
+					if (ins2.Operand is sbyte second)
+						return first == second;
 
 					break;
 				}
 			}
 
-			if (ins1.TryGetOperandAsInt(out var val3) && ins2.TryGetOperandAsInt(out var val4))
-				return val3 == val4;
+			if (ins1.TryGetOperandAsInt(out var firstInt) && ins2.TryGetOperandAsInt(out var secondInt))
+				return firstInt == secondInt;
 
-			if (ins1.TryGetOperandAsLong(out var val5) && ins2.TryGetOperandAsLong(out var val6))
-				return val5 == val6;
+			if (ins1.TryGetOperandAsLong(out var firstLong) && ins2.TryGetOperandAsLong(out var secondLong))
+				return firstLong == secondLong;
 
-			if (ins1.TryGetOperandAsInt(out var val7) && ins2.TryGetOperandAsLong(out var val8))
-				return val7 == val8;
+			if (ins1.TryGetOperandAsInt(out var intFirst) && ins2.TryGetOperandAsLong(out var longSecond))
+				return intFirst == longSecond;
 
-			if (ins1.TryGetOperandAsLong(out var val9) && ins2.TryGetOperandAsInt(out var val10))
-				return val9 == val10;
+			if (ins1.TryGetOperandAsLong(out var longFirst) && ins2.TryGetOperandAsInt(out var intSecond))
+				return longFirst == intSecond;
 
 			throw new NotImplementedException($"Unhandled comparison between : {ins1} to {ins2}");
 		}
