@@ -906,14 +906,14 @@ namespace AlreTro.Modification.Extensions
                 case (Code.Ldarga_S):
                 case (Code.Ldarga):
                 {
-                    var parameter = ((ParameterDefinition)ins.Operand!).Index;
-                    return body.Method.HasThis ? parameter + 1 : parameter;
+                    var parameterIndex = ((ParameterDefinition)ins.Operand!).Index;
+                    return body.Method.HasThis ? parameterIndex + 1 : parameterIndex;
                 }
                 case Code.Starg:
                 case Code.Starg_S:
                 {
-                    var parameter = ((ParameterDefinition)ins.Operand!).Index;
-                    return body.Method.HasThis ? parameter + 1 : parameter;
+                    var parameterIndex = ((ParameterDefinition)ins.Operand!).Index;
+                    return body.Method.HasThis ? parameterIndex + 1 : parameterIndex;
                 }
             }
 
@@ -926,18 +926,18 @@ namespace AlreTro.Modification.Extensions
         /// </summary>
         public static IEnumerable<Instruction> TargetedBy(this Instruction ins)
         {
-            Instruction? tmp = ins.BeginningOfBody();
-            while (tmp != null)
+            Instruction? current = ins.BeginningOfBody();
+            while (current != null)
             {
-                if (tmp != ins)
+                if (current != ins)
                 {
-                    if (tmp.IsBranch() && tmp.Operand == ins)
+                    if (current.IsBranch() && current.Operand == ins)
                     {
-                        yield return tmp;
+                        yield return current;
                     }
                 }
 
-                tmp = tmp.Next;
+                current = current.Next;
             }
         }
 
@@ -946,18 +946,18 @@ namespace AlreTro.Modification.Extensions
         /// </summary>
         public static bool Targeted(this Instruction ins)
         {
-            Instruction? tmp = ins.BeginningOfBody();
-            while (tmp != null)
+            Instruction? current = ins.BeginningOfBody();
+            while (current != null)
             {
-                if (tmp != ins)
+                if (current != ins)
                 {
-                    if (tmp.IsBranch() && tmp.Operand == ins)
+                    if (current.IsBranch() && current.Operand == ins)
                     {
                         return true;
                     }
                 }
 
-                tmp = tmp.Next;
+                current = current.Next;
             }
 
             return false;
@@ -1195,10 +1195,10 @@ namespace AlreTro.Modification.Extensions
                     // The handlers hit by this leave are walked before the leave's target. Each
                     // one is wrapped in a HandlerFollower, so the walk stays inside that handler
                     // until it leaves it.
-                    var blocks = tryBlocks.HandlersImpactedByLeave(current);
+                    var handlers = tryBlocks.HandlersImpactedByLeave(current);
 
                     // if the leave instruction lives within any other try blocks...follow their finally/catch clauses
-                    foreach (var handler in blocks)
+                    foreach (var handler in handlers)
                     {
                         // A handler whose first instruction is already marked was walked from an
                         // earlier leave and is not walked again.
