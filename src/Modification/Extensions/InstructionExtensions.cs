@@ -192,8 +192,7 @@ namespace AlreTro.Modification.Extensions
                     continue;
                 }
 
-                var operand = ins.Operand;
-                if (operand is Instruction[] operandAsInsArray)
+                if (ins.Operand is Instruction[] operandAsInsArray)
                 {
                     for (var index = 0; index < operandAsInsArray.Length; index++)
                     {
