@@ -22,8 +22,8 @@ namespace AlreTro.Modification.Extensions
 				yield break;
 			yield return type.DeclaringType;
             
-			foreach(var subtype in type.DeclaringType.ParentTypes())
-				yield return subtype;
+			foreach(var parentType in type.DeclaringType.ParentTypes())
+				yield return parentType;
 		}
 	}
 }
