@@ -185,9 +185,9 @@ namespace AlreTro.Modification.Stack
         /// The collector starts at the instruction that consumes the values, and the walk then
         /// moves back to find the instructions producing them.
         /// </summary>
-        public void BeginCollector(CollectorType handler, int count)
+        public void BeginCollector(CollectorType collectorType, int count)
         {
-            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count,handler));
+            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count,collectorType));
             Needle.Advance();
         }
         
@@ -232,10 +232,10 @@ namespace AlreTro.Modification.Stack
         {
             if(collector.Items.Count != 1)
                 throw new AbortedEditException("Something went wrong, expected only 1 item for dup");
-            var ins = Factory.CreateDup(collector.Start, collector.Items.Peek());
+            var dup = Factory.CreateDup(collector.Start, collector.Items.Peek());
             // Moves back onto the dup instruction itself so that advancing continues before it.
-            Needle.SetCurrent(ins.Item);
-            return CompleteCollector(ins, true);
+            Needle.SetCurrent(dup.Item);
+            return CompleteCollector(dup, true);
         }
        
         /// <summary>
