@@ -266,15 +266,13 @@ namespace AlreTro.Modification.Stack
         {
             // Resumes from the first instruction of the value that was duplicated, so the walk
             // goes on before the whole original expression.
-            var ins = stackItem.Details.Original.AllInstructions.First();
-            Needle.SetCurrent(ins);
+            Needle.SetCurrent(stackItem.Details.Original.AllInstructions.First());
             return CompleteCollector(stackItem, true);
         }
 
         private bool CompleteSkipCollectorWhenFirstLoadOfFirstLoadIsADup(DupStackItem stackItem)
         {
-            var ins = stackItem.Item.Next;
-            Needle.SetCurrent(ins);
+            Needle.SetCurrent(stackItem.Item.Next);
             CompleteCollector(stackItem, false);
 
             // When no collector remains, step once more so the needle does not stay on the
