@@ -159,9 +159,9 @@ namespace AlreTro.Modification.Stack
             return CompleteAndRecord(Factory.CreateConcrete(Needle.Current));
         }
 
-        public bool CompleteException(ExceptionHandler matchingHandlerStart)
+        public bool CompleteException(ExceptionHandler matchingHandler)
         {
-            return CompleteAndRecord(Factory.CreateException(matchingHandlerStart));
+            return CompleteAndRecord(Factory.CreateException(matchingHandler));
         }
 
         public bool CompleteCurrentCollector() 

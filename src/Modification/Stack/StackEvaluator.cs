@@ -176,12 +176,12 @@ namespace AlreTro.Modification.Stack
 
 				collectionStack.ProcessMeta();
 
-				ExceptionHandler matchingHandlerStart;
+				ExceptionHandler matchingHandler;
 				// The instruction just before a catch handler or filter end is where the runtime
 				// pushes the exception object, so that object becomes the operand.
-				if (NeedExceptionStackItem(needle, out matchingHandlerStart))
+				if (NeedExceptionStackItem(needle, out matchingHandler))
 				{
-					if (collectionStack.CompleteException(matchingHandlerStart))
+					if (collectionStack.CompleteException(matchingHandler))
 						continue;
 
 					return true;
@@ -252,11 +252,11 @@ namespace AlreTro.Modification.Stack
 			}
 		}
 
-		bool NeedExceptionStackItem(CollectionNeedle needle, out ExceptionHandler matchingHandlerStart)
+		bool NeedExceptionStackItem(CollectionNeedle needle, out ExceptionHandler matchingHandler)
 		{
 			if (needle.Current.Next != null && _inspector.Body.HasExceptionHandlers)
 			{
-				matchingHandlerStart = _inspector.Body.ExceptionHandlers.FirstOrDefault(h =>
+				matchingHandler = _inspector.Body.ExceptionHandlers.FirstOrDefault(h =>
 				{
 					switch (h.HandlerType)
 					{
@@ -271,11 +271,11 @@ namespace AlreTro.Modification.Stack
 							throw new ArgumentException($"Unhandled value {h.HandlerType}");
 					}
 				});
-				if (matchingHandlerStart != null)
+				if (matchingHandler != null)
 					return true;
 			}
 
-			matchingHandlerStart = null;
+			matchingHandler = null;
 			return false;
 		}
 

@@ -38,9 +38,9 @@ namespace AlreTro.Modification.Stack
 			return new DupStackItem(_inspector, result, duppedItem);
 		}
 
-		public StackItem CreateException(ExceptionHandler matchingHandlerStart)
+		public StackItem CreateException(ExceptionHandler matchingHandler)
 		{
-			return new ExceptionStackItem(_inspector, matchingHandlerStart);
+			return new ExceptionStackItem(_inspector, matchingHandler);
 		}
 
 		/// <summary>
