@@ -80,11 +80,11 @@ namespace AlreTro.Modification.Stack
 						// item, recursing when it carries its own inspections.
 						if (_underlying.Item.IsLoadLength() || _underlying.Item.IsLoadObj())
 						{
-							var length = _underlying.Loads[0];
-							if (length is DetailedStackItem)
-								return ((DetailedStackItem) length).Inspections.BestKnownStackItem;
+							var consumedItem = _underlying.Loads[0];
+							if (consumedItem is DetailedStackItem)
+								return ((DetailedStackItem) consumedItem).Inspections.BestKnownStackItem;
 
-							return length;
+							return consumedItem;
 						}
 
 						// For a local load, the value written by the nearest earlier store in the
