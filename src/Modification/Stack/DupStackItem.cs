@@ -45,9 +45,9 @@ namespace AlreTro.Modification.Stack
                 get
                 {
                     var original = _duplicated;
-                    while (original is DupStackItem hasOriginal)
+                    while (original is DupStackItem dup)
                     {
-                        original = hasOriginal.Details.Duplicated;
+                        original = dup.Details.Duplicated;
                     }
 
                     return original;
