@@ -40,8 +40,8 @@ namespace AlreTro.Modification.Stack
         /// </summary>
         public void Advance()
         {
-            var isAllowedToBeActedOn = _shifted ?? _current;
-            SetCurrent(isAllowedToBeActedOn.Previous);
+            var stepFrom = _shifted ?? _current;
+            SetCurrent(stepFrom.Previous);
         } 
 
         /// <summary>
