@@ -127,13 +127,13 @@ namespace AlreTro.Modification.Stack
 			return null;
 		}
 		
-		private static TypeReference GetPushTypeForMethod(Instruction instruction, MethodReference sourceOfThisMethod)
+		private static TypeReference GetPushTypeForMethod(Instruction instruction, MethodReference method)
 		{
 			if (instruction.OpCode.Code == Code.Newobj)
-				return sourceOfThisMethod.DeclaringType;
+				return method.DeclaringType;
 
 			if (instruction.IsCallOrCallVirt())
-				return sourceOfThisMethod.ReturnType;
+				return method.ReturnType;
 
 			return null;
 		}
