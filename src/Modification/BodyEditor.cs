@@ -148,7 +148,7 @@ namespace AlreTro.Modification
                 return PassResult.NoneAvailable;
 
             IModificationAction failed = null;
-            BaseAppliedAction aa = null;
+            BaseAppliedAction appliedAction = null;
 
             // Actions are captured only for reports, otherwise null entries are stored in the
             // applied list.
@@ -163,13 +163,13 @@ namespace AlreTro.Modification
                     // Tracks the current action so an abort can report which one failed.
                     failed = modification;
                     if (collectStats)
-                        aa = modification.CaptureAction();
+                        appliedAction = modification.CaptureAction();
 
                     modification.Apply(_body.Method);
 
-                    // aa still holds the previous capture when stats are off, but stays null
+                    // appliedAction still holds the previous capture when stats are off, but stays null
                     // throughout in that case.
-                    appliedActions.Add(aa);
+                    appliedActions.Add(appliedAction);
                     appliedAnyChanges = true;
                 }
 
@@ -192,7 +192,7 @@ namespace AlreTro.Modification
             catch (AbortedEditException e)
             {
                 if (collectStats)
-                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failed, _associatedFeature, aa, e));
+                    _context.ModificationTracker.RecordAborted(new AbortedAction(_body, failed, _associatedFeature, appliedAction, e));
                 throw;
             }
         }
@@ -214,11 +214,11 @@ namespace AlreTro.Modification
 
                 if (instruction.IsSwitch())
                 {
-                    foreach (Instruction sw in (Instruction[])instruction.Operand)
+                    foreach (Instruction target in (Instruction[])instruction.Operand)
                     {
                         // An instruction with no neighbours is taken as removed from the body.
-                        if (sw.Next == null && sw.Previous == null)
-                            throw new BadEditException($"Switch instruction `{instruction}` is still targeting an instrucion that was removed `{sw}` after editing {_body.Method}");
+                        if (target.Next == null && target.Previous == null)
+                            throw new BadEditException($"Switch instruction `{instruction}` is still targeting an instrucion that was removed `{target}` after editing {_body.Method}");
                     }
                 }
             }
