@@ -74,8 +74,8 @@ namespace AlreTro.Modification
 		/// Uses the same key mapping as the scan, so a store instruction gets the other writes of
 		/// its own variable or field.
 		/// </summary>
-		public List<Instruction> WritesFor(Instruction ins) => GetTableListValue(KeyForLoad(ins), Writes);
-		public List<Instruction> ReadsFor(Instruction ins) => GetTableListValue(KeyForLoad(ins), Reads);
+		public List<Instruction> WritesFor(Instruction ins) => GetTableListValue(KeyForLoadOrStore(ins), Writes);
+		public List<Instruction> ReadsFor(Instruction ins) => GetTableListValue(KeyForLoadOrStore(ins), Reads);
 
 		private List<TValue> GetTableListValue<TKey, TValue>(TKey key, Dictionary<TKey, List<TValue>> table)
 		{
@@ -121,7 +121,7 @@ namespace AlreTro.Modification
 
 		private void PopulateReadsAndWrites(Instruction ins)
 		{
-			object key = KeyForLoad(ins);
+			object key = KeyForLoadOrStore(ins);
 			// Load and store are checked separately, so an instruction that counts as both goes
 			// into both tables.
 			if (key != null && ins.IsLoad())
@@ -142,9 +142,9 @@ namespace AlreTro.Modification
 		}
 
 		/// <summary>
-		/// Despite the name this also maps stores, so reads and writes of one variable share a key.
+		/// Maps stores as well as loads, so reads and writes of one variable share a key.
 		/// </summary>
-		private object KeyForLoad(Instruction ins)
+		private object KeyForLoadOrStore(Instruction ins)
 		{
 			switch (ins.OpCode.Code)
 			{
