@@ -102,16 +102,16 @@ namespace AlreTro.Modification.Stats
 
             int total = 0;
             
-            foreach (var methodEdits in _methodsEdited.Values)
+            foreach (var assemblyEdits in _methodsEdited.Values)
             {
-                foreach (var items in methodEdits.Values)
+                foreach (var methodEdits in assemblyEdits.Values)
                 {
                     // Every edit list holds at least one entry because lists are created only when
                     // adding, so First is safe. Methods the linker did not mark are skipped by
                     // default.
-                    if (linkedMethodsOnly && !_context.Annotations.IsMarked(items.First().Method))
+                    if (linkedMethodsOnly && !_context.Annotations.IsMarked(methodEdits.First().Method))
                         continue;
-                    total += items.Sum(item => item.Net);
+                    total += methodEdits.Sum(item => item.Net);
                 }
             }
             
