@@ -93,9 +93,9 @@ namespace AlreTro.Modification.Stats
 
 
         /// <summary>
-        /// Despite the name, this sums Net values, so removals yield a negative total.
+        /// Sums Net values, so removals yield a negative total.
         /// </summary>
-        public int CalculateNetInstructionsRemoved(bool linkedMethodsOnly = true)
+        public int CalculateNetInstructionChange(bool linkedMethodsOnly = true)
         {
             if (!_context.EnableReport)
                 throw new System.NotSupportedException($"This method is only supported when {OptionsFormatter.NameFor<LinkerOptions>(nameof(LinkerOptions.EnableReport))} is used");

@@ -85,7 +85,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             using (var writer = new StreamWriter(path))
             {
                 writer.WriteLine($"Modified methods = {TrackedMethods().Count(tracker.WasModified)}");
-                writer.WriteLine($"Net instruction change in kept methods = {tracker.CalculateNetInstructionsRemoved()}");
+                writer.WriteLine($"Net instruction change in kept methods = {tracker.CalculateNetInstructionChange()}");
                 writer.WriteLine($"Reflection usages handled = {usages.Count(u => u.WasHandled)}, unhandled = {usages.Count(u => !u.WasHandled)}");
                 writer.WriteLine($"Removed types = {swept.Sum(a => a.TypeRemovals.Count)}, methods = {swept.Sum(a => a.TotalMethodsRemoved)}, fields = {swept.Sum(a => a.TotalFieldsRemoved)}");
                 if (Context.DependenciesFile != null)
