@@ -12,14 +12,14 @@ namespace AlreTro.Modification.Actions
     /// </summary>
     internal static class ReduceRange
     {
-        private class ReduceRange1 : IModificationAction
+        private class ReduceRangeToReplacement : IModificationAction
         {
             private readonly InstructionRange _range;
             private readonly ReplacementInstruction _replacement;
 
             public string Name => "Reduce Range";
 
-            public ReduceRange1(
+            public ReduceRangeToReplacement(
                 InstructionRange range,
                 ReplacementInstruction replacement)
             {
@@ -63,14 +63,14 @@ namespace AlreTro.Modification.Actions
             }
         }
 
-        private class ReduceRange2 : IModificationAction
+        private class ReduceRangeToInstruction : IModificationAction
         {
             private readonly InstructionRange _range;
             private readonly Instruction _replacement;
 
             public string Name => "Reduce Range";
 
-            public ReduceRange2(
+            public ReduceRangeToInstruction(
                 InstructionRange range,
                 Instruction replacement)
             {
@@ -97,17 +97,17 @@ namespace AlreTro.Modification.Actions
         public static IModificationAction Create(InstructionRange range, OpCode replacementOpCode,
             object replacementOperand = null)
         {
-            return new ReduceRange1(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
+            return new ReduceRangeToReplacement(range, new ReplacementInstruction(replacementOpCode, replacementOperand));
         }
 
         public static IModificationAction Create(InstructionRange range, ReplacementInstruction replacement)
         {
-            return new ReduceRange1(range, replacement);
+            return new ReduceRangeToReplacement(range, replacement);
         }
 
         public static IModificationAction Create(InstructionRange range, Instruction replacement)
         {
-            return new ReduceRange2(range, replacement);
+            return new ReduceRangeToInstruction(range, replacement);
         }
     }
 }
