@@ -21,13 +21,13 @@ namespace AlreTro.Modification
 		public static void EditMethod(UnityLinkContext context, MethodDefinition method, string feature,Action<MethodModificationContext,BodyEditor> queueEdits)
 		{
 
-			var lowLevelMethodModificationContext = new MethodModificationContext(context, method, new ModificationAnnotations(context),feature);
+			var methodContext = new MethodModificationContext(context, method, new ModificationAnnotations(context),feature);
 
-			using var methodContext = lowLevelMethodModificationContext.Edit();
+			using var editor = methodContext.Edit();
 
-			queueEdits(lowLevelMethodModificationContext, methodContext);
+			queueEdits(methodContext, editor);
 
-			methodContext.Apply();
+			editor.Apply();
 		}
 	}
 }
