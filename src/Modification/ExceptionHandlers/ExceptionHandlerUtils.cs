@@ -53,14 +53,14 @@ namespace AlreTro.Modification.ExceptionHandlers
 		/// </summary>
 		static InstructionRange DetermineEntireRange(BetterExceptionHandler[] handlers)
 		{
-			var firstTryRange = handlers.First();
+			var firstHandler = handlers.First();
 			var lastHandlerRange = handlers.Last().Range;
 			var newEnd = lastHandlerRange.End;
 			if (newEnd == null)
             {
 				throw new ArgumentNullException();
             }
-			return new InstructionRange(firstTryRange.TryRange.Start, newEnd);
+			return new InstructionRange(firstHandler.TryRange.Start, newEnd);
 		}
 
 		public static BetterExceptionHandler[] CreateBetterHandlers(Collection<ExceptionHandler> handlers)
