@@ -159,9 +159,9 @@ namespace AlreTro.Modification.Stack
             return CompleteAndRecord(Factory.CreateConcrete(Needle.Current));
         }
 
-        public bool CompleteException(ExceptionHandler matchingHandlerStart)
+        public bool CompleteException(ExceptionHandler matchingHandler)
         {
-            return CompleteAndRecord(Factory.CreateException(matchingHandlerStart));
+            return CompleteAndRecord(Factory.CreateException(matchingHandler));
         }
 
         public bool CompleteCurrentCollector() 
@@ -185,9 +185,9 @@ namespace AlreTro.Modification.Stack
         /// The collector starts at the instruction that consumes the values, and the walk then
         /// moves back to find the instructions producing them.
         /// </summary>
-        public void BeginCollector(CollectorType handler, int count)
+        public void BeginCollector(CollectorType collectorType, int count)
         {
-            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count,handler));
+            _collectorStack.Push(new CollectionStackCollector(Needle.Current, count,collectorType));
             Needle.Advance();
         }
         
@@ -232,10 +232,10 @@ namespace AlreTro.Modification.Stack
         {
             if(collector.Items.Count != 1)
                 throw new AbortedEditException("Something went wrong, expected only 1 item for dup");
-            var ins = Factory.CreateDup(collector.Start, collector.Items.Peek());
+            var dup = Factory.CreateDup(collector.Start, collector.Items.Peek());
             // Moves back onto the dup instruction itself so that advancing continues before it.
-            Needle.SetCurrent(ins.Item);
-            return CompleteCollector(ins, true);
+            Needle.SetCurrent(dup.Item);
+            return CompleteCollector(dup, true);
         }
        
         /// <summary>
@@ -266,15 +266,13 @@ namespace AlreTro.Modification.Stack
         {
             // Resumes from the first instruction of the value that was duplicated, so the walk
             // goes on before the whole original expression.
-            var ins = stackItem.Details.Original.AllInstructions.First();
-            Needle.SetCurrent(ins);
+            Needle.SetCurrent(stackItem.Details.Original.AllInstructions.First());
             return CompleteCollector(stackItem, true);
         }
 
         private bool CompleteSkipCollectorWhenFirstLoadOfFirstLoadIsADup(DupStackItem stackItem)
         {
-            var ins = stackItem.Item.Next;
-            Needle.SetCurrent(ins);
+            Needle.SetCurrent(stackItem.Item.Next);
             CompleteCollector(stackItem, false);
 
             // When no collector remains, step once more so the needle does not stay on the

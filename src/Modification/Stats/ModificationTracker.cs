@@ -93,25 +93,25 @@ namespace AlreTro.Modification.Stats
 
 
         /// <summary>
-        /// Despite the name, this sums Net values, so removals yield a negative total.
+        /// Sums Net values, so removals yield a negative total.
         /// </summary>
-        public int CalculateNetInstructionsRemoved(bool linkedMethodsOnly = true)
+        public int CalculateNetInstructionChange(bool linkedMethodsOnly = true)
         {
             if (!_context.EnableReport)
                 throw new System.NotSupportedException($"This method is only supported when {OptionsFormatter.NameFor<LinkerOptions>(nameof(LinkerOptions.EnableReport))} is used");
 
             int total = 0;
             
-            foreach (var methodEdits in _methodsEdited.Values)
+            foreach (var assemblyEdits in _methodsEdited.Values)
             {
-                foreach (var items in methodEdits.Values)
+                foreach (var methodEdits in assemblyEdits.Values)
                 {
                     // Every edit list holds at least one entry because lists are created only when
                     // adding, so First is safe. Methods the linker did not mark are skipped by
                     // default.
-                    if (linkedMethodsOnly && !_context.Annotations.IsMarked(items.First().Method))
+                    if (linkedMethodsOnly && !_context.Annotations.IsMarked(methodEdits.First().Method))
                         continue;
-                    total += items.Sum(item => item.Net);
+                    total += methodEdits.Sum(item => item.Net);
                 }
             }
             
