@@ -97,7 +97,7 @@ namespace AlreTro.Steps
                 throw new System.InvalidOperationException("Unable to resolve System.Exception in " + assembly.Name.Name);
 
             //Sadly we cannot use one of the cached types in context, context only has one argument constructor, we need the string argument one
-            var ctorDef = (MethodDefinition)exceptionType.Methods.First(m => m.Name == ".ctor" && m.Parameters.Count == 1);
+            var ctorDef = exceptionType.Methods.First(m => m.Name == ".ctor" && m.Parameters.Count == 1);
 
             // Inside the core library itself the definition can be used directly without
             // importing.
