@@ -71,8 +71,7 @@ namespace AlreTro.Steps
             {
                 foreach (NPath assemblyPath in _unityRootAssemblyPaths)
                 {
-                    AssemblyDefinition a = ResolvePath(assemblyPath);
-                    yield return a;
+                    yield return ResolvePath(assemblyPath);
                 }
             }
         }
