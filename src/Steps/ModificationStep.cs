@@ -282,14 +282,14 @@ namespace AlreTro.Steps
             }
         }
 
-        private void EnqueueDependencies(MethodModificationContext completed)
+        private void EnqueueDependencies(MethodModificationContext method)
         {
             // A wait with an empty dependency set enqueues nothing, so the method drops out of
             // processing without being completed.
-            if (_waitingOnDependenciesTable.TryGetValue(completed.Method, out var dependencies) &&
+            if (_waitingOnDependenciesTable.TryGetValue(method.Method, out var dependencies) &&
                 dependencies.Count > 0)
             {
-                Enqueue(completed);
+                Enqueue(method);
                 // The waiting method goes to the back and its unfinished dependencies to the
                 // front, so they run before it is retried. Completed or recursive dependencies are
                 // left out.
