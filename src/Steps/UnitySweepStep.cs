@@ -276,8 +276,8 @@ namespace AlreTro.Steps
             // Every placeholder is a public abstract virtual new-slot method; without
             // stubParameters it returns void and takes no parameters, so it carries no types from
             // the original signature.
-            var stripedAttributes = MethodAttributes.Public | MethodAttributes.NewSlot | MethodAttributes.HideBySig | MethodAttributes.Abstract | MethodAttributes.Virtual;
-            var strippedMethod = new MethodDefinition(strippedMethodName, stripedAttributes, type.Module.TypeSystem.Void);
+            var strippedAttributes = MethodAttributes.Public | MethodAttributes.NewSlot | MethodAttributes.HideBySig | MethodAttributes.Abstract | MethodAttributes.Virtual;
+            var strippedMethod = new MethodDefinition(strippedMethodName, strippedAttributes, type.Module.TypeSystem.Void);
 
             if (stubParameters)
             {
