@@ -11,7 +11,7 @@ namespace AlreTro.Steps.Diagnostic
 
         protected override void Process()
         {
-            var snapshotBofore = Context.SnapshotRunInputDirectory;
+            var snapshotBefore = Context.SnapshotRunInputDirectory;
             var snapshotAfter = Context.SnapshotRunOutputDirectory;
             var peVerifyAvailable = PeVerifier.Available();
             var ilDumpAvailable = ILDumper.Available();
@@ -25,7 +25,7 @@ namespace AlreTro.Steps.Diagnostic
 
                 // The same file name is handled in the input and the output snapshot so the two
                 // results can be compared.
-                ProcessAssemblyInDirectory(fileName, snapshotBofore, peVerifyAvailable, ilDumpAvailable);
+                ProcessAssemblyInDirectory(fileName, snapshotBefore, peVerifyAvailable, ilDumpAvailable);
                 ProcessAssemblyInDirectory(fileName, snapshotAfter, peVerifyAvailable, ilDumpAvailable);
             }
 
