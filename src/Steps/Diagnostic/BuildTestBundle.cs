@@ -32,7 +32,7 @@ namespace AlreTro.Steps.Diagnostic
 
             // The dotnet profile wins when set; otherwise the platform's AOT profile decides which
             // core assemblies already ship.
-            ProfileBase profile = Context.DotnetProfile ?? (ProfileBase)Context.Platform.UnityAotProfile;
+            ProfileBase profile = Context.DotnetProfile ?? Context.Platform.UnityAotProfile;
             foreach (var assembly in Context.GetAssemblies())
             {
                 // Core assemblies found in the profile's search directories are skipped, since
