@@ -23,8 +23,8 @@ namespace AlreTro.Steps.Marking
         void PreserveIntPtrFieldsInType(TypeDefinition type)
         {
             PreserveAllIntPtrFields(type);
-            foreach (var nestedTypes in type.NestedTypes)
-                PreserveIntPtrFieldsInType(nestedTypes);
+            foreach (var nestedType in type.NestedTypes)
+                PreserveIntPtrFieldsInType(nestedType);
         }
 
         void PreserveAllIntPtrFields(TypeDefinition type)
