@@ -109,7 +109,7 @@ namespace AlreTro.Steps.Marking
 
             MarkRequirementsForInstantiatedTypes(type);
 
-            foreach (var field in type.Fields.Where(IsFieldSerialized2))
+            foreach (var field in type.Fields.Where(IsFieldSerialized))
             {
                 MarkField(field, UnityDependencyInfo.Todo);
             }
@@ -120,7 +120,7 @@ namespace AlreTro.Steps.Marking
         /// carries SerializeField or SerializeReference, so a private field needs one of those
         /// attributes.
         /// </summary>
-        private static bool IsFieldSerialized2(FieldDefinition field)
+        private static bool IsFieldSerialized(FieldDefinition field)
         {
             if (field.IsStatic)
                 return false;
