@@ -56,10 +56,10 @@ namespace AlreTro.Steps.Marking
 
             foreach (var @interface in type.Interfaces)
             {
-                var tr = @interface.InterfaceType;
+                var interfaceType = @interface.InterfaceType;
                 // Only interfaces from these two namespaces count, so a same-named interface
                 // elsewhere is ignored.
-                if (tr.Namespace != "UnityEngine" && tr.Namespace != "UnityEngine.Experimental")
+                if (interfaceType.Namespace != "UnityEngine" && interfaceType.Namespace != "UnityEngine.Experimental")
                     continue;
 
                 var name = @interface.InterfaceType.Name;
