@@ -132,9 +132,9 @@ namespace AlreTro.Steps.Marking
             // requirements; later bodies are skipped because the work is already done.
             if (body.Instructions.Any(ins => ins.OpCode.Code == Code.Ldstr))
             {
-                var str = body.Method.Module.TypeSystem.String.Resolve();
-                MarkType(str, UnityDependencyInfo.Todo, str);
-                MarkRequirementsForInstantiatedTypes(str.Resolve());
+                var stringType = body.Method.Module.TypeSystem.String.Resolve();
+                MarkType(stringType, UnityDependencyInfo.Todo, stringType);
+                MarkRequirementsForInstantiatedTypes(stringType.Resolve());
                 _foundLdstr = true;
             }
         }
