@@ -63,11 +63,11 @@ namespace AlreTro.Steps.Marking
             if (mscorlib == null)
                 return;
 
-            var bt = mscorlib.MainModule.GetType("System.Runtime.Versioning.BinaryCompatibility");
-            if (bt == null)
+            var binaryCompatibilityType = mscorlib.MainModule.GetType("System.Runtime.Versioning.BinaryCompatibility");
+            if (binaryCompatibilityType == null)
                 return;
 
-            var property = bt.Properties.SingleOrDefault(p => p.Name == "TargetsAtLeast_Desktop_V4_5_2");
+            var property = binaryCompatibilityType.Properties.SingleOrDefault(p => p.Name == "TargetsAtLeast_Desktop_V4_5_2");
             if (property == null)
                 return;
 
