@@ -155,9 +155,7 @@ namespace AlreTro.Steps.Marking
             foreach (var impl in implementers)
             {
                 MarkType(impl.Implementor, UnityDependencyKind.RequireImplementorsAttribute.ToInfo(), impl.Implementor);
-                // The implementor is cast to TypeDefinition, so a recorded implementor that is not
-                // a definition would throw here.
-                MarkInterfaceImplementation(impl.InterfaceImplementation, (TypeDefinition)impl.Implementor);
+                MarkInterfaceImplementation(impl.InterfaceImplementation, impl.Implementor);
             }
         }
 
