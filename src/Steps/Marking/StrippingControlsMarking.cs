@@ -139,9 +139,9 @@ namespace AlreTro.Steps.Marking
                 return;
             }
 
-            foreach (var d in derived)
+            foreach (var derivedType in derived)
             {
-                MarkType(d, UnityDependencyKind.RequireDerivedAttribute.ToInfo(), d);
+                MarkType(derivedType, UnityDependencyKind.RequireDerivedAttribute.ToInfo(), derivedType);
             }
         }
 
@@ -163,8 +163,7 @@ namespace AlreTro.Steps.Marking
         {
             foreach (var attr in provider.CustomAttributes)
             {
-                var attrType = attr.AttributeType;
-                if (TypeHasAttributeWithRequireAttributeUsages(attrType))
+                if (TypeHasAttributeWithRequireAttributeUsages(attr.AttributeType))
                 {
                     markCustomAttribute(attr);
                 }
@@ -202,15 +201,15 @@ namespace AlreTro.Steps.Marking
                     $"Invalid stripping attribute `{attr.AttributeType}` on `{type}`.  Could not determine interface type");
             }
 
-            var matchingInterface = MatchingRequiredInterfaces(type, interfaceType).ToArray();
+            var matchingInterfaces = MatchingRequiredInterfaces(type, interfaceType).ToArray();
             // Naming an interface the type does not implement is an error, not a silent no-op.
-            if (matchingInterface.Length == 0)
+            if (matchingInterfaces.Length == 0)
             {
                 throw new InvalidStrippingControlAttributeException(
                     $"Invalid stripping attribute `{attr.AttributeType}` on `{type}`.  No interface of type `{interfaceType}`");
             }
 
-            foreach (var iface in matchingInterface)
+            foreach (var iface in matchingInterfaces)
             {
                 MarkInterfaceImplementation(iface, type);
             }
