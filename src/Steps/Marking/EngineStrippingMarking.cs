@@ -91,9 +91,9 @@ namespace AlreTro.Steps.Marking
                         break;
                     //Look for any type tokens that might refer to a ctype
                     case Code.Ldtoken:
-                        var typeToBox = (instruction.Operand as TypeReference)?.Resolve();
-                        if (typeToBox != null)
-                            ProcessTypeUsage(typeToBox);
+                        var tokenType = (instruction.Operand as TypeReference)?.Resolve();
+                        if (tokenType != null)
+                            ProcessTypeUsage(tokenType);
                         break;
                 }
             }
