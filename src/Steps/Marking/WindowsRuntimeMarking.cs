@@ -99,10 +99,10 @@ public class WindowsRuntimeMarking : BaseLazyMarkStepExtension
         {
             // Each StaticAttribute names the interface that actually carries the class's static
             // methods; its first constructor argument is that interface type.
-            var factoryCasts = method.DeclaringType.CustomAttributes
+            var factoryTypes = method.DeclaringType.CustomAttributes
                 .Where(ca => ca.AttributeType.FullNameEquals("Windows.Foundation.Metadata", "StaticAttribute"))
                 .Select(ca => (TypeReference) ca.ConstructorArguments[0].Value);
-            foreach (var factory in factoryCasts)
+            foreach (var factory in factoryTypes)
             {
                 var factoryDefinition = factory.Resolve();
 
@@ -131,16 +131,16 @@ public class WindowsRuntimeMarking : BaseLazyMarkStepExtension
             // System.Collections.Generic.IReadOnlyDictionary`2.AsReadOnly and System.Collections.Generic.IReadOnlyList`1.AsReadOnly
             // respectively, which ultimately call System.Collections.ObjectModel.ReadOnlyDictionary`2..ctor and System.Collections.ObjectModel.ReadOnlyCollection`1..ctor
             bool isDictionary = type.Name == "IMap`2";
-            bool islist = type.Name == "IVector`1";
-            if (isDictionary || islist)
+            bool isList = type.Name == "IVector`1";
+            if (isDictionary || isList)
             {
                 var outerClass = isDictionary ? "ReadOnlyDictionary`2" : "ReadOnlyCollection`1";
                 var targetInterface = isDictionary ? "IDictionary`2" : "IList`1";
                 // The read-only wrapper is looked up in the same scope as System.Void, i.e. the
                 // core library the module references.
-                var readOnlyDictType = new TypeReference("System.Collections.ObjectModel", outerClass, type.Module, type.Module.TypeSystem.Void.Scope);
-                var readOnlyDictDefinition = readOnlyDictType.Resolve();
-                foreach (var ctorMethod in readOnlyDictDefinition.Methods)
+                var readOnlyType = new TypeReference("System.Collections.ObjectModel", outerClass, type.Module, type.Module.TypeSystem.Void.Scope);
+                var readOnlyDefinition = readOnlyType.Resolve();
+                foreach (var ctorMethod in readOnlyDefinition.Methods)
                 {
                     // Only the one-argument instance constructor taking IDictionary`2 or IList`1
                     // is the one the view adapter calls; others are left to normal marking.
@@ -401,12 +401,12 @@ public class WindowsRuntimeMarking : BaseLazyMarkStepExtension
 
         foreach (var factory in factories)
         {
-            var parameter0 = factory.ConstructorArguments[0];
+            var firstArgument = factory.ConstructorArguments[0];
             // Only attribute overloads whose first argument is a Type name a factory interface;
             // others mean default activation and are skipped.
-            if (parameter0.Type.FullNameEquals("System", "Type"))
+            if (firstArgument.Type.FullNameEquals("System", "Type"))
             {
-                var factoryDefinition = ((TypeReference) parameter0.Value).Resolve();
+                var factoryDefinition = ((TypeReference) firstArgument.Value).Resolve();
 
                 var regularMethods = factoryDefinition.Methods.Where(m =>
                     !m.IsStatic && TypeReferenceEqualityComparer.AreEqual(m.ReturnType, declaringTypeProjectedToClr));
