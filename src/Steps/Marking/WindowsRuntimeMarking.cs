@@ -160,7 +160,7 @@ public class WindowsRuntimeMarking : BaseLazyMarkStepExtension
         {
             // Windows.UI.Xaml.Interop.IBindableVector.GetView maps to System.Runtime.InteropServices.WindowsRuntime.Xaml.ListToBindableVectorViewAdapter..ctor
             var assemblyName = new AssemblyNameReference("System.Runtime.WindowsRuntime.UI.Xaml", new System.Version(4, 0, 0, 0));
-            var adapterType = new TypeReference("System.Runtime.InteropServices.WindowsRuntime.Xaml", "ListToBindableVectorViewAdapter", type.Module, (IMetadataScope)assemblyName);
+            var adapterType = new TypeReference("System.Runtime.InteropServices.WindowsRuntime.Xaml", "ListToBindableVectorViewAdapter", type.Module, assemblyName);
 
             try
             {
