@@ -790,12 +790,12 @@ namespace AlreTro.Steps.Marking
             {
                 while (true)
                 {
-                    var typeRef = type?.Resolve();
+                    var resolvedType = type?.Resolve();
 
-                    if (typeRef == null)
+                    if (resolvedType == null)
                         return;
 
-                    foreach (var member in getMembers(typeRef))
+                    foreach (var member in getMembers(resolvedType))
                     {
                         if (isPublic(member))
                         {
@@ -808,7 +808,7 @@ namespace AlreTro.Steps.Marking
 
                     // Each step resolves the base type so the next iteration can read its members.
                     // The loop ends at a type with no base, or at one that cannot be resolved.
-                    type = typeRef.BaseType?.Resolve();
+                    type = resolvedType.BaseType?.Resolve();
                     if (type == null)
                         break;
                 }
@@ -1101,8 +1101,8 @@ namespace AlreTro.Steps.Marking
             {
                 if (visitInstruction.OpCode.Code == Code.Stelem_Ref)
                 {
-                    var type = reflectionContext.Inspector.StackEvaluator.Evaluate(visitInstruction);
-                    if (type == null)
+                    var storeStackItem = reflectionContext.Inspector.StackEvaluator.Evaluate(visitInstruction);
+                    if (storeStackItem == null)
                     {
                         return false;
                     }
@@ -1110,7 +1110,7 @@ namespace AlreTro.Steps.Marking
                     // For stelem.ref the three loads are array, index and value, so index 2 is the
                     // stored Type value. An unresolvable value adds null, which still counts
                     // toward the length check.
-                    typeReferences.Add(DetermineType(reflectionContext.Inspector, (DetailedStackItem) type.Loads[2]));
+                    typeReferences.Add(DetermineType(reflectionContext.Inspector, (DetailedStackItem) storeStackItem.Loads[2]));
                 }
 
                 visitInstruction = visitInstruction.Next;
