@@ -23,13 +23,13 @@ namespace AlreTro.Steps.Modification
                 return PassResult.NoneAvailable;
 
             var pointerSize = Context.Architecture.PointerSize;
-            var type = method.DeclaringType.Name;
+            var typeName = method.DeclaringType.Name;
 
             // IntPtr.Size and UIntPtr.Size give the pointer size in bytes.
-            if (method.Name == "get_Size" && (type == "IntPtr" || type == "UIntPtr") && method.ReturnType.MetadataType == MetadataType.Int32)
+            if (method.Name == "get_Size" && (typeName == "IntPtr" || typeName == "UIntPtr") && method.ReturnType.MetadataType == MetadataType.Int32)
                 return FixMethodReturnValue(OpCodes.Ldc_I4_S, (sbyte)pointerSize);
 
-            if (method.Name == "get_Is64BitProcess" && type == "Environment" && method.ReturnType.MetadataType == MetadataType.Boolean)
+            if (method.Name == "get_Is64BitProcess" && typeName == "Environment" && method.ReturnType.MetadataType == MetadataType.Boolean)
                 return FixMethodReturnValue((pointerSize == 8).ToOpCode());
 
             return PassResult.NoneAvailable;
