@@ -43,8 +43,8 @@ namespace AlreTro.Steps.Modification
         static bool TryEvaluate(Code code, Instruction first, Instruction second, out bool result)
         {
             result = false;
-            var int32 = first.IsLdcInt32() && second.IsLdcInt32();
-            if (!int32 && !(first.IsLdcInt64() && second.IsLdcInt64()))
+            var bothInt32 = first.IsLdcInt32() && second.IsLdcInt32();
+            if (!bothInt32 && !(first.IsLdcInt64() && second.IsLdcInt64()))
                 return false;
 
             switch (code)
