@@ -80,8 +80,8 @@ namespace AlreTro.Steps.Modification
         {
             info = null;
             // An unresolvable return type cannot be checked, so the call is rejected.
-            var ret = call.Known.ReturnType.Resolve();
-            if (ret == null)
+            var returnType = call.Known.ReturnType.Resolve();
+            if (returnType == null)
                 return false;
             // Intrinsics may be replaced by the runtime, so their bodies are not used.
             if (call.Known.IsIntrinsic())
@@ -92,7 +92,7 @@ namespace AlreTro.Steps.Modification
                 return false;
             if(!instructions[1].IsReturn())
                 return false;
-            switch (ret.MetadataType)
+            switch (returnType.MetadataType)
             {
                 case MetadataType.Boolean:
                 case MetadataType.Byte:
@@ -120,7 +120,7 @@ namespace AlreTro.Steps.Modification
                 default:
                     // An enum's underlying value is an integer, so only integer loads qualify;
                     // float loads are excluded.
-                    if (ret.IsEnum)
+                    if (returnType.IsEnum)
                     {
                         if(!instructions[0].IsLdcIntAny())
                             return false;
