@@ -42,7 +42,7 @@ namespace AlreTro.Steps.Modification
 
                     // Writing through a boxed value type would change the box, not the original,
                     // so these calls are skipped.
-                    if (((TypeReference)call.Known.DeclaringType).IsValueType && call.CallInstruction.MethodResolved.DeclaringType.IsInterface)
+                    if (call.Known.DeclaringType.IsValueType && call.CallInstruction.MethodResolved.DeclaringType.IsInterface)
                         continue;
 
                     // make sure that the type we are loading the parameter from is a subtype of the field declaring type
