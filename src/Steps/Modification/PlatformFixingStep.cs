@@ -47,9 +47,9 @@ namespace AlreTro.Steps.Modification
 				// Values that fit in a signed byte use the short form, e.g. "4" becomes ldc.i4.s
 				// 4; larger values fall back to ldc.i4, and a non-numeric value makes int.Parse
 				// throw.
-				if (sbyte.TryParse(value, out var @sByte))
+				if (sbyte.TryParse(value, out var sbyteValue))
 				{
-					return FixMethodReturnValue(OpCodes.Ldc_I4_S, @sByte);
+					return FixMethodReturnValue(OpCodes.Ldc_I4_S, sbyteValue);
 				}
 
 				return FixMethodReturnValue(OpCodes.Ldc_I4, int.Parse(value));
