@@ -77,10 +77,10 @@ namespace AlreTro.Steps.Modification
 			return candidate.ReturnType.IsVoid();
 		}
 
-		static bool IsBlackListed(MethodDefinition caller, MethodDefinition calle)
+		static bool IsBlackListed(MethodDefinition caller, MethodDefinition callee)
 		{
 			// don't remove within ctors since not all ctors follow the same calling pattern, specifically IVT or ConracteResolver ctors.
-			if (caller.Name == ".ctor" && calle.Name == ".ctor")
+			if (caller.Name == ".ctor" && callee.Name == ".ctor")
 				return true;
 
 			return false;
