@@ -136,8 +136,8 @@ namespace AlreTro.Steps.Modification
                         {
                             // The short form is kept short, because both encodings carry the same
                             // operand size.
-                            var opc = otherLeave.OpCode.Code == Code.Leave_S ? OpCodes.Br_S : OpCodes.Br;
-                            pendingEdits.Replace(otherLeave, new ReplacementInstruction(opc, otherLeave.Operand));
+                            var branchOpCode = otherLeave.OpCode.Code == Code.Leave_S ? OpCodes.Br_S : OpCodes.Br;
+                            pendingEdits.Replace(otherLeave, new ReplacementInstruction(branchOpCode, otherLeave.Operand));
                         }
                     }
                 }
