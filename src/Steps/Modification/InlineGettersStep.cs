@@ -48,13 +48,13 @@ namespace AlreTro.Steps.Modification
             {
                 // The callee's field is declared on a generic base, so its declaring type is
                 // rebuilt using the generic arguments seen at this call site.
-                var resolve = TypeResolver.For(Call.CallInstruction.Method.DeclaringType, Call.Original).Resolve(fieldReference.DeclaringType);
+                var resolvedDeclaringType = TypeResolver.For(Call.CallInstruction.Method.DeclaringType, Call.Original).Resolve(fieldReference.DeclaringType);
 
-                var resolvedDeclaringTypeReference = Caller.Module.ImportReference(resolve, Caller);
+                var resolvedDeclaringTypeReference = Caller.Module.ImportReference(resolvedDeclaringType, Caller);
 
                 var fieldReferenceInThisType =
                     new FieldReference(fieldReference.Name, Caller.Module.ImportReference(fieldReference.FieldType, resolvedDeclaringTypeReference),
-                        resolve);
+                        resolvedDeclaringType);
 
                 resolvedFieldReference = Caller.Module.ImportReference(fieldReferenceInThisType, Caller);
 
@@ -103,10 +103,10 @@ namespace AlreTro.Steps.Modification
         {
             // The scope is taken from the definition as imported into the caller's module, which
             // is the scope the caller's references need.
-            var compare = Caller.Module.ImportReference(definition).Scope;
-            if (typeToUpdate.Scope != compare)
+            var importedScope = Caller.Module.ImportReference(definition).Scope;
+            if (typeToUpdate.Scope != importedScope)
             {
-                typeToUpdate.Scope = compare;
+                typeToUpdate.Scope = importedScope;
             }
         }
     }
@@ -205,7 +205,7 @@ namespace AlreTro.Steps.Modification
                     {
                         // For example, ldloc becomes ldloca, so ldfld reads the unboxed value in
                         // place.
-                        var loadAddressInstruction = CovertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
+                        var loadAddressInstruction = ConvertToLoadAddress(callStackItem.Details.This.SelfOrDuplicated.Loads[0].Item);
 
                         pendingEdits.RemoveInstructionCollection(callStackItem.Details.This.AllInstructions);
                         pendingEdits.Replace(callStackItem.Item, loadAddressInstruction, replacement.ReplacementInstruction);
@@ -235,7 +235,7 @@ namespace AlreTro.Steps.Modification
         /// The new operand wins when ToLoadAddress returns one; otherwise the operand of the load
         /// is reused.
         /// </summary>
-        internal static ReplacementInstruction CovertToLoadAddress(Instruction ins)
+        internal static ReplacementInstruction ConvertToLoadAddress(Instruction ins)
         {
             var newOpCode = ins.OpCode.ToLoadAddress(out var newOperand);
 
@@ -274,10 +274,10 @@ namespace AlreTro.Steps.Modification
                 return false;
 
             // The variable used in the ldfld instruction.
-            var fieldDefinition = (FieldReference)fieldInstruction.Operand;
+            var fieldReference = (FieldReference)fieldInstruction.Operand;
 
             // Find the actual field definition.
-            FieldDefinition resolvedFieldDefinition = fieldDefinition.Resolve();
+            FieldDefinition resolvedFieldDefinition = fieldReference.Resolve();
 
             // cant resolve the field.
             if (resolvedFieldDefinition == null)
@@ -285,7 +285,7 @@ namespace AlreTro.Steps.Modification
 
             // A field on a generic type is inlined only when the resolved callee belongs to the
             // type it was called on, so the argument mapping stays right.
-            if (fieldDefinition.DeclaringType.IsGenericInstance && call.Known.DeclaringType != call.Original.DeclaringType.Resolve())
+            if (fieldReference.DeclaringType.IsGenericInstance && call.Known.DeclaringType != call.Original.DeclaringType.Resolve())
                 return false;
 
             bool makePublic = false;
