@@ -63,9 +63,9 @@ namespace AlreTro.Steps.Rooting
 
             // Nested types still go through ProcessType even when already preserved above, so
             // their own attributed members are found.
-            foreach (var type2 in type.NestedTypes)
+            foreach (var nestedType in type.NestedTypes)
             {
-                ProcessType(type2, context, assemblyHasPreserveAttribute);
+                ProcessType(nestedType, context, assemblyHasPreserveAttribute);
             }
         }
 
@@ -91,9 +91,9 @@ namespace AlreTro.Steps.Rooting
             // Nested types are preserved with their outer type, so [Preserve] on Outer also keeps
             // Outer+Inner and its default constructor, even though Inner has no attribute of its
             // own.
-            foreach (var type2 in type.NestedTypes)
+            foreach (var nestedType in type.NestedTypes)
             {
-                MarkTypeForPreserveAttribute(type2, context);
+                MarkTypeForPreserveAttribute(nestedType, context);
             }
         }
 
@@ -101,7 +101,7 @@ namespace AlreTro.Steps.Rooting
         /// Takes ICustomAttributeProvider so one test serves assemblies, types and members alike;
         /// any attribute type that AttributeHelpers recognises counts.
         /// </summary>
-        private static bool HasPreserveAttribute(ICustomAttributeProvider type) =>
-            type.CustomAttributes.Any(c => AttributeHelpers.IsPreserveAttribute(c.AttributeType));
+        private static bool HasPreserveAttribute(ICustomAttributeProvider provider) =>
+            provider.CustomAttributes.Any(c => AttributeHelpers.IsPreserveAttribute(c.AttributeType));
     }
 }
