@@ -98,7 +98,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             // copied whole say nothing about roots.
             foreach (var provider in Annotations.Marked.Where(IsAssemblyLinked))
             {
-                list.Add(GetFormatedName(provider));
+                list.Add(GetFormattedName(provider));
             }
             // Sorted so the report can be compared between runs.
             list.Sort();
@@ -144,7 +144,7 @@ namespace AlreTro.Steps.Diagnostic.Reports
             return Context.Annotations.GetAction(assembly) == Mono.Linker.AssemblyAction.Link;
         }
 
-        string GetFormatedName(IMetadataTokenProvider provider)
+        string GetFormattedName(IMetadataTokenProvider provider)
         {
             switch (provider)
             {
