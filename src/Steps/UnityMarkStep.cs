@@ -384,13 +384,13 @@ namespace AlreTro.Steps
             return false;
         }
 
-        protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair ala, MethodDefinition resolvedConstructor)
+        protected override bool ShouldMarkTopLevelCustomAttribute(AttributeProviderPair pair, MethodDefinition resolvedConstructor)
         {
             foreach (var ext in _extensions)
             {
                 if (ext.ShouldMarkTopLevelCustomAttribute(
-                        ala.Attribute,
-                        ala.Provider,
+                        pair.Attribute,
+                        pair.Provider,
                         resolvedConstructor,
                         out var value))
                     return value;
@@ -398,10 +398,10 @@ namespace AlreTro.Steps
 
             // When no extension decides, attributes whose type lives in a module that is not
             // marked are rejected before the base rule is asked.
-            if (!Annotations.IsMarked(ala.Attribute.AttributeType.Module))
+            if (!Annotations.IsMarked(pair.Attribute.AttributeType.Module))
                 return false;
 
-            return base.ShouldMarkTopLevelCustomAttribute(ala, resolvedConstructor);
+            return base.ShouldMarkTopLevelCustomAttribute(pair, resolvedConstructor);
         }
 
         protected override bool ProcessReflectionDependency(MethodBody body, Instruction instruction)
