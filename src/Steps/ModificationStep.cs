@@ -123,9 +123,9 @@ namespace AlreTro.Steps
             // wait with dependencies, puts it back.
             while (_reprocessing.Count > 0)
             {
-                var method = _reprocessing.First;
+                var node = _reprocessing.First;
                 _reprocessing.RemoveFirst();
-                ProcessMethodWithChecks(method.Value, true);
+                ProcessMethodWithChecks(node.Value, true);
             }
         }
 
