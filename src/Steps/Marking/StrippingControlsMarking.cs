@@ -139,9 +139,9 @@ namespace AlreTro.Steps.Marking
                 return;
             }
 
-            foreach (var d in derived)
+            foreach (var derivedType in derived)
             {
-                MarkType(d, UnityDependencyKind.RequireDerivedAttribute.ToInfo(), d);
+                MarkType(derivedType, UnityDependencyKind.RequireDerivedAttribute.ToInfo(), derivedType);
             }
         }
 
@@ -155,9 +155,7 @@ namespace AlreTro.Steps.Marking
             foreach (var impl in implementers)
             {
                 MarkType(impl.Implementor, UnityDependencyKind.RequireImplementorsAttribute.ToInfo(), impl.Implementor);
-                // The implementor is cast to TypeDefinition, so a recorded implementor that is not
-                // a definition would throw here.
-                MarkInterfaceImplementation(impl.InterfaceImplementation, (TypeDefinition)impl.Implementor);
+                MarkInterfaceImplementation(impl.InterfaceImplementation, impl.Implementor);
             }
         }
 
@@ -165,8 +163,7 @@ namespace AlreTro.Steps.Marking
         {
             foreach (var attr in provider.CustomAttributes)
             {
-                var attrType = attr.AttributeType;
-                if (TypeHasAttributeWithRequireAttributeUsages(attrType))
+                if (TypeHasAttributeWithRequireAttributeUsages(attr.AttributeType))
                 {
                     markCustomAttribute(attr);
                 }
@@ -204,15 +201,15 @@ namespace AlreTro.Steps.Marking
                     $"Invalid stripping attribute `{attr.AttributeType}` on `{type}`.  Could not determine interface type");
             }
 
-            var matchingInterface = MatchingRequiredInterfaces(type, interfaceType).ToArray();
+            var matchingInterfaces = MatchingRequiredInterfaces(type, interfaceType).ToArray();
             // Naming an interface the type does not implement is an error, not a silent no-op.
-            if (matchingInterface.Length == 0)
+            if (matchingInterfaces.Length == 0)
             {
                 throw new InvalidStrippingControlAttributeException(
                     $"Invalid stripping attribute `{attr.AttributeType}` on `{type}`.  No interface of type `{interfaceType}`");
             }
 
-            foreach (var iface in matchingInterface)
+            foreach (var iface in matchingInterfaces)
             {
                 MarkInterfaceImplementation(iface, type);
             }
