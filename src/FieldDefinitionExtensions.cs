@@ -10,7 +10,7 @@ namespace AlreTro;
 
 internal static class FieldDefinitionExtensions
 {
-    public static bool IsVisibileTo(this FieldDefinition field, MethodDefinition caller)
+    public static bool IsVisibleTo(this FieldDefinition field, MethodDefinition caller)
     {
         if (field.IsPublic)
             return true;

@@ -291,7 +291,7 @@ namespace AlreTro.Steps.Modification
             bool makePublic = false;
 
             // We could make it visible to, but no special logic in place yet.
-            if (!resolvedFieldDefinition.IsPublic && !resolvedFieldDefinition.IsVisibileTo(caller))
+            if (!resolvedFieldDefinition.IsPublic && !resolvedFieldDefinition.IsVisibleTo(caller))
             {
                 if (!context.AllowVisibilityChanges)
                     return false;
