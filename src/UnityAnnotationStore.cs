@@ -30,7 +30,7 @@ namespace AlreTro
         private readonly Dictionary<TypeDefinition, List<TypeDefinition>> derivedTypes = new Dictionary<TypeDefinition, List<TypeDefinition>>();
         private readonly HashSet<TypeDefinition> serializedTypes = new HashSet<TypeDefinition>();
 
-        private readonly List<AssemblyDefinition> copiedAssembliesRequringSaveToRemoveSecurityAttributes = new List<AssemblyDefinition>();
+        private readonly List<AssemblyDefinition> copiedAssembliesRequiringSaveToRemoveSecurityAttributes = new List<AssemblyDefinition>();
 
         public UnityAnnotationStore(UnityLinkContext context) : base(context)
         {
@@ -95,7 +95,7 @@ namespace AlreTro
             throw new ArgumentException($"Unhandled value cominbation of {leftAction} and {rightAction}");
         }
 
-        public void AddCopiedAssemblyRequiringSaveToRemoveSecurityAttributes(AssemblyDefinition assembly) => copiedAssembliesRequringSaveToRemoveSecurityAttributes.Add(assembly);
+        public void AddCopiedAssemblyRequiringSaveToRemoveSecurityAttributes(AssemblyDefinition assembly) => copiedAssembliesRequiringSaveToRemoveSecurityAttributes.Add(assembly);
 
         public void AddOverridableWindowsRuntimeInterface(TypeDefinition type)
         {
@@ -108,7 +108,7 @@ namespace AlreTro
 
         public void AddSerializedType(TypeDefinition type) => serializedTypes.Add(type);
 
-        public ReadOnlyCollection<AssemblyDefinition> GetCopiedAssembliesRequiringSaveToRemoveSecurityAttributes() => copiedAssembliesRequringSaveToRemoveSecurityAttributes.AsReadOnly();
+        public ReadOnlyCollection<AssemblyDefinition> GetCopiedAssembliesRequiringSaveToRemoveSecurityAttributes() => copiedAssembliesRequiringSaveToRemoveSecurityAttributes.AsReadOnly();
 
         public ReadOnlyCollection<InterfaceImplementorInformation> GetImplementors(TypeDefinition @interface)
         {

@@ -11,24 +11,24 @@ namespace AlreTro.Logging
     /// </summary>
     public class FilteredLogger : BaseLogger
     {
-        private readonly HashSet<MessageCategory> _importantanceLevelsToInclude;
+        private readonly HashSet<MessageCategory> _importanceLevelsToInclude;
 
-        public FilteredLogger(UnityLinkContext context, MessageCategory importantanceLevelToInclude)
-            : this(context, new[] { importantanceLevelToInclude })
+        public FilteredLogger(UnityLinkContext context, MessageCategory importanceLevelToInclude)
+            : this(context, new[] { importanceLevelToInclude })
         {
         }
 
-        public FilteredLogger(UnityLinkContext context, IEnumerable<MessageCategory> importantanceLevelsToInclude) :
+        public FilteredLogger(UnityLinkContext context, IEnumerable<MessageCategory> importanceLevelsToInclude) :
             base(context)
         {
             // Copied into a set, so duplicate categories are harmless and later changes to the
             // caller's sequence have no effect.
-            _importantanceLevelsToInclude = new HashSet<MessageCategory>(importantanceLevelsToInclude);
+            _importanceLevelsToInclude = new HashSet<MessageCategory>(importanceLevelsToInclude);
         }
 
         public override void LogMessage(MessageContainer message)
         {
-            if (!_importantanceLevelsToInclude.Contains(message.Category))
+            if (!_importanceLevelsToInclude.Contains(message.Category))
                 return;
 
             WriteToStdout(message.ToString());
